@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MelveVo.Plugin.Payments.BarionPayment.Domain.Api;
+using MelveVo.Plugin.Payments.BarionPayment.Helpers;
+using MelveVo.Plugin.Payments.BarionPayment.Services;
+
+namespace MelveVo.Plugin.Payments.BarionPayment.Domain;
+
+/// <summary>
+/// The payment described by the gateway, built from its State answer.
+/// </summary>
+public class BarionPaymentData
+{
+    public string PaymentId { get; set; }
+
+    public string PaymentRequestId { get; set; }
+
+    /// <summary>
+    /// The Barion status string.
+    /// </summary>
+    public string PaymentStatus { get; set; }
+
+    public string PaymentType { get; set; }
+
+    public string Currency { get; set; }
+
+    public decimal? Total { get; set; }
+
+    /// <summary>
+    /// The end of the payment's lifetime (<c>ValidUntil</c>).
+    /// </summary>
+    public DateTime? ValidUntilUtc { get; set; }
+
+    public DateTime? ReservedUntilUtc { get; set; }
+
+    public DateTime? DelayedCaptureUntilUtc { get; set; }
+
+    public DateTime? CompletedAtUtc { get; set; }
+
+    /// <summary>
+    /// How the buyer paid: <c>Balance</c>, <c>BankCard</c>, <c>GiroTransfer</c> or <c>PostAccount</c>.
+    /// </summary>
+    public string FundingSource { get; set; }
+
+    /// <summary>
+    /// A one liner such as <c>BankCard Visa ****1111</c>. <c>null</c> when the State answer carried
+    /// no funding information.
+    /// </summary>
+    public string FundingText { get; set; }
+
+    /// <summary>
+    /// Which gateway revision produced this record.
+    /// </summary>
+    public string Origin { get; set; }
+
+    public string ShopTransactionId { get; set; }
+
+    public string ShopTransactionStatus { get; set; }
+
+    public decimal? ShopTotal { get; set; }
+
+    public string ShopCurrency { get; set; }
+
+    /// <summary>
+    /// The refund transactions related to the shop transaction.
+    /// </summary>
+    public IList<BarionRefundData> Refunds { get; set; } = new List<BarionRefundData>();
+
+    public bool IsPaid => BarionStatus.IsPaid(PaymentStatus, ShopTransactionStatus);
+
+    public bool IsAuthorized => BarionStatus.IsAuthorized(PaymentStatus, ShopTransactionStatus);
+
+    public bool IsWaiting => BarionStatus.IsWaiting(PaymentStatus);
+
+    public bool IsStarted => BarionStatus.IsStarted(PaymentStatus, ShopTransactionStatus);
+
+    public bool IsCancelled => BarionStatus.IsCancelled(PaymentStatus);
+
+    public bool IsOpen => BarionStatus.IsOpen(PaymentStatus, ShopTransactionStatus);
+
+    /// <summary>
+    /// Until when a reservation has to be captured.
+    /// </summary>
+    public DateTime? HoldUntilUtc => DelayedCaptureUntilUtc ?? ReservedUntilUtc;
+
+    /// <summary>
+    /// The gateway's dates carry their UTC offset
+    /// (<c>ValidUntil: "2100-01-01T00:00:00+01:00"</c>).
+    /// </summary>
+    public static DateTime? ParseDate(string value)
+    {
+        return string.IsNullOrWhiteSpace(value)
+            ? (DateTime?)null
+            : (DateTimeOffset.TryParse(value.Trim(), System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset dat)
+                ? dat.UtcDateTime
+                : (DateTime?)null);
+    }
+
+    /// <summary>
+    /// Describes how the buyer paid: the method first, then the bank card type and the last four
+    /// digits of the masked card number, cut to 100 characters.
+    /// </summary>
+    public static string DescribeFunding(string fundingSource, BarionFundingInformation information)
+    {
+        string text = (fundingSource ?? "").Trim();
+        BarionBankCard bankCard = information?.BankCard;
+        List<string> parts = new List<string>();
+        if (text.Length > 0)
+        {
+            parts.Add(text);
+        }
+        if (bankCard != null)
+        {
+            if (!string.IsNullOrWhiteSpace(bankCard.BankCardType))
+            {
+                parts.Add(bankCard.BankCardType.Trim());
+            }
+            string last = BarionTextHelper.Last4(bankCard.MaskedPan);
+            if (!string.IsNullOrEmpty(last))
+            {
+                parts.Add("****" + last);
+            }
+        }
+        return (!parts.Any()) ? null : BarionTextHelper.Truncate(string.Join(" ", parts), 100);
+    }
+
+    /// <summary>
+    /// Builds the payment from the gateway's State answer. <c>null</c> when there is no answer.
+    ///
+    /// The shop transaction is the non-refund transaction whose POSTransactionId equals the stamp,
+    /// else the one with the given transaction id, else the first one listed.
+    /// </summary>
+    public static BarionPaymentData FromState(BarionPaymentState state, string stamp, string transactionId,
+        string origin = "v4")
+    {
+        if (state == null)
+        {
+            return null;
+        }
+        List<BarionTransactionDetail> list = (state.Transactions ?? new List<BarionTransactionDetail>())
+            .Where(delegate (BarionTransactionDetail t) { return t != null; })
+            .ToList();
+        List<BarionTransactionDetail> list2 = list.Where(
+            delegate (BarionTransactionDetail t) { return !BarionStatus.IsRefundType(t.TransactionType); })
+            .ToList();
+        BarionTransactionDetail barionTransactionDetail = ((stamp != null && stamp.Trim().Length > 0)
+            ? list2.FirstOrDefault(delegate (BarionTransactionDetail t)
+            {
+                return string.Equals(t.POSTransactionId?.Trim(), stamp.Trim(), StringComparison.Ordinal);
+            })
+            : null);
+        if (barionTransactionDetail == null)
+        {
+            barionTransactionDetail = ((transactionId != null && transactionId.Trim().Length > 0)
+                ? list2.FirstOrDefault(delegate (BarionTransactionDetail t)
+                {
+                    return BarionTextHelper.SameGuid(t.TransactionId, transactionId);
+                })
+                : null);
+            if (barionTransactionDetail == null)
+            {
+                barionTransactionDetail = list2.FirstOrDefault();
+            }
+        }
+        BarionTransactionDetail barionTransactionDetail2 = barionTransactionDetail;
+        BarionPaymentData barionPaymentData = new BarionPaymentData
+        {
+            PaymentId = (BarionTextHelper.NormalizeGuid(state.PaymentId) ?? state.PaymentId?.Trim()),
+            PaymentRequestId = state.PaymentRequestId?.Trim(),
+            PaymentStatus = state.Status?.Trim(),
+            PaymentType = state.PaymentType?.Trim(),
+            Currency = state.Currency?.Trim().ToUpperInvariant(),
+            Total = state.Total,
+            ValidUntilUtc = ParseDate(state.ValidUntil),
+            ReservedUntilUtc = ParseDate(state.ReservedUntil),
+            DelayedCaptureUntilUtc = ParseDate(state.DelayedCaptureUntil),
+            CompletedAtUtc = ParseDate(state.CompletedAt),
+            FundingSource = state.FundingSource?.Trim(),
+            FundingText = DescribeFunding(state.FundingSource, state.FundingInformation),
+            Origin = origin,
+            ShopTransactionId = BarionTextHelper.NormalizeGuid(barionTransactionDetail2?.TransactionId),
+            ShopTransactionStatus = barionTransactionDetail2?.Status?.Trim(),
+            ShopTotal = barionTransactionDetail2?.Total,
+            ShopCurrency = (barionTransactionDetail2?.Currency ?? state.Currency)?.Trim().ToUpperInvariant()
+        };
+        BarionPaymentData barionPaymentData2 = barionPaymentData;
+        if (barionPaymentData2.ShopTransactionId != null)
+        {
+            foreach (BarionTransactionDetail item in from t in list
+                                                     where BarionStatus.IsRefundType(t.TransactionType) && BarionTextHelper.SameGuid(t.RelatedId, barionPaymentData2.ShopTransactionId)
+                                                     select t)
+            {
+                IList<BarionRefundData> refunds = barionPaymentData2.Refunds;
+                decimal? total = item.Total;
+                refunds.Add(new BarionRefundData
+                {
+                    TransactionId = BarionTextHelper.NormalizeGuid(item.TransactionId),
+                    Total = Math.Abs(total ?? 0m),
+                    Status = item.Status?.Trim(),
+                    TransactionType = item.TransactionType?.Trim(),
+                    TransactionTimeUtc = ParseDate(item.TransactionTime)
+                });
+            }
+        }
+        return barionPaymentData2;
+    }
+
+    /// <summary>
+    /// Whether the amount matches what the gateway reports: the shop transaction's total and currency
+    /// first, the payment's when those are missing.
+    /// </summary>
+    public bool AmountMatches(decimal amount, string currencyCode)
+    {
+        decimal? value = ShopTotal ?? Total;
+        if (!value.HasValue)
+        {
+            return false;
+        }
+        string text = ((!string.IsNullOrWhiteSpace(ShopCurrency)) ? ShopCurrency : Currency);
+        if (!(string.IsNullOrWhiteSpace(text) || string.Equals(text.Trim(), (currencyCode ?? "").Trim(), StringComparison.OrdinalIgnoreCase)))
+        {
+            return false;
+        }
+        return Math.Abs(value.Value - amount) <= BarionMoney.Tolerance(currencyCode);
+    }
+}

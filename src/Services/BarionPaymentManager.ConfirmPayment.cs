@@ -1,0 +1,449 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using MelveVo.Plugin.Payments.BarionPayment.Domain;
+using MelveVo.Plugin.Payments.BarionPayment.Helpers;
+
+namespace MelveVo.Plugin.Payments.BarionPayment.Services;
+
+public partial class BarionPaymentManager
+{
+    /// <summary>
+    /// Brings a stored Barion transaction and its nopCommerce order in line with the payment state
+    /// reported by Barion. The return value drives what the customer is shown.
+    /// </summary>
+    /// <param name="transactionId">Id of the stored Barion transaction.</param>
+    /// <param name="source">Where the call came from.</param>
+    /// <param name="data">Payment data reported by Barion.</param>
+    public async Task<BarionConfirmResult> ConfirmPaymentAsync(int transactionId, string source, BarionPaymentData data)
+    {
+        var transaction = await barionService.GetTransactionByIdAsync(transactionId);
+
+        if (transaction is null)
+            return BarionConfirmResult.Final("MelveVo.Plugin.Payments.Barion.TransactionNotFound", null);
+
+        var settings = await LoadSettingsAsync(transaction.StoreId);
+
+        // Amounts are compared in the transaction's currency.
+        decimal tolerance = BarionMoney.Tolerance(transaction.CurrencyCode);
+
+        if (diagnosticsEnabled)
+            await LogNoteAsync($"[Diag] {source} stamp={transaction.Stamp} status={transaction.Status} mode={transaction.Mode} data={Describe(data)} origin={data.Origin} paymentId={data.PaymentId} shopTx={data.ShopTransactionId} shopTotal={(data.ShopTotal.HasValue ? BarionMoney.Format(data.ShopTotal.Value, data.ShopCurrency) : "n/a")} funding={data.FundingText} test={transaction.IsTest}");
+
+        switch (transaction.Status)
+        {
+            case BarionTransactionStatus.Paid:
+                {
+                    var existingOrder = await GetNopCommerceOrderAsync(transaction);
+
+                    await SaveFundingNoteAsync(transaction, data, existingOrder);
+
+                    // Only for our own payment method, so an order of another payment method is
+                    // never flipped to Paid.
+                    if (existingOrder is not null
+                        && data.IsPaid
+                        && existingOrder.PaymentStatus == PaymentStatus.Pending
+                        && !existingOrder.Deleted
+                        && existingOrder.OrderStatus != OrderStatus.Cancelled
+                        && string.Equals(existingOrder.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase)
+                        && Math.Abs(await OrderPayableAmountAsync(existingOrder, transaction) - transaction.Amount) <= tolerance
+                        && orderProcessingService.CanMarkOrderAsPaid(existingOrder))
+                    {
+                        await orderProcessingService.MarkOrderAsPaidAsync(existingOrder);
+                        await SaveOrderNoteAsync(existingOrder, $"Barion {FormatTransaction(transaction)}: payment confirmed, order marked as paid.", false, false);
+                    }
+
+                    return BarionConfirmResult.Paid(existingOrder);
+                }
+
+            case BarionTransactionStatus.Duplicate:
+            case BarionTransactionStatus.Refunded:
+                {
+                    var note = transaction.Note;
+                    var order = await GetNopCommerceOrderAsync(transaction);
+
+                    return BarionConfirmResult.Final(note, order);
+                }
+
+            case BarionTransactionStatus.Voided:
+                {
+                    var order = await GetNopCommerceOrderAsync(transaction);
+
+                    return BarionConfirmResult.NotPaid(order);
+                }
+
+            case BarionTransactionStatus.OrderFailed:
+                {
+                    if (transaction.OrderAttempts >= BarionDefaults.MaxOrderAttempts)
+                        return BarionConfirmResult.Failed(new List<string> { transaction.Note }, false);
+
+                    break;
+                }
+
+            case BarionTransactionStatus.Failed:
+                {
+                    if (data.IsCancelled)
+                    {
+                        var cancelledOrder = await GetNopCommerceOrderAsync(transaction);
+
+                        return BarionConfirmResult.NotPaid(cancelledOrder);
+                    }
+
+                    break;
+                }
+        }
+
+        if (string.IsNullOrWhiteSpace(transaction.TransactionId) && !string.IsNullOrWhiteSpace(data.ShopTransactionId))
+        {
+            transaction.TransactionId = data.ShopTransactionId;
+            await barionService.UpdateTransactionAsync(transaction);
+        }
+
+        if (data.IsOpen)
+        {
+            var order = await GetNopCommerceOrderAsync(transaction);
+
+            return BarionConfirmResult.NotPaid(order);
+        }
+
+        if (data.IsCancelled)
+        {
+            var order = await GetNopCommerceOrderAsync(transaction);
+            var status = transaction.Status;
+
+            switch (status)
+            {
+                case BarionTransactionStatus.None:
+                case BarionTransactionStatus.Pending:
+                case BarionTransactionStatus.Expired:
+                case BarionTransactionStatus.Error:
+                case BarionTransactionStatus.OrderFailed:
+                    transaction.Status = BarionTransactionStatus.Failed;
+                    break;
+
+                case BarionTransactionStatus.Authorized:
+                    transaction.Status = BarionTransactionStatus.Voided;
+                    break;
+            }
+
+            var changed = transaction.Status != status || !BarionStatus.Is(transaction.BarionStatus, data.PaymentStatus);
+
+            ApplyBarionSnapshot(transaction, data);
+
+            await barionService.UpdateTransactionAsync(transaction);
+
+            if (order is not null & changed)
+            {
+                if (status == BarionTransactionStatus.Authorized)
+                {
+                    order = await orderService.GetOrderByIdAsync(order.Id);
+
+                    if (order.PaymentStatus == PaymentStatus.Authorized && orderProcessingService.CanVoidOffline(order))
+                        await orderProcessingService.VoidOfflineAsync(order);
+
+                    await SaveOrderNoteAsync(order, $"Barion {FormatTransaction(transaction)}: the authorized payment ended with status {data.PaymentStatus}, the authorization was voided.", false, false);
+                }
+                else if (status == BarionTransactionStatus.Pending)
+                {
+                    await SaveOrderNoteAsync(order, $"Barion {FormatTransaction(transaction)}: the payment ended with status {data.PaymentStatus} before it was completed. Please choose another payment or try again.", true, false);
+                }
+                else
+                {
+                    await SaveOrderNoteAsync(order, $"Barion {FormatTransaction(transaction)}: {data.PaymentStatus}.", false, false);
+                }
+            }
+            else if (order is null && status == BarionTransactionStatus.OrderFailed)
+            {
+                await logger.WarningAsync($"Barion transaction {FormatTransaction(transaction)} ended with {data.PaymentStatus}, but no nopCommerce order exists for it.");
+            }
+
+            return BarionConfirmResult.NotPaid(order);
+        }
+
+        if (data.IsStarted && !data.AmountMatches(transaction.Amount, transaction.CurrencyCode))
+        {
+            // Barion reports an amount that does not match what we asked for.
+            transaction.Status = BarionTransactionStatus.Error;
+            ApplyBarionSnapshot(transaction, data);
+            transaction.Note = $"Amount mismatch: Barion reported {(data.ShopTotal.HasValue ? BarionMoney.Format(data.ShopTotal.Value, data.ShopCurrency) : "n/a")}, expected {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}.";
+            await barionService.UpdateTransactionAsync(transaction);
+
+            var errorMessage = $"Barion confirm payment error {FormatTransaction(transaction)}: {transaction.Note}";
+            await logger.ErrorAsync(errorMessage);
+            await LogNoteAsync(errorMessage);
+
+            var existingOrder = await GetNopCommerceOrderAsync(transaction);
+
+            if (existingOrder is not null)
+                await SaveOrderNoteAsync(existingOrder, errorMessage, false, false);
+
+            return BarionConfirmResult.Final(transaction.Note, existingOrder);
+        }
+
+        var order2 = await GetNopCommerceOrderAsync(transaction);
+
+        if (order2 is null && transaction.Mode == CreateOrderMode.BeforePayment)
+        {
+            order2 = await GetNopCommerceOrderAsync(transaction.OrderGuid);
+
+            if (order2 is null)
+                throw new NoFoundOrderException($"Barion {FormatTransaction(transaction)}: no order found with order guid {transaction.OrderGuid}.");
+        }
+
+        if (order2 is null)
+        {
+            // A payment that already has a refund must not get a new order.
+            var refunds = await barionService.GetRefundsByTransactionIdAsync(transaction.Id);
+
+            if (refunds.Any(r => r.Status != BarionRefundStatus.Rejected))
+            {
+                await LogNoteAsync($"[Diag] {source} stamp={transaction.Stamp} order not created, refunds exist: {string.Join(", ", refunds.Select(r => string.Concat(r.Id.ToString(), ":", r.Status.ToString())))}.");
+
+                return BarionConfirmResult.Failed(new List<string> { transaction.Note },
+                    refunds.Any(r => r.Status == BarionRefundStatus.Completed || r.Status == BarionRefundStatus.Requested));
+            }
+
+            var (createdOrder, warnings, _) = await CreateOrderAsync(transaction);
+
+            if (createdOrder is null)
+            {
+                transaction.Status = BarionTransactionStatus.OrderFailed;
+                transaction.OrderAttempts++;
+                ApplyBarionSnapshot(transaction, data);
+                transaction.Note = string.Join("; ", warnings.Where(w => !string.IsNullOrWhiteSpace(w)));
+                await barionService.UpdateTransactionAsync(transaction);
+
+                var report = new StringBuilder();
+                report.AppendLine($"Barion {FormatTransaction(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)} was paid, but the order could not be created. Data: {Describe(data)}, customer: {transaction.CustomerId}, order guid: {transaction.OrderGuid}, store: {transaction.StoreId}, attempt {transaction.OrderAttempts} of {BarionDefaults.MaxOrderAttempts}, source: {source}, {FormatDetails(transaction)}");
+
+                foreach (var warning in warnings)
+                    report.AppendLine($" - {warning}");
+
+                var refunded = false;
+
+                if (settings.AutoRefundUnusedPayments)
+                    refunded = await TryRefundAsync(transaction, data, "Order could not be created.");
+
+                report.AppendLine(refunded ? "The payment was refunded." : "The payment was not refunded.");
+
+                if (transaction.OrderAttempts <= 1 | refunded)
+                    await logger.ErrorAsync(string.Concat("Barion order creation failed. ", report?.ToString()));
+                else
+                    await logger.WarningAsync(report.ToString());
+
+                await LogNoteAsync(report.ToString());
+
+                return BarionConfirmResult.Failed(warnings, refunded);
+            }
+
+            order2 = createdOrder;
+
+            transaction.OrderId = order2.Id;
+            await barionService.UpdateTransactionAsync(transaction);
+        }
+
+        order2 = await orderService.GetOrderByIdAsync(order2.Id);
+
+        if (!string.Equals(order2.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
+        {
+            var note = $"Barion {FormatTransaction(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)} was paid, but order #{order2.Id} uses the payment method {order2.PaymentMethodSystemName}.";
+
+            await logger.WarningAsync(string.Concat("Barion.ConfirmPayment: ", note));
+
+            transaction.Status = BarionTransactionStatus.Duplicate;
+            ApplyBarionSnapshot(transaction, data);
+            transaction.Note = note;
+            transaction.OrderId = order2.Id;
+            await barionService.UpdateTransactionAsync(transaction);
+            await SaveOrderNoteAsync(order2, note, false, false);
+
+            return BarionConfirmResult.Final(note, order2);
+        }
+
+        var transactionsByGuid = await barionService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid);
+        var transactionsByOrder = await barionService.GetTransactionsByOrderIdAsync(order2.Id);
+
+        var paidByOther = transactionsByGuid.Concat(transactionsByOrder)
+            .Any(other => other.Id != transaction.Id
+                && (other.Status == BarionTransactionStatus.Paid || other.Status == BarionTransactionStatus.Authorized));
+
+        var orderAlreadyPaid = order2.PaymentStatus == PaymentStatus.Paid
+            || order2.PaymentStatus == PaymentStatus.PartiallyRefunded
+            || order2.PaymentStatus == PaymentStatus.Refunded;
+
+        var orderClosed = order2.Deleted || order2.OrderStatus == OrderStatus.Cancelled;
+
+        var ownPayment = transaction.Status == BarionTransactionStatus.Pending
+            || transaction.Status == BarionTransactionStatus.Authorized
+            || BarionTextHelper.SameGuid(transaction.PaymentId, order2.AuthorizationTransactionId)
+            || BarionTextHelper.SameGuid(transaction.PaymentId, order2.CaptureTransactionId);
+
+        if (orderAlreadyPaid && !ownPayment && !paidByOther && !orderClosed && order2.PaymentStatus == PaymentStatus.Paid)
+        {
+            await SaveOrderNoteAsync(order2, $"Barion payment received for an order already marked as paid {FormatTransaction(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {Describe(data)}. Please check the payment.", true, false);
+        }
+        else if (orderClosed | paidByOther || orderAlreadyPaid && !ownPayment)
+        {
+            var note = orderClosed
+                ? "The order was cancelled or deleted before the payment was confirmed."
+                : "The order has already been paid.";
+
+            transaction.Status = BarionTransactionStatus.Duplicate;
+            ApplyBarionSnapshot(transaction, data);
+            transaction.OrderId = order2.Id;
+            transaction.Note = note;
+            await barionService.UpdateTransactionAsync(transaction);
+
+            var refunded = settings.AutoRefundUnusedPayments && await TryRefundAsync(transaction, data, note);
+
+            await SaveOrderNoteAsync(order2, $"Barion duplicate payment {FormatTransaction(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {Describe(data)}. {(refunded ? "The payment was refunded." : "The payment was not refunded.")}", true, false);
+
+            return orderAlreadyPaid | paidByOther
+                ? BarionConfirmResult.Paid(order2)
+                : BarionConfirmResult.Final(note, order2);
+        }
+
+        if (data.IsWaiting)
+        {
+            var changed = transaction.Status != BarionTransactionStatus.Pending;
+
+            transaction.Status = BarionTransactionStatus.Pending;
+            ApplyBarionSnapshot(transaction, data);
+            transaction.OrderId = order2.Id;
+            await barionService.UpdateTransactionAsync(transaction);
+
+            try
+            {
+                await UpdateOrderPaymentInfoAsync(order2, transaction, data, false);
+
+                if (changed)
+                    await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: the payment is waiting for confirmation. {FormatDetails(transaction)}", false, false);
+            }
+            catch (Exception ex)
+            {
+                await logger.ErrorAsync($"Barion pending payment {FormatTransaction(transaction)}, order #{order2.Id}: {ex.Message}", ex);
+            }
+
+            return BarionConfirmResult.Pending(order2);
+        }
+
+        if (data.IsAuthorized)
+        {
+            var changed = transaction.Status != BarionTransactionStatus.Authorized;
+
+            transaction.Status = BarionTransactionStatus.Authorized;
+            ApplyBarionSnapshot(transaction, data);
+            transaction.OrderId = order2.Id;
+            await barionService.UpdateTransactionAsync(transaction);
+
+            try
+            {
+                await UpdateOrderPaymentInfoAsync(order2, transaction, data, false);
+
+                if (changed)
+                {
+                    await HandlePaymentAcceptedAsync(order2, transaction, data, source);
+                    await SaveFundingTextAsync(data.FundingText, order2);
+                }
+            }
+            catch (Exception ex)
+            {
+                await logger.ErrorAsync($"Barion payment update failed {FormatTransaction(transaction)}, authorized order #{order2.Id}: {ex.Message}", ex);
+            }
+
+            order2 = await orderService.GetOrderByIdAsync(order2.Id);
+
+            var orderTotal = await OrderPayableAmountAsync(order2, transaction);
+            var amountMatches = Math.Abs(orderTotal - transaction.Amount) <= tolerance;
+
+            if (changed || amountMatches && order2.PaymentStatus == PaymentStatus.Pending)
+            {
+                if (amountMatches)
+                {
+                    if (orderProcessingService.CanMarkOrderAsAuthorized(order2))
+                        await orderProcessingService.MarkAsAuthorizedAsync(order2);
+
+                    var holdUntil = transaction.HoldUntilUtc.HasValue
+                        ? $" (held until {transaction.HoldUntilUtc.Value:yyyy-MM-dd HH:mm} UTC)"
+                        : "";
+
+                    await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: {data.PaymentStatus}, {data.FundingText ?? data.FundingSource ?? "n/a"}{holdUntil}. {FormatDetails(transaction)}", false, false);
+                }
+                else
+                {
+                    var modeHint = transaction.Mode == CreateOrderMode.AfterPayment
+                        ? " The cart may have changed during the payment."
+                        : "";
+
+                    await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: authorized {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(orderTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as authorized.", true, false);
+                }
+            }
+
+            return BarionConfirmResult.Authorized(order2);
+        }
+
+        var wasAuthorized = transaction.Status == BarionTransactionStatus.Authorized;
+
+        transaction.Status = BarionTransactionStatus.Paid;
+        ApplyBarionSnapshot(transaction, data);
+        transaction.PaidOnUtc = DateTime.UtcNow;
+        transaction.OrderId = order2.Id;
+        transaction.Note = null;
+        await barionService.UpdateTransactionAsync(transaction);
+
+        try
+        {
+            await UpdateOrderPaymentInfoAsync(order2, transaction, data, true);
+
+            if (wasAuthorized)
+            {
+                await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: the authorized payment was captured: {(data.Total.HasValue ? BarionMoney.Format(data.Total.Value, data.Currency) : BarionMoney.Format(transaction.Amount, transaction.CurrencyCode))}.", false, false);
+            }
+            else
+            {
+                await HandlePaymentAcceptedAsync(order2, transaction, data, source);
+                await SaveFundingTextAsync(data.FundingText, order2);
+            }
+        }
+        catch (Exception ex)
+        {
+            await logger.ErrorAsync($"Barion payment update failed {FormatTransaction(transaction)}, paid order #{order2.Id}: {ex.Message}", ex);
+        }
+
+        order2 = await orderService.GetOrderByIdAsync(order2.Id);
+
+        var paidTotal = await OrderPayableAmountAsync(order2, transaction);
+        var difference = Math.Abs(paidTotal - transaction.Amount);
+
+        if (difference <= tolerance)
+        {
+            if (difference > decimal.Zero)
+                await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, order total {BarionMoney.Format(paidTotal, transaction.CurrencyCode)} (rounding difference).", false, false);
+
+            if (orderProcessingService.CanMarkOrderAsPaid(order2))
+                await orderProcessingService.MarkOrderAsPaidAsync(order2);
+        }
+        else
+        {
+            var modeHint = transaction.Mode == CreateOrderMode.AfterPayment
+                ? " The cart may have changed during the payment."
+                : "";
+
+            await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(paidTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as paid.", true, false);
+        }
+
+        if (diagnosticsEnabled)
+        {
+            var reloadedOrder = await orderService.GetOrderByIdAsync(order2.Id);
+
+            await LogNoteAsync(string.Format("[Diag] paid stamp={0} order={1} orderTotal={2} amount={3} paymentStatus={4}",
+                transaction.Stamp, order2.Id, paidTotal, transaction.Amount, reloadedOrder?.PaymentStatus));
+        }
+
+        return BarionConfirmResult.Paid(order2);
+    }
+}
