@@ -194,7 +194,7 @@ public static class BarionDefaults
 
     #region Reconciliation task
 
-    public static string TaskType => "MelveVo Barion Payment reconciliation";
+    public static string TaskType => typeof(BarionReconciliationTask).FullName + ", " + typeof(BarionReconciliationTask).Assembly.GetName().Name;
     public static string TaskName => "FoxNet Soft Barion Payment reconciliation (by order)";
 
     /// <summary>
@@ -281,6 +281,73 @@ public static class BarionDefaults
     public static string ErrorAuthenticationFailed => "Authentication failed";
     public static string ErrorModelValidation => "One or more required parameters are invalid";
     public static string ErrorShopIsClosed => "The shop is currently closed";
+
+    #endregion
+
+    #region Views, routes and texts
+
+    public static string MessageViewLocation => "Message";
+    public static string PendingViewLocation => "Pending";
+    public static string PaymentQueryParameter => "paymentId";
+    public static string OrderDetailsRoute => "OrderDetails";
+    public static string CheckoutPaymentRoute => "CheckoutPaymentMethod";
+    public static string OrderSummaryResourceName => "Plugins.MelveVo.Barion.ItemUnit";
+    public static string OrderNumberToken => "{orderNumber}";
+    public static string DefaultPaymentComment => "Order #{orderNumber}";
+    public static string CommentPrefix => "Order ";
+    public static string RequestIdPrefix => "capture-";
+    public static string RecipientNameSeparator => " ";
+    public static string DefaultCountryIsoCode => "HU";
+    public static string TimeSpanFormat => "c";
+
+    public static class Messages
+    {
+        public static string Incomplete => "The Barion payment is not configured: the POS key and the payee are required.";
+        public static string PaymentStartFailed => "No Barion payment was started for this order.";
+        public static string OrderBusy => "The order is being processed, please try again later.";
+        public static string ApiCallFailed => "Barion API call failed: ";
+    }
+
+    public static class Noting
+    {
+        public static string OrderPaid(string paymentId, decimal? total, string currency)
+            => $"Barion payment {paymentId} paid: {(total.HasValue ? Helpers.BarionMoney.Format(total.Value, currency) : "n/a")}.";
+
+        public static string CaptureDebug(int orderId, string paymentId, bool delayed, string answerStatus, string paymentStatus)
+            => $"Capture of order #{orderId}: PaymentId={paymentId}, delayed={delayed}, answer={answerStatus}, payment={paymentStatus}";
+    }
+
+    /// <summary>
+    /// Locale resource names (their texts: <see cref="InstallLocaleResources"/>)
+    /// </summary>
+    public static class ResourceKey
+    {
+        private const string Prefix = "Plugins.MelveVo.Barion.";
+        public static string ApiModeLive => Prefix + "ApiMode.Live";
+        public static string ApiModeTest => Prefix + "ApiMode.Test";
+        public static string WarningTestMode => Prefix + "Warning.TestMode";
+        public static string ErrorCallbackUrlMustBePublic => Prefix + "Error.CallbackUrlMustBePublic";
+        public static string ErrorCallbackUrlBadFormat => Prefix + "Error.CallbackUrlBadFormat";
+        public static string ErrorPixelIdEmpty => Prefix + "Error.PixelIdEmpty";
+        public static string ErrorPixelIdBadFormat => Prefix + "Error.PixelIdBadFormat";
+        public static string ErrorPosKeyBadFormat => Prefix + "Error.PosKeyBadFormat";
+        public static string ErrorPayeeBadFormat => Prefix + "Error.PayeeBadFormat";
+        public static string ErrorRedirectionMustSkipPaymentInfo => Prefix + "Error.RedirectionMustSkipPaymentInfo";
+        public static string ErrorCurrencyIsNotSupported => Prefix + "Error.CurrencyIsNotSupported";
+        public static string ErrorReservationPeriodTooLong => Prefix + "Error.ReservationPeriodTooLong";
+        public static string ErrorTestCredentialsEmpty => Prefix + "Error.CredentialsEmpty";
+        public static string SuccessConfigurationSaved => Prefix + "ConfigurationSaved";
+        public static string FundingSourcePrefix => Prefix + "FundingSource.";
+        public static string CartEmpty => Prefix + "Warning.CartEmpty";
+        public static string ZeroOrder => Prefix + "Warning.ZeroOrder";
+        public static string UnsupportedCurrency => Prefix + "Warning.UnsupportedCurrency";
+        public static string BelowMinimum => Prefix + "Warning.BelowMinimum";
+        public static string NoBillingAddress => Prefix + "Warning.NoBillingAddress";
+        public static string NoEmail => Prefix + "Warning.NoEmail";
+        public static string NoShipping => Prefix + "Warning.NoShipping";
+        public static string QueryNoEmail => Prefix + "Warning.NoEmail";
+        public static string PaymentMethodName => Prefix + "PaymentMethodName";
+    }
 
     #endregion
 }

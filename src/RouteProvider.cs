@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Nop.Web.Framework.Mvc.Routing;
 using Nop.Web.Infrastructure;
@@ -18,16 +19,16 @@ public class RouteProvider : BaseRouteProvider, IRouteProvider
         var lang = GetLanguageRoutePattern();
         lang += "/";
 
-        endpointRouteBuilder.MapControllerRoute(BarionDefaults.CallbackRoute, BarionDefaults.CallbackUrl,
+        endpointRouteBuilder.MapControllerRoute(BarionDefaults.CallbackRoute, BarionDefaults.CallbackRoute,
             new { controller = "BarionPayment", action = "Callback" });
 
-        endpointRouteBuilder.MapControllerRoute(BarionDefaults.RedirectHandlerRoute, $"{lang}{BarionDefaults.RedirectHandlerUrl}",
+        endpointRouteBuilder.MapControllerRoute(BarionDefaults.RedirectHandlerRoute, $"{lang}{BarionDefaults.RedirectHandlerRoute}",
             new { controller = "BarionPayment", action = "RedirectHandler" });
 
-        endpointRouteBuilder.MapControllerRoute(BarionDefaults.StartPaymentRoute, $"{lang}{BarionDefaults.StartPaymentUrl}",
+        endpointRouteBuilder.MapControllerRoute(BarionDefaults.StartPaymentRoute, $"{lang}{BarionDefaults.StartPaymentRoute}",
             new { controller = "BarionPayment", action = "StartPayment" });
 
-        endpointRouteBuilder.MapControllerRoute(BarionDefaults.ReturnHandlerRoute, $"{lang}{BarionDefaults.ReturnHandlerUrl}",
+        endpointRouteBuilder.MapControllerRoute(BarionDefaults.ReturnHandlerRoute, $"{lang}{BarionDefaults.ReturnHandlerRoute}",
             new { controller = "BarionPayment", action = "ReturnHandler" });
     }
 

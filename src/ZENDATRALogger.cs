@@ -95,5 +95,17 @@ namespace MelveVo.Plugin.Payments.BarionPayment
         }
 
         public string GetLogFilePath() => ResolveLogFilePath();
+
+        public void LogCallbackStart(string mode) => Write($"Callback started | {mode}");
+
+        public void LogCallbackData(Guid paymentId, string? status, Guid orderGuid)
+            => Write($"Callback data | paymentId={paymentId}, status={status}, orderGuid={orderGuid}");
+
+        public void LogCallbackError(string error, string? reference, Exception? exception = null)
+            => Write($"Callback error | {error}, reference={reference}{(exception == null ? "" : ", " + exception.Message)}");
+
+        public void LogCallbackResponse(string method, int statusCode) => Write($"Callback response | method={method}, status={statusCode}");
+
+        private void Write(string message) => LogMessageAsync(message).GetAwaiter().GetResult();
     }
 }

@@ -251,7 +251,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
                     if (data == null || !data.IsStarted)
                         continue;
 
-                    var result = await _barionPaymentManager.ProcessPaymentResultAsync(transaction, data, note: string.Empty, updateStatus: false);
+                    var result = await _barionPaymentManager.ProcessPaymentResultAsync(transaction, data, source: string.Empty, quick: false);
                     if (result.Order != null)
                         return RedirectToRoute(BarionDefaults.OrderDetailsRoute, new { orderId = result.Order.Id });
                 }
@@ -435,7 +435,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
 
             try
             {
-                var result = await _barionPaymentManager.ProcessPaymentResultAsync(transaction, data, note: string.Empty, updateStatus: false);
+                var result = await _barionPaymentManager.ProcessPaymentResultAsync(transaction, data, source: string.Empty, quick: false);
 
                 switch (result.State)
                 {

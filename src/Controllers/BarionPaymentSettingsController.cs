@@ -60,7 +60,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
         }
         private string BuildLogFilePath(string file)
         {
-            return PluginLog.Folder + "/" + file + ".log";
+            return PluginLog.Folder + "/" + file + ".cshtml";
         }
         private async Task RefreshLicenceAsync()
         {
@@ -200,11 +200,11 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             else if (!BarionTextHelper.IsPixelId(settings.PixelId))
                 Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorPixelIdBadFormat));
             //DeliveryInfo should be skipped for Redirection
-            if (settings.CreateOrderMode != CreateOrderMode.Embedded && !settings.SkipPaymentInfo && paymentSettings.SkipPaymentInfoStepForRedirectionPaymentMethods)
+            if (!settings.SkipPaymentInfo && paymentSettings.SkipPaymentInfoStepForRedirectionPaymentMethods)
                 Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorRedirectionMustSkipPaymentInfo));
 
             //Currency
-            string currencyCode = await barionPaymentManager.GetChargeCurrencyCodeAsync();
+            string currencyCode = await barionPaymentManager.GetChargeCurrencyCodeAsync(settings);
             if (!barionPaymentManager.IsSupportedCurrency(currencyCode))
             {
                 string errorMessage = await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorCurrencyIsNotSupported);
@@ -325,7 +325,8 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
         public IActionResult ClearLogFile()
         {
             zendatraLogger.ClearLogFile();
-            return RedirectToAction("Configure", "Log", new { area = "Successfully cleared!" });
+            Success("Successfully cleared!");
+            return RedirectToAction("Configure");
         }
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public async Task<IActionResult> GetLogFile()
@@ -337,7 +338,8 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
                 return File(bytes, "text/plain", System.IO.Path.GetFileName(zendatraLogger.GetLogFilePath()));
             }
 
-            return RedirectToAction("Configure","Log", new {area = "No logfile created yet!"});
+            Warning("No logfile created yet!");
+            return RedirectToAction("Configure");
         }
         [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public async Task<IActionResult> ExtendTrial()
@@ -354,7 +356,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             {
                 Success("Extend successfull", true);
             }
-            return RedirectToAction("Configure", "Log", new { area = "logg" });
+            return RedirectToAction("Configure");
         }
         private static bool IsValidPayerHint(string value)
         {

@@ -55,7 +55,7 @@ public class SchemaMigration : Migration
         {
             Create.Index($"IX_{TransactionTable}_Status")
                 .OnTable(TransactionTable)
-                .OnColumn(nameof(BarionTransaction.Status)).Ascending()
+                .OnColumn(nameof(BarionTransaction.StatusId)).Ascending()
                 .WithOptions().NonClustered();
         }
 
@@ -83,7 +83,7 @@ public class SchemaMigration : Migration
         {
             Create.Index($"IX_{RefundTable}_BarionTransactionId")
                 .OnTable(RefundTable)
-                .OnColumn(nameof(BarionRefund.BarionTransactionId)).Ascending()
+                .OnColumn(nameof(BarionRefund.TransactionId)).Ascending()
                 .WithOptions().NonClustered();
         }
 
@@ -91,7 +91,7 @@ public class SchemaMigration : Migration
         {
             Create.Index($"IX_{RefundTable}_Status")
                 .OnTable(RefundTable)
-                .OnColumn(nameof(BarionRefund.Status)).Ascending()
+                .OnColumn(nameof(BarionRefund.StatusId)).Ascending()
                 .WithOptions().NonClustered();
         }
 
@@ -99,7 +99,7 @@ public class SchemaMigration : Migration
         {
             Create.Index($"IX_{RefundTable}_RefundId")
                 .OnTable(RefundTable)
-                .OnColumn(nameof(BarionRefund.RefundId)).Ascending()
+                .OnColumn(nameof(BarionRefund.RefundTransactionId)).Ascending()
                 .WithOptions().NonClustered();
         }
     }

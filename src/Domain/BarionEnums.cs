@@ -49,6 +49,7 @@ public enum BarionTransactionStatus
     Error = 60,
     Duplicate = 70,
     Refunded = 80,
+    Revoked = 85,
     Voided = 90,
 }
 

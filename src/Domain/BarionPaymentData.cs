@@ -54,6 +54,11 @@ public class BarionPaymentData
     /// </summary>
     public string Origin { get; set; }
 
+    /// <summary>
+    /// The OrderNumber the payment was started with.
+    /// </summary>
+    public string ShopOrderNumber { get; set; }
+
     public string ShopTransactionId { get; set; }
 
     public string ShopTransactionStatus { get; set; }
@@ -180,6 +185,7 @@ public class BarionPaymentData
             FundingSource = state.FundingSource?.Trim(),
             FundingText = DescribeFunding(state.FundingSource, state.FundingInformation),
             Origin = origin,
+            ShopOrderNumber = state.OrderNumber?.Trim(),
             ShopTransactionId = BarionTextHelper.NormalizeGuid(barionTransactionDetail2?.TransactionId),
             ShopTransactionStatus = barionTransactionDetail2?.Status?.Trim(),
             ShopTotal = barionTransactionDetail2?.Total,
@@ -205,6 +211,22 @@ public class BarionPaymentData
             }
         }
         return barionPaymentData2;
+    }
+
+    /// <summary>
+    /// What a gateway notification carries: the payment id, and the status and order guid when given.
+    /// </summary>
+    public record Notification(Guid PaymentId, string Status, Guid OrderGuid);
+
+    /// <summary>
+    /// Reads a gateway notification from the request query; <paramref name="paymentId"/> wins over the query's.
+    /// </summary>
+    public static Notification FromQuery(Microsoft.AspNetCore.Http.IQueryCollection query, string paymentId)
+    {
+        string Read(string key) => query != null && query.TryGetValue(key, out var value) ? value.ToString().Trim() : null;
+        Guid.TryParse(string.IsNullOrWhiteSpace(paymentId) ? Read("paymentId") : paymentId.Trim(), out var id);
+        Guid.TryParse(Read("orderGuid"), out var orderGuid);
+        return new Notification(id, Read("status"), orderGuid);
     }
 
     /// <summary>

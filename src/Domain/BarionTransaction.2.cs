@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Domain;
 /// The remembered side of every Barion payment: what was asked for, what Barion answered, and how far
 /// its confirmation got.
 /// </summary>
-public class BarionTransaction : BaseEntity
+public partial class BarionTransaction : BaseEntity
 {
     public int StoreId { get; set; }
 

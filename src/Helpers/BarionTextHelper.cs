@@ -8,6 +8,8 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Helpers;
 
 public static class BarionTextHelper
 {
+    public const string DefaultLabel = "Order";
+
     private static readonly Regex PixelIdRegex = new(
         BarionDefaults.PixelIdPattern,
         RegexOptions.Compiled | RegexOptions.CultureInvariant);

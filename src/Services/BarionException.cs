@@ -12,6 +12,19 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
             ErrorCodes = new List<string>();
         }
 
+        public BarionException(int status, string message, string errorCode, string title, string description,
+            string paymentId, string rawBody, bool isRouteNotFound, IList<string> errorCodes) : base(message)
+        {
+            Status = status;
+            ErrorCode = errorCode;
+            Title = title;
+            Description = description;
+            PaymentId = paymentId;
+            RawBody = rawBody;
+            IsRouteNotFound = isRouteNotFound;
+            ErrorCodes = errorCodes ?? (string.IsNullOrWhiteSpace(errorCode) ? new List<string>() : new List<string> { errorCode });
+        }
+
         public int Status { get; }
         public string ErrorCode { get; }
         public IList<string> ErrorCodes { get; }
@@ -60,4 +73,15 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                    (Message ?? "").Contains(word, StringComparison.OrdinalIgnoreCase);
         }
     }
+
+    /// <summary>
+    /// A state the gateway may leave on the next call (unknown payment, transaction not stored yet)
+    /// </summary>
+    public class BarionTemporaryException(int status, string message)
+        : BarionException(status, message, null, null, null, null, null, false, null);
+
+    /// <summary>
+    /// The gateway's answer lacks what the configuration of the payment needs
+    /// </summary>
+    public class BarionConfigurationException(string message) : Nop.Core.NopException(message);
 }

@@ -43,7 +43,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         string returnUrl)
     {
         var payerHint = BarionTextHelper.PickEmail(billingAddress?.Email, customer?.Email)
-            ?? throw new NopException(await GetResourceAsync(BarionLocaleResources.QueryNoEmail));
+            ?? throw new NopException(await GetResourceAsync(BarionDefaults.ResourceKey.QueryNoEmail));
 
         var credentials = GetCredentials(settings);
 
@@ -51,7 +51,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         var request = new BarionStartRequest
         {
             POSKey = credentials.PosKey,
-            PaymentType = ToApi(paymentType),
+            PaymentType = MapFundingSource(paymentType),
             PaymentWindow = BarionTimeSpanHelper.FromMinutes(BarionTimeSpanHelper.Clamp(settings.PaymentWindowMinutes, 1, BarionDefaults.PaymentWindowMaxMinutes)),
             DelayedCapturePeriod = paymentType == BarionPaymentType.DelayedCapture ? BarionTimeSpanHelper.FromDays(BarionTimeSpanHelper.Clamp(settings.DelayedCapturePeriodDays, 1, BarionDefaults.DelayedCaptureMaxDays)) : null,
             ReservationPeriod = paymentType == BarionPaymentType.Reservation ? BarionTimeSpanHelper.FromDays(BarionTimeSpanHelper.Clamp(settings.ReservationPeriodDays, 1, BarionDefaults.ReservationMaxDays)) : null,
@@ -65,8 +65,8 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             Locale = BarionLocaleHelper.ToLocale(language?.LanguageCulture),
             Currency = transaction.CurrencyCode,
             PayerPhoneNumber = BarionTextHelper.PhoneDigits(billingAddress?.PhoneNumber),
-            ShippingAddress = await ToShippingAddressAsync(shippingAddress ?? billingAddress),
-            BillingAddress = await ToBillingAddressAsync(billingAddress)
+            ShippingAddress = await PrepareShippingAddressAsync(shippingAddress ?? billingAddress),
+            BillingAddress = await CreateBillingAddressAsync(billingAddress)
         };
 
         request.Transactions.Add(new BarionPaymentTransaction

@@ -30,12 +30,12 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             return false;
 
         var settings = await LoadSettingsAsync(transaction.StoreId);
-        var credentials = GetCredentials(settings, transaction);
+        var credentials = GetBarionCredentials(settings, transaction);
 
         try
         {
             BarionFinishResponse response;
-            if (CanCancelAuthorization(transaction, data))
+            if (IsDelayedCapture(transaction, data))
             {
                 response = await _barionApiClient.CancelAuthorizationAsync(credentials, new BarionCancelAuthorizationRequest
                 {
@@ -65,7 +65,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 response = await _barionApiClient.FinishReservationAsync(credentials, finishRequest, "refund-" + transaction.Id);
             }
 
-            if (IsRefunded(response))
+            if (IsFinishAccepted(response))
             {
                 transaction.Status = BarionTransactionStatus.Refunded;
                 if (!string.IsNullOrWhiteSpace(response.Status))
@@ -96,14 +96,14 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     protected virtual async Task<string> ValidateTransactionAsync(decimal amount, string currencyCode)
     {
         if (amount <= 0)
-            return await GetLocaleResourceAsync("Plugins.MelveVo.Payments.BarionPayment.AmountMustBePositive");
+            return await GetResourceAsync("Plugins.MelveVo.Payments.BarionPayment.AmountMustBePositive");
 
         if (amount > 9999999999999999m)
-            return await GetLocaleResourceAsync("Plugins.MelveVo.Payments.BarionPayment.TransactionAmountTooLarge");
+            return await GetResourceAsync("Plugins.MelveVo.Payments.BarionPayment.TransactionAmountTooLarge");
 
         if (!IsSupportedCurrency(currencyCode))
             return string.Format(
-                await GetLocaleResourceAsync("Plugins.MelveVo.Payments.BarionPayment.CurrencyIsNotSupported"),
+                await GetResourceAsync("Plugins.MelveVo.Payments.BarionPayment.CurrencyIsNotSupported"),
                 currencyCode);
 
         return null;

@@ -25,7 +25,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 {
     public async Task ReconcileUnknownRefundsAsync(DateTime fromUtc, DateTime toUtc)
     {
-        foreach (var row in await _barionRepository.GetUnknownRefundsAsync(fromUtc, toUtc, BarionDefaults.ReconcileBatchSize))
+        foreach (var row in await _barionTransactionService.GetUnknownRefundsAsync(fromUtc, toUtc, BarionDefaults.ReconcileBatchSize))
         {
             try
             {
@@ -33,38 +33,38 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 if (!HasCredentials(settings) || BarionTextHelper.NormalizeGuid(row.PaymentId) is null)
                     continue;
 
-                var transaction = row.TransactionId > 0 ? await _barionRepository.GetTransactionByIdAsync(row.TransactionId) : null;
+                var transaction = row.TransactionId > 0 ? await _barionTransactionService.GetTransactionByIdAsync(row.TransactionId) : null;
                 var orderByTransaction = row.OrderId > 0 ? await _orderService.GetOrderByIdAsync(row.OrderId) : null;
 
                 using var orderAudit = await BarionOrderLock.LockAsync(orderByTransaction?.OrderGuid ?? transaction?.OrderGuid ?? Guid.Empty, BarionDefaults.OrderLockWaitMs);
                 if (!orderAudit.Entered)
                     continue;
 
-                var locked = await _barionRepository.GetRefundByIdAsync(row.Id);
+                var locked = await _barionTransactionService.GetRefundByIdAsync(row.Id);
                 if (locked is null || (locked.Status != BarionRefundStatus.Unknown && locked.Status != BarionRefundStatus.Requested))
                     continue;
 
                 BarionPaymentData paymentDataForMessage;
                 try
                 {
-                    var credentials = transaction is not null ? GetTransactionCredentials(settings, transaction) : GetCredentials(settings);
+                    var credentials = transaction is not null ? GetBarionCredentials(settings, transaction) : GetCredentials(settings);
                     var state = await _barionApiClient.GetPaymentStateAsync(credentials, locked.PaymentId, false);
                     paymentDataForMessage = BarionPaymentData.FromState(state, transaction?.Stamp, locked.ShopTransactionId, "OrderDetails");
                 }
                 catch (Exception ex)
                 {
-                    await WriteLogAsync($"Barion refund reconciliation skipped for payment '{locked.PaymentId}', refund #{locked.Id}: {ex.Message}");
+                    await LogMessageAsync($"Barion refund reconciliation skipped for payment '{locked.PaymentId}', refund #{locked.Id}: {ex.Message}");
                     continue;
                 }
 
-                var rows = await _barionRepository.GetRefundsByPaymentIdAsync(locked.PaymentId);
+                var rows = await _barionTransactionService.GetRefundsByPaymentIdAsync(locked.PaymentId);
                 var remote = FindRemoteRefund(paymentDataForMessage, locked, rows);
                 if (remote is not null && string.IsNullOrWhiteSpace(locked.RefundTransactionId))
                     locked.RefundTransactionId = remote.TransactionId;
 
                 if (remote is not null && BarionStatus.Is(remote.Status, "Reserved"))
                 {
-                    await ConfirmRefundAsync(locked, "Barion refund reconciliation: the RefundPayment response was lost, but Barion already resolved the refund.");
+                    await CompleteRefundAsync(locked, "Barion refund reconciliation: the RefundPayment response was lost, but Barion already resolved the refund.");
                     continue;
                 }
 
@@ -73,10 +73,10 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                     var booked = locked.Booked;
                     locked.Status = BarionRefundStatus.Rejected;
                     locked.Message = $"Barion reconciliation: payment settlement status is '{remote.Status}'.";
-                    await _barionRepository.UpdateRefundAsync(locked);
-                    var note = $"Barion refund reconciliation rejected {DescribeRefund(locked)}. Amount {BarionMoney.Format(locked.Amount, locked.CurrencyCode)}, settlement status {remote.Status}, PaymentId '{locked.PaymentId}'.";
+                    await _barionTransactionService.UpdateRefundAsync(locked);
+                    var note = $"Barion refund reconciliation rejected {GetRefundReference(locked)}. Amount {BarionMoney.Format(locked.Amount, locked.CurrencyCode)}, settlement status {remote.Status}, PaymentId '{locked.PaymentId}'.";
                     if (locked.Automatic)
-                        await RollbackAutomaticRefundAsync(locked, transaction, orderByTransaction, false);
+                        await ApplyRefundStatusAsync(locked, transaction, orderByTransaction, false);
                     else if (booked && orderByTransaction is not null)
                         await SaveOrderNoteAsync(orderByTransaction, note + " Refund booking was removed.", true, false);
                     else if (orderByTransaction is not null)
@@ -85,17 +85,17 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 }
 
                 if (remote is not null)
-                    await _barionRepository.UpdateRefundAsync(locked);
+                    await _barionTransactionService.UpdateRefundAsync(locked);
 
                 if (locked.Status == BarionRefundStatus.Unknown && DateTime.UtcNow - locked.CreatedOnUtc > TimeSpan.FromHours(BarionDefaults.UnknownRefundMaxAgeHours))
                 {
                     locked.Status = BarionRefundStatus.Rejected;
                     locked.Message = "Barion reconciliation timed out. Manual verification is required.";
-                    await _barionRepository.UpdateRefundAsync(locked);
+                    await _barionTransactionService.UpdateRefundAsync(locked);
                     var message = $"Barion refund reconciliation timed out for refund #{locked.Id}. Amount {BarionMoney.Format(locked.Amount, locked.CurrencyCode)}, PaymentId '{locked.PaymentId}'. Permission to retry with another idempotency key was left with the affected functional key.";
                     await _logger.WarningAsync($"[BarionPayment] {message}");
                     if (locked.Automatic)
-                        await RollbackAutomaticRefundAsync(locked, transaction, orderByTransaction, false);
+                        await ApplyRefundStatusAsync(locked, transaction, orderByTransaction, false);
                     else if (orderByTransaction is not null)
                         await SaveOrderNoteAsync(orderByTransaction, message, false, false);
                 }

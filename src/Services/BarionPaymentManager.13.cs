@@ -84,7 +84,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         var customer = await _customerService.GetCustomerByIdAsync(transaction.CustomerId);
         if (customer == null || customer.Deleted)
         {
-            warnings.Add(string.Format(await GetLocalizedResourceAsync(""), transaction.CustomerId));
+            warnings.Add(string.Format(await GetResourceAsync(""), transaction.CustomerId));
             return (null, warnings, false);
         }
 
@@ -92,15 +92,13 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             ?? await _storeContext.GetCurrentStoreAsync();
 
         var cartChanged = false;
-        var order = await ExecuteInCustomerContextAsync<Order>(
+        var order = await ExecuteInCustomerLanguageAsync<Order>(
             customer,
             transaction.LanguageId,
             transaction.CurrencyId,
             async () =>
             {
-                var (placedOrder, changed) = await PlaceOrderForTransactionAsync(transaction, customer, store, warnings);
-                cartChanged = changed;
-                return placedOrder;
+                return await PlaceOrderAsync(customer, store, transaction, warnings);
             });
 
         return (order, warnings, cartChanged);

@@ -20,14 +20,14 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
     {
         #region Order
 
-        public async Task<(BarionTransaction Transaction, bool ReusedExisting)> EnsurePaymentForOrderAsync(Order order, Customer customer, string returnUrl)
+        public async Task<(BarionTransaction Transaction, bool ReusedExisting)> CreatePaymentForOrderAsync(Order order, Customer customer, string returnUrl)
         {
             ArgumentNullException.ThrowIfNull(order);
 
             var settings = await LoadSettingsAsync(order.StoreId);
 
             if (!HasCredentials(settings))
-                throw new NopException(await LocalizeAsync("Plugins.Payments.BarionPayment.ConfigurationRequired"));
+                throw new NopException(await GetResourceAsync("Plugins.Payments.BarionPayment.ConfigurationRequired"));
 
             var (amount, currencyCode, currencyRate) = await GetOrderAmountAsync(order, settings);
 
@@ -47,10 +47,10 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
             {
                 try
                 {
-                    var paymentData = await GetPaymentDataAsync(existing, allowDbSync: false);
-                    if (paymentData is not null && BarionStatus.Is(paymentData.PaymentStatus, BarionStatusNames.Succeeded))
+                    var paymentData = await GetPaymentDataAsync(existing, quick: false);
+                    if (paymentData is not null && BarionStatus.Is(paymentData.PaymentStatus, BarionStatus.Succeeded))
                     {
-                        await LogInformationAsync(
+                        await LogMessageAsync(
                             $"BarionPayment: order #{order.Id}, PaymentId={existing.PaymentId} already paid -> reusing existing.");
 
                         return (existing, true);
@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                 }
                 catch (BarionException ex)
                 {
-                    await LogInformationAsync(
+                    await LogMessageAsync(
                         $"BarionPayment: order #{order.Id}, PaymentId={existing.PaymentId} reuse check failed => creating new. Error={ex.Message}");
                 }
             }
@@ -72,7 +72,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                 OrderGuid = order.OrderGuid,
                 OrderId = order.Id,
                 Mode = CreateOrderMode.BeforePayment,
-                Stamp = GetStamp(order.OrderGuid),
+                Stamp = NewGuidTransactionId(order.OrderGuid),
                 OrderNumber = BarionTextHelper.Truncate(order.CustomOrderNumber, BarionDefaults.OrderNumberMaxLength) ?? order.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Amount = amount,
                 CurrencyCode = currencyCode,
@@ -92,16 +92,17 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
 
             try
             {
-                request = await BuildStartRequestAsync(
+                request = await StartAsync(
                     settings,
                     transaction,
+                    Nop.Core.Domain.Tax.TaxDisplayType.IncludingTax,
+                    transaction.OrderNumber,
                     billingAddress,
                     shippingAddress,
                     customer,
+                    false,
                     language,
-                    returnUrl,
-                    transaction.OrderNumber,
-                    includeItems: false);
+                    returnUrl);
 
                 // Optional: order snapshot
                 BarionCartSnapshot? snapshot = null;
@@ -110,7 +111,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                 {
                     try
                     {
-                        snapshot = await BuildSnapshotFromOrderAsync(order);
+                        snapshot = await GetOrderSnapshotAsync(order);
                     }
                     catch (Exception ex)
                     {
@@ -118,7 +119,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                     }
                 }
 
-                await AddStartRequestItemsAsync(request, settings, snapshot, currencyRate, transaction);
+                await ApplyOrderLinesAsync(request, transaction, settings, snapshot, currencyRate);
 
                 await _barionTransactionService.UpdateTransactionAsync(transaction);
             }
@@ -131,9 +132,9 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                 throw;
             }
 
-            if (_debugMode)
+            if (_showDebugInfo)
             {
-                await LogInformationAsync(
+                await LogMessageAsync(
                     $"BarionPayment: order #{order.Id}, stamp={transaction.Stamp}, " +
                     $"amount={BarionMoney.Format(amount, currencyCode)}, " +
                     $"paymentType={transaction.PaymentType}, " +
@@ -148,7 +149,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
             // Save the most important identifiers on the order (useful after refresh/restart)
             order.AuthorizationTransactionId = transaction.PaymentId;
             order.AuthorizationTransactionCode = transaction.TransactionId;
-            order.AuthorizationTransactionResult = BarionTextHelper.Truncate(response.Status, 200) ?? BarionStatusNames.Succeeded;
+            order.AuthorizationTransactionResult = BarionTextHelper.Truncate(response.Status, 200) ?? BarionStatus.Succeeded;
             await _orderService.UpdateOrderAsync(order);
 
             await SaveOrderNoteAsync(

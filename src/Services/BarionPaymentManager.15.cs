@@ -34,10 +34,9 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
     {
         public async Task LogMessageAsync(string message)
         {
-            // Messages are dropped silently unless EnableLog is set and the localization service
-            // is present.
-            if (EnableLog && _localizationService != null)
-                await _localizationService.LogMessageAsync(message);
+            // Messages go to the plug-in's debug log, and only while showDebugInfo is on.
+            if (_showDebugInfo && _zendatraLogger != null)
+                await _zendatraLogger.LogMessageAsync(message);
         }
 
         public async Task<(BarionTransaction Transaction, string PaymentId, string TransactionId)> ResolveCompletionContextAsync(Order order)
@@ -45,8 +44,8 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
             // Looking up by both order id and order GUID finds transactions whichever key was
             // stored, and the same record may appear twice. Duplicates are harmless because only
             // the first match is used. Records with a blank PaymentId are discarded.
-            var transactions = (await _transactionService.GetTransactionsByOrderIdAsync(order.Id))
-                .Concat(await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
+            var transactions = (await _barionTransactionService.GetTransactionsByOrderIdAsync(order.Id))
+                .Concat(await _barionTransactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
                 .Where(t => !string.IsNullOrWhiteSpace(t.PaymentId))
                 .ToList();
 
@@ -79,14 +78,14 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
 
         public async Task<Currency> GetPrimaryStoreCurrencyAsync()
         {
-            return await _currencyService.GetCurrencyByIdAsync(_directorySettings.PrimaryStoreCurrencyId);
+            return await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
         }
 
         private async Task<decimal> GetOrderTotalInTransactionCurrencyAsync(Order order, BarionTransaction transaction)
         {
             var primaryCurrency = await GetPrimaryStoreCurrencyAsync();
             var amount = order.OrderTotal;
-            if (!EqualsInvariantCaseless(transaction.CurrencyCode, primaryCurrency?.CurrencyCode))
+            if (!SameText(transaction.CurrencyCode, primaryCurrency?.CurrencyCode))
             {
                 // The rate is chosen in this order: the after-payment transaction rate, then the
                 // order's rate when the customer paid in this currency, then any positive
@@ -94,7 +93,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                 // 390 becomes 39000.
                 var rate = transaction.Mode == CreateOrderMode.AfterPayment && transaction.CurrencyRate > 0
                     ? transaction.CurrencyRate
-                    : EqualsInvariantCaseless(order.CustomerCurrencyCode, transaction.CurrencyCode) && order.CurrencyRate > 0
+                    : SameText(order.CustomerCurrencyCode, transaction.CurrencyCode) && order.CurrencyRate > 0
                         ? order.CurrencyRate
                         : transaction.CurrencyRate > 0 ? transaction.CurrencyRate : 1M;
                 amount *= rate;
@@ -103,7 +102,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
             // For a currency code the store does not know, the primary currency is passed on, but
             // the transaction's own code still goes with it.
             var currency = await _currencyService.GetCurrencyByCodeAsync(transaction.CurrencyCode) ?? primaryCurrency;
-            return await ConvertToIsoAmountAsync(amount, currency, transaction.CurrencyCode);
+            return await RoundMoneyAsync(amount, currency, transaction.CurrencyCode);
         }
 
         public async Task<string> GetCountryAlpha2Async(Address address)
@@ -153,9 +152,9 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
             // The transaction currency matching the primary currency always gives 1, whatever
             // rates are stored. The remaining checks follow the same order as the total
             // conversion.
-            if (EqualsInvariantCaseless(currencyCode, primary?.CurrencyCode)) return 1;
+            if (SameText(currencyCode, primary?.CurrencyCode)) return 1;
             if (afterPayment && transactionRate > 0) return transactionRate;
-            if (EqualsInvariantCaseless(order.CustomerCurrencyCode, currencyCode) && order.CurrencyRate > 0) return order.CurrencyRate;
+            if (SameText(order.CustomerCurrencyCode, currencyCode) && order.CurrencyRate > 0) return order.CurrencyRate;
             return transactionRate > 0 ? transactionRate : 1M;
         }
     }

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text;
 using System.Web;
 using FluentMigrator.Runner;
-using MelveVo.Plugin.Payments.BarionPayment.Api;
 using MelveVo.Plugin.Payments.BarionPayment.Data;
 using MelveVo.Plugin.Payments.BarionPayment.Domain;
 using MelveVo.Plugin.Payments.BarionPayment.Helpers;
@@ -25,7 +24,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services;
 public partial class BarionPaymentManager : IBarionPaymentManager
 {
     private async Task<decimal> RoundMoneyAsync(decimal amount, Currency? currency = null, string? currencyCode = null) {
-        if (_pluginSettings.RoundPricesDuringCalculation && currency is not null)
+        if (_shoppingCartSettings.RoundPricesDuringCalculation && currency is not null)
             amount = await _priceCalculationService.RoundPriceAsync(amount, currency);
 
         return BarionMoney.Round(amount, currencyCode ?? currency?.CurrencyCode);
@@ -74,10 +73,10 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         var customValues = new CustomValues();
         customValues.FillByXml(order.CustomValuesXml, false);
 
-        var customName = await ResourceAsync(BarionPluginDefaults.RESOURCE_PARAM);
+        var customName = await GetResourceAsync(BarionDefaults.ResourceKey.PaymentMethodName);
 
         if (string.IsNullOrWhiteSpace(customName))
-            customName = BarionPluginDefaults.SYSTEM_NAME;
+            customName = PluginLog.SystemName;
 
         if (customValues.Any(x => string.Equals(x.Key, customName, StringComparison.OrdinalIgnoreCase)))
             return;
@@ -99,7 +98,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         sb.AppendLine($"PosTransactionId: {transaction.OrderNumber}");
         sb.AppendLine($"Ertek: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}");
         sb.AppendLine($"Fizetesi mod: {transaction.PaymentType}");
-        sb.AppendLine($"Status: {GetPaymentStatusText(data)}");
+        sb.AppendLine($"Status: {DescribeStatus(data)}");
         if (!string.IsNullOrWhiteSpace(data.FundingText))
             sb.AppendLine($"Finanszirozas: {data.FundingText}");
 

@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Payments.BarionPayment.Configuration;
 using MelveVo.Plugin.Payments.BarionPayment.Domain;
 using MelveVo.Plugin.Payments.BarionPayment.Helpers;
 using Microsoft.AspNetCore.Http;

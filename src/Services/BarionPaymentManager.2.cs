@@ -101,13 +101,13 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 		}
 		try
 		{
-			var (barionTransaction, paymentId, transactionId) = await a(order);
+			var (barionTransaction, paymentId, transactionId) = await ResolveCompletionContextAsync(order);
 			if (string.IsNullOrWhiteSpace(paymentId))
 			{
 				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024413(16987));
 				return voidPaymentResult;
 			}
-			BarionCredentials barionCredentials = ((barionTransaction != null) ? an(settings, barionTransaction) : GetCredentials(settings));
+			BarionCredentials barionCredentials = ((barionTransaction != null) ? GetBarionCredentials(settings, barionTransaction) : GetCredentials(settings));
 
 			using Helpers.BarionOrderLock.Handle orderLock = await Helpers.BarionOrderLock.LockAsync(order.OrderGuid, BarionDefaults.OrderLockWaitMs);
 
@@ -116,7 +116,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024411(87657));
 				return voidPaymentResult;
 			}
-			BarionPaymentData current = await d(barionCredentials, barionTransaction, paymentId, transactionId);
+			BarionPaymentData current = await GetPaymentDataAsync(barionCredentials, paymentId, barionTransaction, transactionId);
 			if (current == null)
 			{
 				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024414(84709) + paymentId + global::_003Ca_003Ebro._0024412(87198));
@@ -124,7 +124,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 			}
 			if (current.IsCancelled)
 			{
-				await c(barionTransaction, current);
+				await HandlePaymentCanceledAsync(barionTransaction, current);
 				voidPaymentResult.NewPaymentStatus = PaymentStatus.Voided;
 				await SaveOrderNoteAsync(order, global::_003Ca_003Ebro._0024415(16973) + paymentId + global::_003Ca_003Ebro._0024412(87251) + current.PaymentStatus + global::_003Ca_003Ebro._0024413(16991), false, false);
 				return voidPaymentResult;
@@ -139,7 +139,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 			BarionFinishResponse barionFinishResponse;
 			if (flag)
 			{
-				barionFinishResponse = await vy.CancelAuthorizationAsync(barionCredentials, new BarionCancelAuthorizationRequest
+				barionFinishResponse = await _barionApiClient.CancelAuthorizationAsync(barionCredentials, new BarionCancelAuthorizationRequest
 				{
 					POSKey = barionCredentials.PosKey,
 					PaymentId = paymentId
@@ -167,7 +167,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 					Total = decimal.Zero,
 					Comment = BarionTextHelper.Truncate(global::_003Ca_003Ebro._0024412(85531) + order.CustomOrderNumber + global::_003Ca_003Ebro._0024411(87198), BarionDefaults.CommentMaxLength)
 				});
-				barionFinishResponse = await vy.FinishReservationAsync(barionCredentials, barionFinishRequest, text);
+				barionFinishResponse = await _barionApiClient.FinishReservationAsync(barionCredentials, barionFinishRequest, text);
 			}
 			if (barionFinishResponse.IsSuccessful == false)
 			{
@@ -178,7 +178,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 			bool done = false;
 			try
 			{
-				BarionPaymentData barionPaymentData = await d(barionCredentials, barionTransaction, paymentId, transactionId);
+				BarionPaymentData barionPaymentData = await GetPaymentDataAsync(barionCredentials, paymentId, barionTransaction, transactionId);
 				if (barionPaymentData != null)
 				{
 					voided = barionPaymentData;
@@ -191,7 +191,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 			}
 			catch (BarionException ex)
 			{
-				await u(global::_003Ca_003Ebro._0024415(16901) + order.Id + global::_003Ca_003Ebro._0024415(16923) + ex.Message + global::_003Ca_003Ebro._0024411(87198));
+				await LogMessageAsync(global::_003Ca_003Ebro._0024415(16901) + order.Id + global::_003Ca_003Ebro._0024415(16923) + ex.Message + global::_003Ca_003Ebro._0024411(87198));
 				done = IsFinishAccepted(barionFinishResponse);
 			}
 			if (!done)
@@ -199,28 +199,28 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024412(85372) + (barionFinishResponse.Status ?? voided.PaymentStatus) + global::_003Ca_003Ebro._0024412(88075));
 				return voidPaymentResult;
 			}
-			await c(barionTransaction, voided);
+			await HandlePaymentCanceledAsync(barionTransaction, voided);
 			voidPaymentResult.NewPaymentStatus = PaymentStatus.Voided;
 			string text2 = ((barionTransaction == null) ? (current.ShopTotal.HasValue ? BarionMoney.Format(current.ShopTotal.Value, current.ShopCurrency) : string.Empty) : BarionMoney.Format(barionTransaction.Amount, barionTransaction.CurrencyCode));
 			await SaveOrderNoteAsync(order, global::_003Ca_003Ebro._0024415(16973) + paymentId + global::_003Ca_003Ebro._0024414(84754) + (flag ? global::_003Ca_003Ebro._0024413(17070) : global::_003Ca_003Ebro._0024415(16978)) + global::_003Ca_003Ebro._0024414(84879) + text2 + global::_003Ca_003Ebro._0024415(16999), false, false);
-			if (xf)
+			if (_showDebugInfo)
 			{
-				await u(global::_003Ca_003Ebro._0024415(16901) + order.Id + global::_003Ca_003Ebro._0024414(84536) + paymentId + global::_003Ca_003Ebro._0024412(85084) + flag + global::_003Ca_003Ebro._0024411(86935) + barionFinishResponse.Status + global::_003Ca_003Ebro._0024413(16938) + voided.PaymentStatus);
+				await LogMessageAsync(global::_003Ca_003Ebro._0024415(16901) + order.Id + global::_003Ca_003Ebro._0024414(84536) + paymentId + global::_003Ca_003Ebro._0024412(85084) + flag + global::_003Ca_003Ebro._0024411(86935) + barionFinishResponse.Status + global::_003Ca_003Ebro._0024413(16938) + voided.PaymentStatus);
 			}
 		}
 		catch (BarionException ex2)
 		{
-			if (xf)
+			if (_showDebugInfo)
 			{
-				await u(global::_003Ca_003Ebro._0024414(84537) + order.Id + global::_003Ca_003Ebro._0024414(84648) + ex2.Status + global::_003Ca_003Ebro._0024415(16916) + ex2.ErrorCode + global::_003Ca_003Ebro._0024415(16916) + ex2.Message);
+				await LogMessageAsync(global::_003Ca_003Ebro._0024414(84537) + order.Id + global::_003Ca_003Ebro._0024414(84648) + ex2.Status + global::_003Ca_003Ebro._0024415(16916) + ex2.ErrorCode + global::_003Ca_003Ebro._0024415(16916) + ex2.Message);
 			}
 			voidPaymentResult.AddError(global::_003Ca_003Ebro._0024414(84621) + ex2.Message);
 		}
 		catch (Exception ex3)
 		{
-			if (xf)
+			if (_showDebugInfo)
 			{
-				await u(global::_003Ca_003Ebro._0024414(84537) + order.Id + global::_003Ca_003Ebro._0024413(16579) + ex3.Message);
+				await LogMessageAsync(global::_003Ca_003Ebro._0024414(84537) + order.Id + global::_003Ca_003Ebro._0024413(16579) + ex3.Message);
 			}
 			voidPaymentResult.AddError((ex3.InnerException != null) ? ex3.InnerException.Message : ex3.Message);
 		}

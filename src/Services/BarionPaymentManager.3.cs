@@ -5,7 +5,6 @@ using System.Runtime.ExceptionServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.BarionPayment.Domain;
-using MelveVo.Plugin.Payments.BarionPayment.Domain.Request;
 using MelveVo.Plugin.Payments.BarionPayment.Helpers;
 using Microsoft.AspNetCore.Http;
 using Nop.Core;
@@ -38,8 +37,8 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 {
     #region Fields
 
-    private readonly IBarionApiClient _apiClient;
-    private readonly IBarionTransactionService _transactionService;
+    private readonly IBarionApiClient _barionApiClient;
+    private readonly IBarionTransactionService _barionTransactionService;
     private readonly IAddressService _addressService;
     private readonly ICountryService _countryService;
     private readonly IStateProvinceService _stateProvinceService;
@@ -115,8 +114,8 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         BarionPaymentSettings barionPaymentSettings,
         ZENDATRALogger zendatraLogger)
     {
-        _apiClient = apiClient;
-        _transactionService = transactionService;
+        _barionApiClient = apiClient;
+        _barionTransactionService = transactionService;
         _addressService = addressService;
         _countryService = countryService;
         _stateProvinceService = stateProvinceService;
@@ -159,13 +158,13 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     private async Task LogAsync(string message)
     {
         if (_showDebugInfo)
-            await _logger.InformationAsync($"{BarionDefaults.SystemName}: {message}");
+            await _logger.InformationAsync($"{PluginLog.SystemName}: {message}");
     }
 
     private async Task<string> GetResourceAsync(string resource)
     {
         var language = await _workContext.GetWorkingLanguageAsync();
-        var value = await _localizationService.GetLocalizedStringAsync(resource, language.Id);
+        var value = await _localizationService.GetResourceAsync(resource, language.Id);
         return string.IsNullOrWhiteSpace(value) ? resource : value;
     }
 
@@ -211,7 +210,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         {
             if (!orderLock.Entered)
             {
-                await LogAsync($"{source} skipped: transaction={transaction.Stamp}, order is busy");
+                await LogMessageAsync($"{source} skipped: transaction={transaction.Stamp}, order is busy");
                 return BarionConfirmResult.Busy(await _orderService.GetOrderByGuidAsync(transaction.OrderGuid));
             }
 
@@ -225,7 +224,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 {
                     try
                     {
-                        result = await ConfirmAsync(transaction.Id, data, source);
+                        result = await ConfirmPaymentAsync(transaction.Id, source, data);
                     }
                     catch (Exception ex)
                     {
@@ -237,7 +236,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 ExceptionDispatchInfo.Capture(error).Throw();
 
             if (created)
-                return result ?? BarionConfirmResult.Final();
+                return result ?? BarionConfirmResult.Final(null);
 
             if (quick)
                 return BarionConfirmResult.Busy(await _orderService.GetOrderByGuidAsync(transaction.OrderGuid));
@@ -252,11 +251,11 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 return BarionConfirmResult.Busy(order);
         }
 
-        await LogAsync(
+        await LogMessageAsync(
           $"{source} skipped: transaction={transaction.Stamp}, order was not created by another worker in " +
           $"{BarionDefaults.CreateOrderWaitRetries * BarionDefaults.CreateOrderWaitDelayMs / 1000}s");
 
-        return BarionConfirmResult.Busy();
+        return BarionConfirmResult.Busy(null);
     }
 
     public virtual async Task<BarionPaymentData?> GetPaymentDataAsync(
@@ -272,7 +271,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         if (!HasCredentials(settings))
             return null;
 
-        var paymentState = await _apiClient.GetPaymentStateAsync(GetContext(settings, transaction), transaction.PaymentId, quick);
+        var paymentState = await _barionApiClient.GetPaymentStateAsync(GetBarionCredentials(settings, transaction), transaction.PaymentId, quick);
         var data = BarionPaymentData.FromState(paymentState, transaction.Stamp, transaction.TransactionId, "lookup");
         if (data is null)
             return null;
@@ -322,7 +321,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 throw new BarionTemporaryException(404, "Invalid Barion paymentId");
             }
 
-            var transaction = await _transactionService.GetTransactionByPaymentIdAsync(callback.PaymentId.ToString());
+            var transaction = await _barionTransactionService.GetTransactionByPaymentIdAsync(callback.PaymentId.ToString());
 
             if (transaction is null)
             {
@@ -353,7 +352,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         var now = DateTime.UtcNow;
         var settingsByStore = new Dictionary<int, BarionPaymentSettings>();
 
-        var transactions = await _transactionService.GetTransactionsToReconcileAsync(
+        var transactions = await _barionTransactionService.GetTransactionsToReconcileAsync(
             now.AddDays(-BarionDefaults.ReconcileMaxAgeDays),
             now.AddDays(-BarionDefaults.ReconcileLongMaxAgeDays),
             now.AddMinutes(-BarionDefaults.ReconcileMinAgeMinutes),
@@ -369,31 +368,31 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 var data = await GetPaymentDataAsync(transaction);
                 if (data is null || data.IsOpen)
                 {
-                    await _transactionService.UpdateTransactionAsync(transaction);
+                    await _barionTransactionService.UpdateTransactionAsync(transaction);
                     continue;
                 }
 
                 var result = await ProcessPaymentResultAsync(transaction, data, "reconcile");
-                await LogAsync($"reconcile {Ref(transaction)}, barion={Describe(data)}, result={result.State}, orderId={result.Order?.Id}");
+                await LogMessageAsync($"reconcile {GetPaymentReference(transaction)}, barion={DescribeStatus(data)}, result={result.State}, orderId={result.Order?.Id}");
 
-                var fresh = await _transactionService.GetTransactionByIdAsync(transaction.Id);
+                var fresh = await _barionTransactionService.GetTransactionByIdAsync(transaction.Id);
                 if (fresh is not null && fresh.UpdatedOnUtc < now)
-                    await _transactionService.UpdateTransactionAsync(fresh);
+                    await _barionTransactionService.UpdateTransactionAsync(fresh);
             }
             catch (NoFoundOrderException ex)
             {
-                await LogAsync("reconcile " + ex.Message);
+                await LogMessageAsync("reconcile " + ex.Message);
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"reconcile processing failed {Ref(transaction)}: " + ex.Message, ex);
+                await _logger.ErrorAsync($"reconcile processing failed {GetPaymentReference(transaction)}: " + ex.Message, ex);
             }
         }
 
-        var expired = await _transactionService.ExpireTransactionsAsync(now.AddDays(-BarionDefaults.ReconcileMaxAgeDays));
-        if (expired > 0) await LogAsync($"reconcile {expired} open transactions expired");
+        var expired = await _barionTransactionService.ExpireTransactionsAsync(now.AddDays(-BarionDefaults.ReconcileMaxAgeDays));
+        if (expired > 0) await LogMessageAsync($"reconcile {expired} open transactions expired");
 
-        var stale = await _transactionService.GetStaleTransactionsAsync(
+        var stale = await _barionTransactionService.GetStaleTransactionsAsync(
             now.AddDays(-BarionDefaults.ReconcileLongMaxAgeDays), BarionDefaults.ReconcileBatchSize);
         foreach (var transaction in stale)
         {
@@ -402,21 +401,21 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 var previous = transaction.Status;
                 transaction.Status = BarionTransactionStatus.Expired;
                 transaction.Note = $"reconcile {previous}->Expired: last known Barion status={transaction.BarionStatus}, not finalised after {BarionDefaults.ReconcileLongMaxAgeDays} days";
-                await _transactionService.UpdateTransactionAsync(transaction);
-                var message = $"{Ref(transaction)} marked Expired (amount={BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, last Barion status {transaction.BarionStatus}, not finalised after {BarionDefaults.ReconcileLongMaxAgeDays} days)";
+                await _barionTransactionService.UpdateTransactionAsync(transaction);
+                var message = $"{GetPaymentReference(transaction)} marked Expired (amount={BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, last Barion status {transaction.BarionStatus}, not finalised after {BarionDefaults.ReconcileLongMaxAgeDays} days)";
                 await _logger.WarningAsync($"reconcile: {message}");
-                var order = await GetOrderByTransactionAsync(transaction);
+                var order = await ResolveOrderAsync(transaction);
                 if (order is not null) await SaveOrderNoteAsync(order, message, false, false);
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"reconcile expire handling failed {Ref(transaction)}: " + ex.Message, ex);
+                await _logger.ErrorAsync($"reconcile expire handling failed {GetPaymentReference(transaction)}: " + ex.Message, ex);
             }
         }
 
         try
         {
-            await ReconcileUnknownRefundTransactionsAsync(now.AddDays(-BarionDefaults.ReconcileLongMaxAgeDays), now.AddMinutes(-BarionDefaults.UnknownRefundMinAgeMinutes));
+            await ReconcileUnknownRefundsAsync(now.AddDays(-BarionDefaults.ReconcileLongMaxAgeDays), now.AddMinutes(-BarionDefaults.UnknownRefundMinAgeMinutes));
         }
         catch (Exception ex)
         {

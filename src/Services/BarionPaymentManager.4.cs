@@ -19,7 +19,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 {
     public virtual async Task<BarionPaymentSettings> LoadSettingsAsync(int storeId)
     {
-        return await wr.LoadSettingAsync<BarionPaymentSettings>(storeId);
+        return await _settingService.LoadSettingAsync<BarionPaymentSettings>(storeId);
     }
 
     public virtual bool HasCredentials(BarionPaymentSettings settings)
@@ -45,7 +45,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         return credentials with { TestMode = transaction.IsTest };
     }
 
-    public virtual string GetCallbackUrl() => GetStoreLocation() + BarionDefaults.CallbackUrl;
+    public virtual string GetCallbackUrl() => GetStoreLocation() + BarionDefaults.CallbackRoute;
 
     public virtual bool IsPublicUrl(string url) => BarionTextHelper.IsPublicUrl(url);
 
@@ -54,7 +54,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         string host = new Uri(credentials.ApiBaseUrl).Host;
         try
         {
-            var state = await vy.GetPaymentStateAsync(credentials, Guid.NewGuid().ToString("D"), false);
+            var state = await _barionApiClient.GetPaymentStateAsync(credentials, Guid.NewGuid().ToString("D"), false);
             return $"{host} · {(state == null ? "reachable" : "credentials OK")}";
         }
         catch (BarionException exception) when (!exception.IsUnauthorized && !exception.IsTransport && !exception.IsRouteNotFound && !exception.IsRateLimited)
@@ -70,7 +70,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         var currency = await GetPrimaryCurrencyAsync();
         if (settings?.SupportMultiCurrency == true)
         {
-            var working = await wx.GetWorkingCurrencyAsync();
+            var working = await _workContext.GetWorkingCurrencyAsync();
             if (working != null)
             {
                 currency = working;
@@ -80,7 +80,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         return (currency?.CurrencyCode ?? "").Trim().ToUpperInvariant();
     }
 
-    public virtual async Task<(decimal Amount, Currency Currency, decimal Rate)> GetCartChargeAsync(decimal orderTotalPrimary, BarionPaymentSettings settings)
+    public virtual async Task<(decimal Amount, Currency Currency, decimal ExchangeRate)> GetCartChargeAsync(decimal orderTotalPrimary, BarionPaymentSettings settings)
     {
         var primary = await GetPrimaryCurrencyAsync()
             ?? throw new NopException("Primary currency not configured.");
@@ -90,21 +90,21 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         decimal amount = orderTotalPrimary;
         if (settings?.SupportMultiCurrency == true)
         {
-            var working = await wx.GetWorkingCurrencyAsync();
+            var working = await _workContext.GetWorkingCurrencyAsync();
             if (working != null && working.Id != primary.Id)
             {
                 currency = working;
                 rate = primary.Rate > 0 ? working.Rate / primary.Rate : 1m;
-                amount = await wh.ConvertFromPrimaryStoreCurrencyAsync(orderTotalPrimary, working);
+                amount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(orderTotalPrimary, working);
             }
         }
 
-        amount = await ValidateAmountAsync(amount, currency, currency.CurrencyCode);
+        amount = await RoundMoneyAsync(amount, currency, currency.CurrencyCode);
 
         return (amount, currency, rate);
     }
 
-    public virtual async Task<(decimal Amount, string CurrencyCode, decimal Rate)> GetOrderAmountAsync(Order order, BarionPaymentSettings settings)
+    public virtual async Task<(decimal Amount, string Currency, decimal ExchangeRate)> GetOrderAmountAsync(Order order, BarionPaymentSettings settings)
     {
         ArgumentNullException.ThrowIfNull(order);
 
@@ -117,23 +117,23 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 
         if (settings?.SupportMultiCurrency == true
             && !string.IsNullOrWhiteSpace(order.CustomerCurrencyCode)
-            && !IsSameCurrencyCode(order.CustomerCurrencyCode, primary.CurrencyCode))
+            && !SameText(order.CustomerCurrencyCode, primary.CurrencyCode))
         {
-            currency = await wh.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) ?? primary;
+            currency = await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) ?? primary;
             currencyCode = order.CustomerCurrencyCode;
             rate = order.CurrencyRate > 0 ? order.CurrencyRate : 1m;
             amount = order.OrderTotal * rate;
         }
 
         currencyCode = (currencyCode ?? "").Trim().ToUpperInvariant();
-        amount = await ValidateAmountAsync(amount, currency, currencyCode);
+        amount = await RoundMoneyAsync(amount, currency, currencyCode);
 
-        if (xf)
+        if (_showDebugInfo)
         {
-            await LogDebugAsync($"Rate: OrderId={order.Id}, Primary={order.OrderTotal}, CustomerCurrency={order.CustomerCurrencyCode}, OrderRate={order.CurrencyRate}, MultiCurrency={settings?.SupportMultiCurrency}, Charge={BarionMoney.Format(amount, currencyCode)}, Rate={rate}");
+            await LogMessageAsync($"Rate: OrderId={order.Id}, Primary={order.OrderTotal}, CustomerCurrency={order.CustomerCurrencyCode}, OrderRate={order.CurrencyRate}, MultiCurrency={settings?.SupportMultiCurrency}, Charge={BarionMoney.Format(amount, currencyCode)}, Rate={rate}");
         }
 
-        string problem = await GetAmountError(amount, currencyCode);
+        string problem = await ValidateTransactionAsync(amount, currencyCode);
         if (problem != null)
         {
             throw new NopException(problem);
@@ -155,7 +155,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     private static string MapFundingSource(BarionPaymentType paymentType) => paymentType switch
     {
         BarionPaymentType.Reservation => "Reservation",
-        BarionPaymentType.DelayedCapture => "AuthorizeAndCapture",
+        BarionPaymentType.DelayedCapture => "DelayedCapture",
         _ => "Immediate",
     };
 

@@ -27,15 +27,15 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 
         if (cart == null || !cart.Any())
         {
-            warnings.Add(await v(BarionTranslationDefaults.PaymentMethod.CartEmpty));
+            warnings.Add(await GetResourceAsync(BarionDefaults.ResourceKey.CartEmpty));
 
             return warnings;
         }
 
-        var orderTotal = (await wj.GetShoppingCartTotalAsync(cart)).shoppingCartTotal;
+        var orderTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart)).shoppingCartTotal;
         if (orderTotal is null || orderTotal.Value <= 0)
         {
-            warnings.Add(await v(BarionTranslationDefaults.PaymentMethod.ZeroOrder));
+            warnings.Add(await GetResourceAsync(BarionDefaults.ResourceKey.ZeroOrder));
 
             return warnings;
         }
@@ -44,21 +44,21 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         var currencyCode = await GetChargeCurrencyCodeAsync(settings);
         if (!IsSupportedCurrency(currencyCode))
         {
-            warnings.Add(string.Format(await v(BarionTranslationDefaults.PaymentMethod.UnsupportedCurrency), currencyCode));
+            warnings.Add(string.Format(await GetResourceAsync(BarionDefaults.ResourceKey.UnsupportedCurrency), currencyCode));
 
             return warnings;
         }
 
         //checkout attributes + per-item warnings
-        var attributeXml = await we.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
+        var attributeXml = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, store.Id);
 
-        warnings.AddRange(await wi.GetShoppingCartWarningsAsync(cart, attributeXml, true));
+        warnings.AddRange(await _shoppingCartService.GetShoppingCartWarningsAsync(cart, attributeXml, true));
 
         foreach (var sci in cart)
         {
-            var product = await wf.GetProductByIdAsync(sci.ProductId);
+            var product = await _productService.GetProductByIdAsync(sci.ProductId);
 
-            warnings.AddRange(await wi.GetShoppingCartItemWarningsAsync(
+            warnings.AddRange(await _shoppingCartService.GetShoppingCartItemWarningsAsync(
                 customer: customer,
                 shoppingCartType: sci.ShoppingCartType,
                 product: product,
@@ -77,44 +77,44 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 getRentalWarnings: true));
         }
 
-        var workingCurrency = await wx.GetWorkingCurrencyAsync();
+        var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
 
-        if (!await wk.ValidateMinOrderSubtotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
         {
-            var minOrderSubtotalAmount = await wh.ConvertFromPrimaryStoreCurrencyAsync(xc.MinOrderSubtotalAmount, workingCurrency);
+            var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, workingCurrency);
 
-            warnings.Add(string.Format(await v(BarionTranslationDefaults.PaymentMethod.BelowMinimum), await wm.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+            warnings.Add(string.Format(await GetResourceAsync(BarionDefaults.ResourceKey.BelowMinimum), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
         }
 
-        if (!await wk.ValidateMinOrderTotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
-            var minOrderSubtotalAmount = await wh.ConvertFromPrimaryStoreCurrencyAsync(xc.MinOrderTotalAmount, workingCurrency);
+            var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
 
-            warnings.Add(string.Format(await v(BarionTranslationDefaults.PaymentMethod.BelowMinimum), await wm.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
+            warnings.Add(string.Format(await GetResourceAsync(BarionDefaults.ResourceKey.BelowMinimum), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
         }
 
         //billing address + customer email
-        var billingAddress = await wd.GetCustomerBillingAddressAsync(customer);
+        var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
         if (billingAddress is null)
         {
-            warnings.Add(await v(BarionTranslationDefaults.PaymentMethod.NoBillingAddress));
+            warnings.Add(await GetResourceAsync(BarionDefaults.ResourceKey.NoBillingAddress));
         }
         else if (BarionTextHelper.PickEmail(billingAddress.Email, customer.Email) is null)
         {
-            warnings.Add(await v(BarionTranslationDefaults.PaymentMethod.NoEmail));
+            warnings.Add(await GetResourceAsync(BarionDefaults.ResourceKey.NoEmail));
         }
 
         //shipping (only for carts that require shipping)
-        if (await wi.ShoppingCartRequiresShippingAsync(cart))
+        if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
         {
-            var pickupPoint = await we.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
-            if (!xd.AllowPickupInStore || pickupPoint == null)
+            var pickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
+            if (!_shippingSettings.AllowPickupInStore || pickupPoint == null)
             {
-                var shippingAddress = await wd.GetCustomerShippingAddressAsync(customer);
-                var shippingOption = await we.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
+                var shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer);
+                var shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
                 if (shippingAddress == null || shippingOption is null)
                 {
-                    warnings.Add(await v(BarionTranslationDefaults.PaymentMethod.NoShipping));
+                    warnings.Add(await GetResourceAsync(BarionDefaults.ResourceKey.NoShipping));
                 }
             }
         }
@@ -135,30 +135,30 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     {
         settings ??= await LoadSettingsAsync(store.Id);
 
-        await we.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
-        var (orderTotal, _, _, _, _, _) = await wj.GetShoppingCartTotalAsync(cart);
+        var (orderTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
         if (orderTotal is null || orderTotal.Value <= 0)
-            throw new NopException(await v(BarionTranslationDefaults.PaymentMethod.ZeroOrder));
+            throw new NopException(await GetResourceAsync(BarionDefaults.ResourceKey.ZeroOrder));
 
-        var language = await wx.GetWorkingLanguageAsync();
-        var workingCurrency = await wx.GetWorkingCurrencyAsync();
+        var language = await _workContext.GetWorkingLanguageAsync();
+        var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
 
         //keep customer.LanguageId/CurrencyId synced with the working language/currency
-        var customerInDb = await wx.GetCurrentCustomerAsync();
+        var customerInDb = await _workContext.GetCurrentCustomerAsync();
         if (customerInDb is not null && customerInDb.Id == customer.Id)
         {
             if (language is not null && customerInDb.LanguageId != language.Id)
-                await wx.SetWorkingLanguageAsync(language);
+                await _workContext.SetWorkingLanguageAsync(language);
 
             if (workingCurrency is not null && customerInDb.CurrencyId != workingCurrency.Id)
-                await wx.SetWorkingCurrencyAsync(workingCurrency);
+                await _workContext.SetWorkingCurrencyAsync(workingCurrency);
         }
 
         var (amount, currency, rate) = await GetCartChargeAsync(orderTotal.Value, settings);
 
         var currencyCode = (currency.CurrencyCode ?? string.Empty).Trim().ToUpperInvariant();
-        var amountError = await ad(amount, currencyCode);
+        var amountError = await ValidateTransactionAsync(amount, currencyCode);
         if (amountError is not null)
             throw new NopException(amountError);
 
@@ -169,7 +169,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             Currency = currency,
             CurrencyCode = currencyCode,
             Rate = rate,
-            Fingerprint = await af(cart, customer, store.Id, orderTotal.Value, currencyCode),
+            Fingerprint = await CartFingerprintOf(customer, store.Id, cart, orderTotal.Value, currencyCode),
             LanguageId = language?.Id ?? 0,
             CurrencyId = workingCurrency?.Id ?? 0,
             Locale = BarionLocaleHelper.ToLocale(language?.LanguageCulture)
@@ -180,29 +180,29 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         {
             try
             {
-                quote.Snapshot = await BuildSnapshotFromCartAsync(cart, customer, store, quote.LanguageId);
+                quote.Snapshot = await PrepareCartAsync(cart, customer, store, quote.LanguageId);
             }
             catch (Exception exception)
             {
-                await xa.WarningAsync($"Barion snapshot build for customer {customer.Id} failed, falling back to an aggregate-only order line: {exception.Message}", exception);
+                await _logger.WarningAsync($"Barion snapshot build for customer {customer.Id} failed, falling back to an aggregate-only order line: {exception.Message}", exception);
                 quote.Snapshot = null;
             }
         }
 
         //reuse the OrderGuid of a recent transaction of this cart+store unless an order already has it, else a fresh one
-        var reuse = await vz.GetReusableAfterPaymentTransactionAsync(
+        var reuse = await _barionTransactionService.GetReusableAfterPaymentTransactionAsync(
             customer.Id,
             store.Id,
             quote.Fingerprint,
             DateTime.UtcNow.AddMinutes(-BarionDefaults.OrderGuidReuseMinutes));
-        if (reuse is not null && await wg.GetOrderByGuidAsync(reuse.OrderGuid) is not null)
+        if (reuse is not null && await _orderService.GetOrderByGuidAsync(reuse.OrderGuid) is not null)
             reuse = null;
 
         quote.OrderGuid = reuse?.OrderGuid ?? Guid.NewGuid();
         quote.Reused = reuse is not null;
 
-        if (xf)
-            await u($"BarionQuote: customer={customer.Id} store={store.Id} total={orderTotal.Value} charge={BarionMoney.Format(quote.Amount, quote.CurrencyCode)} rate={rate} multiCurrency={settings.SupportMultiCurrency} locale={quote.Locale} fingerprint={quote.Fingerprint} orderGuid={quote.OrderGuid} reused={quote.Reused} hasSnapshot={quote.Snapshot != null}");
+        if (_showDebugInfo)
+            await LogMessageAsync($"BarionQuote: customer={customer.Id} store={store.Id} total={orderTotal.Value} charge={BarionMoney.Format(quote.Amount, quote.CurrencyCode)} rate={rate} multiCurrency={settings.SupportMultiCurrency} locale={quote.Locale} fingerprint={quote.Fingerprint} orderGuid={quote.OrderGuid} reused={quote.Reused} hasSnapshot={quote.Snapshot != null}");
 
         return quote;
     }

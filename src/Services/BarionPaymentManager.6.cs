@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Payments.BarionPayment.Domain;
 using MelveVo.Plugin.Payments.BarionPayment.Helpers;
 using Microsoft.AspNetCore.Http;
 using Nop.Core.Domain.Customers;
@@ -13,26 +14,26 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     private async Task<Order?> PlaceOrderAsync(
         Customer customer,
         Store store,
-        BarionTransactionRequest transaction,
+        BarionTransaction transaction,
         IList<string> warnings)
     {
-        var cart = await shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
+        var cart = await _shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, store.Id);
         if (!cart.Any())
         {
             warnings.Add(await GetResourceAsync("Checkout.Cart.IsEmpty"));
             return null;
         }
 
-        await genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
+        await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
-        var (cartTotal, _, _, _, _, _) = await orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true);
+        var (cartTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true);
         if (!cartTotal.HasValue)
         {
             warnings.Add(await GetResourceAsync("Barion.Warning.CartTotalUnavailable"));
             return null;
         }
 
-        var currentFingerprint = await ComputeCartFingerprintAsync(cart, customer, store.Id, cartTotal.Value, transaction.CurrencyCode);
+        var currentFingerprint = await CartFingerprintOf(customer, store.Id, cart, cartTotal.Value, transaction.CurrencyCode);
         var cartChanged = !string.Equals(currentFingerprint, transaction.CartFingerprint, StringComparison.Ordinal);
 
         var request = new ProcessPaymentRequest
@@ -44,13 +45,13 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         };
 
         ISession? paymentSession = null;
-        try { paymentSession = httpContextAccessor.HttpContext?.Session; }
+        try { paymentSession = _httpContextAccessor.HttpContext?.Session; }
         catch { paymentSession = null; }  // migrálási/sessionless kontextus
 
         if (paymentSession is null)
         {
             warnings.Add(await GetResourceAsync("Barion.Warning.OrderSessionUnavailable"));
-            await logger.WarningAsync($"ProcessAsync: session unavailable; order resolved by Guid {BarionPaymentManager.FormatReference(transaction)}.");
+            await _logger.WarningAsync($"ProcessAsync: session unavailable; order resolved by Guid {GetPaymentReference(transaction)}.");
             return null;
         }
 
@@ -60,7 +61,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         {
             try
             {
-                result = await orderProcessingService.PlaceOrderAsync(request);
+                result = await _orderProcessingService.PlaceOrderAsync(request);
             }
             catch (Exception ex2)
             {
@@ -76,7 +77,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 
         var placedOrder = result.PlacedOrder;
         if (placedOrder is null && !result.Success)
-            placedOrder = await orderService.GetOrderByGuidAsync(transaction.OrderGuid);
+            placedOrder = await _orderService.GetOrderByGuidAsync(transaction.OrderGuid);
 
         if (placedOrder is null || placedOrder.Deleted)
         {
@@ -88,7 +89,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 
         try
         {
-            await orderProcessingService.SetProcessPaymentRequestAsync(null, false);
+            await _orderProcessingService.SetProcessPaymentRequestAsync(null, false);
             await SaveOrderNoteAsync(placedOrder, "Barion PaymentId: " + transaction.PaymentId + ".", false, false);
 
             if (!result.Success)
@@ -97,18 +98,18 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             if (cartChanged || Math.Abs(placedOrder.OrderTotal - transaction.OrderTotal) >= 0.005m)
             {
                 await SaveOrderNoteAsync(placedOrder,
-                    $"Barion: cart or total changed after payment start. Payment {BarionPaymentManager.FormatReference(transaction)}, paid amount {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, expected order total {transaction.OrderTotal:0.00}, placed order total {placedOrder.OrderTotal:0.00}. Please verify the order.",
+                    $"Barion: cart or total changed after payment start. Payment {GetPaymentReference(transaction)}, paid amount {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, expected order total {transaction.OrderTotal:0.00}, placed order total {placedOrder.OrderTotal:0.00}. Please verify the order.",
                     true, false);
             }
 
-            if (debugMode)
+            if (_showDebugInfo)
             {
-                await LogDebugAsync($"PlaceOrder: order #{placedOrder.Id} ({placedOrder.CustomOrderNumber}), guid {transaction.OrderGuid}, stamp {transaction.Stamp}, total {placedOrder.OrderTotal}, expected {transaction.OrderTotal}, cartChanged {cartChanged}, customer {customer.Id}, store {store.Id}");
+                await LogMessageAsync($"PlaceOrder: order #{placedOrder.Id} ({placedOrder.CustomOrderNumber}), guid {transaction.OrderGuid}, stamp {transaction.Stamp}, total {placedOrder.OrderTotal}, expected {transaction.OrderTotal}, cartChanged {cartChanged}, customer {customer.Id}, store {store.Id}");
             }
         }
         catch (Exception ex)
         {
-            await logger.ErrorAsync($"PlaceOrder: post-processing failed for order #{placedOrder.Id} ({BarionPaymentManager.FormatReference(transaction)}): {ex.Message}", ex);
+            await _logger.ErrorAsync($"PlaceOrder: post-processing failed for order #{placedOrder.Id} ({GetPaymentReference(transaction)}): {ex.Message}", ex);
         }
 
         return placedOrder;

@@ -19,16 +19,16 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             try
             {
                 var summaryText = transaction.LanguageId > 0
-                    ? await localization.GetResourceAsync(BarionDefaults.OrderSummaryResourceName,
+                    ? await _localizationService.GetResourceAsync(BarionDefaults.OrderSummaryResourceName,
                         transaction.LanguageId, true)
-                    : await GetLocaleResourceAsync(BarionDefaults.OrderSummaryResourceName);
+                    : await GetResourceAsync(BarionDefaults.OrderSummaryResourceName);
                 var items = BarionItemBuilder.Build(snapshot, rate, transaction.CurrencyCode, transaction.Amount,
                     summaryText, out var rounding);
 
-                if (debugMode &&
+                if (_showDebugInfo &&
                     Math.Abs(rounding) > BarionMoney.Tolerance(transaction.CurrencyCode))
                 {
-                    await LogDebugAsync(
+                    await LogMessageAsync(
                         $"Barion order line rounding for {snapshot.Label}: " +
                         $"expected {BarionMoney.Format(rounding, transaction.CurrencyCode)}, " +
                         $"Barion {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}");
@@ -42,7 +42,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             }
             catch (Exception exception)
             {
-                await logger.WarningAsync($"Barion order lines fallback for {snapshot.Label}: {exception.Message}", exception);
+                await _logger.WarningAsync($"Barion order lines fallback for {snapshot.Label}: {exception.Message}", exception);
             }
         }
 
@@ -56,42 +56,42 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 
     private async Task FinalizeRefundAsync(BarionRefund refund)
     {
-        var order = await orderService.GetOrderByIdAsync(refund.OrderId);
+        var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
         if (order == null)
             return;
 
         var refundAmount = BarionMoney.Format(refund.Amount, refund.CurrencyCode);
         var amountPrimary = refund.AmountPrimary;
         var fullyRefunded = Math.Abs(order.OrderTotal - order.RefundedAmount - amountPrimary) < 0.01m;
-        if (fullyRefunded && offlineManualPaymentProcessor.CanRefundOffline(order))
+        if (fullyRefunded && _orderProcessingService.CanRefundOffline(order))
         {
-            await offlineManualPaymentProcessor.RefundOfflineAsync(order);
+            await _orderProcessingService.RefundOfflineAsync(order);
             await SaveOrderNoteAsync(order,
-                $"Barion refund {GetReferenceForLog(refund)} recorded: {refundAmount}. Offline refund processing for payment.",
+                $"Barion refund {GetRefundReference(refund)} recorded: {refundAmount}. Offline refund processing for payment.",
                 false, false);
         }
         else if (amountPrimary > decimal.Zero
-            && offlineManualPaymentProcessor.CanPartiallyRefundOffline(order, amountPrimary))
+            && _orderProcessingService.CanPartiallyRefundOffline(order, amountPrimary))
         {
-            await offlineManualPaymentProcessor.PartiallyRefundOfflineAsync(order, amountPrimary);
+            await _orderProcessingService.PartiallyRefundOfflineAsync(order, amountPrimary);
             await SaveOrderNoteAsync(order,
-                $"Barion refund {GetReferenceForLog(refund)} recorded: {refundAmount}. Offline partial refund processing for payment: {amountPrimary:0.##}.",
+                $"Barion refund {GetRefundReference(refund)} recorded: {refundAmount}. Offline partial refund processing for payment: {amountPrimary:0.##}.",
                 false, false);
         }
         else
         {
             await SaveOrderNoteAsync(order,
-                $"Barion refund {GetReferenceForLog(refund)} recorded: {refundAmount}. Automatic nopCommerce refund/cancel processing was skipped; use nopCommerce refund controls to repeat it if needed. Payment refund/order cancel error responses may explain the reason. Payment status: {order.PaymentStatus}.",
+                $"Barion refund {GetRefundReference(refund)} recorded: {refundAmount}. Automatic nopCommerce refund/cancel processing was skipped; use nopCommerce refund controls to repeat it if needed. Payment refund/order cancel error responses may explain the reason. Payment status: {order.PaymentStatus}.",
                 true, false);
             return;
         }
         refund.Booked = true;
-        await transactionService.UpdateRefundAsync(refund);
+        await _barionTransactionService.UpdateRefundAsync(refund);
     }
 
     private async Task<BarionBillingAddress?> CreateBillingAddressAsync(Address? address)
     {
-        var countryIso = await GetCountryTwoLetterIsoCodeAsync(address);
+        var countryIso = await GetCountryAlpha2Async(address);
 
         if (address is null || countryIso is null)
             return null;
@@ -100,7 +100,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         {
             Country = countryIso,
             City = BarionTextHelper.Truncate(address.City, BarionDefaults.AddressCityMaxLength),
-            Region = await GetStateTwoLetterIsoCodeAsync(address),
+            Region = await GetStateProvinceAlpha2Async(address),
             Zip = BarionTextHelper.Truncate(address.ZipPostalCode, BarionDefaults.AddressZipMaxLength),
             Street = BarionTextHelper.Truncate(address.Address1, BarionDefaults.AddressStreetMaxLength),
             Street2 = BarionTextHelper.Truncate(address.Address2, BarionDefaults.AddressStreetMaxLength),

@@ -19,9 +19,9 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
 
             return new BarionShippingAddress
             {
-                Country = await GetCountryIsoCodeAsync(address) ?? BarionDefaults.DefaultCountryIsoCode,
+                Country = await GetCountryAlpha2Async(address) ?? BarionDefaults.DefaultCountryIsoCode,
                 City = BarionTextHelper.Truncate(address.City, BarionDefaults.AddressCityMaxLength),
-                Region = await GetStateProvinceAbbreviationAsync(address),
+                Region = await GetStateProvinceAlpha2Async(address),
                 Zip = BarionTextHelper.Truncate(address.ZipPostalCode, BarionDefaults.AddressZipMaxLength),
                 Street = BarionTextHelper.Truncate(address.Address1, BarionDefaults.AddressStreetMaxLength),
                 Street2 = BarionTextHelper.Truncate(address.Address2, BarionDefaults.AddressStreetMaxLength),

@@ -21,7 +21,7 @@ public partial class BarionPaymentManager
     /// <param name="data">Payment data reported by Barion.</param>
     public async Task<BarionConfirmResult> ConfirmPaymentAsync(int transactionId, string source, BarionPaymentData data)
     {
-        var transaction = await barionService.GetTransactionByIdAsync(transactionId);
+        var transaction = await _barionTransactionService.GetTransactionByIdAsync(transactionId);
 
         if (transaction is null)
             return BarionConfirmResult.Final("MelveVo.Plugin.Payments.Barion.TransactionNotFound", null);
@@ -31,16 +31,16 @@ public partial class BarionPaymentManager
         // Amounts are compared in the transaction's currency.
         decimal tolerance = BarionMoney.Tolerance(transaction.CurrencyCode);
 
-        if (diagnosticsEnabled)
-            await LogNoteAsync($"[Diag] {source} stamp={transaction.Stamp} status={transaction.Status} mode={transaction.Mode} data={Describe(data)} origin={data.Origin} paymentId={data.PaymentId} shopTx={data.ShopTransactionId} shopTotal={(data.ShopTotal.HasValue ? BarionMoney.Format(data.ShopTotal.Value, data.ShopCurrency) : "n/a")} funding={data.FundingText} test={transaction.IsTest}");
+        if (_showDebugInfo)
+            await LogMessageAsync($"[Diag] {source} stamp={transaction.Stamp} status={transaction.Status} mode={transaction.Mode} data={DescribeStatus(data)} origin={data.Origin} paymentId={data.PaymentId} shopTx={data.ShopTransactionId} shopTotal={(data.ShopTotal.HasValue ? BarionMoney.Format(data.ShopTotal.Value, data.ShopCurrency) : "n/a")} funding={data.FundingText} test={transaction.IsTest}");
 
         switch (transaction.Status)
         {
             case BarionTransactionStatus.Paid:
                 {
-                    var existingOrder = await GetNopCommerceOrderAsync(transaction);
+                    var existingOrder = await ResolveOrderAsync(transaction);
 
-                    await SaveFundingNoteAsync(transaction, data, existingOrder);
+                    await ReconcileRefundNoteAsync(transaction, data, existingOrder);
 
                     // Only for our own payment method, so an order of another payment method is
                     // never flipped to Paid.
@@ -50,11 +50,11 @@ public partial class BarionPaymentManager
                         && !existingOrder.Deleted
                         && existingOrder.OrderStatus != OrderStatus.Cancelled
                         && string.Equals(existingOrder.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase)
-                        && Math.Abs(await OrderPayableAmountAsync(existingOrder, transaction) - transaction.Amount) <= tolerance
-                        && orderProcessingService.CanMarkOrderAsPaid(existingOrder))
+                        && Math.Abs(await GetOrderTotalInTransactionCurrencyAsync(existingOrder, transaction) - transaction.Amount) <= tolerance
+                        && _orderProcessingService.CanMarkOrderAsPaid(existingOrder))
                     {
-                        await orderProcessingService.MarkOrderAsPaidAsync(existingOrder);
-                        await SaveOrderNoteAsync(existingOrder, $"Barion {FormatTransaction(transaction)}: payment confirmed, order marked as paid.", false, false);
+                        await _orderProcessingService.MarkOrderAsPaidAsync(existingOrder);
+                        await SaveOrderNoteAsync(existingOrder, $"Barion {GetPaymentReference(transaction)}: payment confirmed, order marked as paid.", false, false);
                     }
 
                     return BarionConfirmResult.Paid(existingOrder);
@@ -64,14 +64,14 @@ public partial class BarionPaymentManager
             case BarionTransactionStatus.Refunded:
                 {
                     var note = transaction.Note;
-                    var order = await GetNopCommerceOrderAsync(transaction);
+                    var order = await ResolveOrderAsync(transaction);
 
                     return BarionConfirmResult.Final(note, order);
                 }
 
             case BarionTransactionStatus.Voided:
                 {
-                    var order = await GetNopCommerceOrderAsync(transaction);
+                    var order = await ResolveOrderAsync(transaction);
 
                     return BarionConfirmResult.NotPaid(order);
                 }
@@ -88,7 +88,7 @@ public partial class BarionPaymentManager
                 {
                     if (data.IsCancelled)
                     {
-                        var cancelledOrder = await GetNopCommerceOrderAsync(transaction);
+                        var cancelledOrder = await ResolveOrderAsync(transaction);
 
                         return BarionConfirmResult.NotPaid(cancelledOrder);
                     }
@@ -100,24 +100,24 @@ public partial class BarionPaymentManager
         if (string.IsNullOrWhiteSpace(transaction.TransactionId) && !string.IsNullOrWhiteSpace(data.ShopTransactionId))
         {
             transaction.TransactionId = data.ShopTransactionId;
-            await barionService.UpdateTransactionAsync(transaction);
+            await _barionTransactionService.UpdateTransactionAsync(transaction);
         }
 
         if (data.IsOpen)
         {
-            var order = await GetNopCommerceOrderAsync(transaction);
+            var order = await ResolveOrderAsync(transaction);
 
             return BarionConfirmResult.NotPaid(order);
         }
 
         if (data.IsCancelled)
         {
-            var order = await GetNopCommerceOrderAsync(transaction);
+            var order = await ResolveOrderAsync(transaction);
             var status = transaction.Status;
 
             switch (status)
             {
-                case BarionTransactionStatus.None:
+                case BarionTransactionStatus.Created:
                 case BarionTransactionStatus.Pending:
                 case BarionTransactionStatus.Expired:
                 case BarionTransactionStatus.Error:
@@ -132,33 +132,33 @@ public partial class BarionPaymentManager
 
             var changed = transaction.Status != status || !BarionStatus.Is(transaction.BarionStatus, data.PaymentStatus);
 
-            ApplyBarionSnapshot(transaction, data);
+            ApplyPaymentData(transaction, data);
 
-            await barionService.UpdateTransactionAsync(transaction);
+            await _barionTransactionService.UpdateTransactionAsync(transaction);
 
             if (order is not null & changed)
             {
                 if (status == BarionTransactionStatus.Authorized)
                 {
-                    order = await orderService.GetOrderByIdAsync(order.Id);
+                    order = await _orderService.GetOrderByIdAsync(order.Id);
 
-                    if (order.PaymentStatus == PaymentStatus.Authorized && orderProcessingService.CanVoidOffline(order))
-                        await orderProcessingService.VoidOfflineAsync(order);
+                    if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order))
+                        await _orderProcessingService.VoidOfflineAsync(order);
 
-                    await SaveOrderNoteAsync(order, $"Barion {FormatTransaction(transaction)}: the authorized payment ended with status {data.PaymentStatus}, the authorization was voided.", false, false);
+                    await SaveOrderNoteAsync(order, $"Barion {GetPaymentReference(transaction)}: the authorized payment ended with status {data.PaymentStatus}, the authorization was voided.", false, false);
                 }
                 else if (status == BarionTransactionStatus.Pending)
                 {
-                    await SaveOrderNoteAsync(order, $"Barion {FormatTransaction(transaction)}: the payment ended with status {data.PaymentStatus} before it was completed. Please choose another payment or try again.", true, false);
+                    await SaveOrderNoteAsync(order, $"Barion {GetPaymentReference(transaction)}: the payment ended with status {data.PaymentStatus} before it was completed. Please choose another payment or try again.", true, false);
                 }
                 else
                 {
-                    await SaveOrderNoteAsync(order, $"Barion {FormatTransaction(transaction)}: {data.PaymentStatus}.", false, false);
+                    await SaveOrderNoteAsync(order, $"Barion {GetPaymentReference(transaction)}: {data.PaymentStatus}.", false, false);
                 }
             }
             else if (order is null && status == BarionTransactionStatus.OrderFailed)
             {
-                await logger.WarningAsync($"Barion transaction {FormatTransaction(transaction)} ended with {data.PaymentStatus}, but no nopCommerce order exists for it.");
+                await _logger.WarningAsync($"Barion transaction {GetPaymentReference(transaction)} ended with {data.PaymentStatus}, but no nopCommerce order exists for it.");
             }
 
             return BarionConfirmResult.NotPaid(order);
@@ -168,15 +168,15 @@ public partial class BarionPaymentManager
         {
             // Barion reports an amount that does not match what we asked for.
             transaction.Status = BarionTransactionStatus.Error;
-            ApplyBarionSnapshot(transaction, data);
+            ApplyPaymentData(transaction, data);
             transaction.Note = $"Amount mismatch: Barion reported {(data.ShopTotal.HasValue ? BarionMoney.Format(data.ShopTotal.Value, data.ShopCurrency) : "n/a")}, expected {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}.";
-            await barionService.UpdateTransactionAsync(transaction);
+            await _barionTransactionService.UpdateTransactionAsync(transaction);
 
-            var errorMessage = $"Barion confirm payment error {FormatTransaction(transaction)}: {transaction.Note}";
-            await logger.ErrorAsync(errorMessage);
-            await LogNoteAsync(errorMessage);
+            var errorMessage = $"Barion confirm payment error {GetPaymentReference(transaction)}: {transaction.Note}";
+            await _logger.ErrorAsync(errorMessage);
+            await LogMessageAsync(errorMessage);
 
-            var existingOrder = await GetNopCommerceOrderAsync(transaction);
+            var existingOrder = await ResolveOrderAsync(transaction);
 
             if (existingOrder is not null)
                 await SaveOrderNoteAsync(existingOrder, errorMessage, false, false);
@@ -184,41 +184,41 @@ public partial class BarionPaymentManager
             return BarionConfirmResult.Final(transaction.Note, existingOrder);
         }
 
-        var order2 = await GetNopCommerceOrderAsync(transaction);
+        var order2 = await ResolveOrderAsync(transaction);
 
         if (order2 is null && transaction.Mode == CreateOrderMode.BeforePayment)
         {
             order2 = await GetNopCommerceOrderAsync(transaction.OrderGuid);
 
             if (order2 is null)
-                throw new NoFoundOrderException($"Barion {FormatTransaction(transaction)}: no order found with order guid {transaction.OrderGuid}.");
+                throw new NoFoundOrderException($"Barion {GetPaymentReference(transaction)}: no order found with order guid {transaction.OrderGuid}.");
         }
 
         if (order2 is null)
         {
             // A payment that already has a refund must not get a new order.
-            var refunds = await barionService.GetRefundsByTransactionIdAsync(transaction.Id);
+            var refunds = await _barionTransactionService.GetRefundsByTransactionIdAsync(transaction.Id);
 
             if (refunds.Any(r => r.Status != BarionRefundStatus.Rejected))
             {
-                await LogNoteAsync($"[Diag] {source} stamp={transaction.Stamp} order not created, refunds exist: {string.Join(", ", refunds.Select(r => string.Concat(r.Id.ToString(), ":", r.Status.ToString())))}.");
+                await LogMessageAsync($"[Diag] {source} stamp={transaction.Stamp} order not created, refunds exist: {string.Join(", ", refunds.Select(r => string.Concat(r.Id.ToString(), ":", r.Status.ToString())))}.");
 
                 return BarionConfirmResult.Failed(new List<string> { transaction.Note },
                     refunds.Any(r => r.Status == BarionRefundStatus.Completed || r.Status == BarionRefundStatus.Requested));
             }
 
-            var (createdOrder, warnings, _) = await CreateOrderAsync(transaction);
+            var (createdOrder, warnings, _) = await GetOrCreateOrderAsync(transaction);
 
             if (createdOrder is null)
             {
                 transaction.Status = BarionTransactionStatus.OrderFailed;
                 transaction.OrderAttempts++;
-                ApplyBarionSnapshot(transaction, data);
+                ApplyPaymentData(transaction, data);
                 transaction.Note = string.Join("; ", warnings.Where(w => !string.IsNullOrWhiteSpace(w)));
-                await barionService.UpdateTransactionAsync(transaction);
+                await _barionTransactionService.UpdateTransactionAsync(transaction);
 
                 var report = new StringBuilder();
-                report.AppendLine($"Barion {FormatTransaction(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)} was paid, but the order could not be created. Data: {Describe(data)}, customer: {transaction.CustomerId}, order guid: {transaction.OrderGuid}, store: {transaction.StoreId}, attempt {transaction.OrderAttempts} of {BarionDefaults.MaxOrderAttempts}, source: {source}, {FormatDetails(transaction)}");
+                report.AppendLine($"Barion {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)} was paid, but the order could not be created. Data: {DescribeStatus(data)}, customer: {transaction.CustomerId}, order guid: {transaction.OrderGuid}, store: {transaction.StoreId}, attempt {transaction.OrderAttempts} of {BarionDefaults.MaxOrderAttempts}, source: {source}, {FormatDetails(transaction)}");
 
                 foreach (var warning in warnings)
                     report.AppendLine($" - {warning}");
@@ -226,16 +226,16 @@ public partial class BarionPaymentManager
                 var refunded = false;
 
                 if (settings.AutoRefundUnusedPayments)
-                    refunded = await TryRefundAsync(transaction, data, "Order could not be created.");
+                    refunded = await RefundSandboxPaymentAsync(transaction, data, "Order could not be created.");
 
                 report.AppendLine(refunded ? "The payment was refunded." : "The payment was not refunded.");
 
                 if (transaction.OrderAttempts <= 1 | refunded)
-                    await logger.ErrorAsync(string.Concat("Barion order creation failed. ", report?.ToString()));
+                    await _logger.ErrorAsync(string.Concat("Barion order creation failed. ", report?.ToString()));
                 else
-                    await logger.WarningAsync(report.ToString());
+                    await _logger.WarningAsync(report.ToString());
 
-                await LogNoteAsync(report.ToString());
+                await LogMessageAsync(report.ToString());
 
                 return BarionConfirmResult.Failed(warnings, refunded);
             }
@@ -243,29 +243,29 @@ public partial class BarionPaymentManager
             order2 = createdOrder;
 
             transaction.OrderId = order2.Id;
-            await barionService.UpdateTransactionAsync(transaction);
+            await _barionTransactionService.UpdateTransactionAsync(transaction);
         }
 
-        order2 = await orderService.GetOrderByIdAsync(order2.Id);
+        order2 = await _orderService.GetOrderByIdAsync(order2.Id);
 
         if (!string.Equals(order2.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
         {
-            var note = $"Barion {FormatTransaction(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)} was paid, but order #{order2.Id} uses the payment method {order2.PaymentMethodSystemName}.";
+            var note = $"Barion {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)} was paid, but order #{order2.Id} uses the payment method {order2.PaymentMethodSystemName}.";
 
-            await logger.WarningAsync(string.Concat("Barion.ConfirmPayment: ", note));
+            await _logger.WarningAsync(string.Concat("Barion.ConfirmPayment: ", note));
 
             transaction.Status = BarionTransactionStatus.Duplicate;
-            ApplyBarionSnapshot(transaction, data);
+            ApplyPaymentData(transaction, data);
             transaction.Note = note;
             transaction.OrderId = order2.Id;
-            await barionService.UpdateTransactionAsync(transaction);
+            await _barionTransactionService.UpdateTransactionAsync(transaction);
             await SaveOrderNoteAsync(order2, note, false, false);
 
             return BarionConfirmResult.Final(note, order2);
         }
 
-        var transactionsByGuid = await barionService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid);
-        var transactionsByOrder = await barionService.GetTransactionsByOrderIdAsync(order2.Id);
+        var transactionsByGuid = await _barionTransactionService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid);
+        var transactionsByOrder = await _barionTransactionService.GetTransactionsByOrderIdAsync(order2.Id);
 
         var paidByOther = transactionsByGuid.Concat(transactionsByOrder)
             .Any(other => other.Id != transaction.Id
@@ -284,7 +284,7 @@ public partial class BarionPaymentManager
 
         if (orderAlreadyPaid && !ownPayment && !paidByOther && !orderClosed && order2.PaymentStatus == PaymentStatus.Paid)
         {
-            await SaveOrderNoteAsync(order2, $"Barion payment received for an order already marked as paid {FormatTransaction(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {Describe(data)}. Please check the payment.", true, false);
+            await SaveOrderNoteAsync(order2, $"Barion payment received for an order already marked as paid {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {DescribeStatus(data)}. Please check the payment.", true, false);
         }
         else if (orderClosed | paidByOther || orderAlreadyPaid && !ownPayment)
         {
@@ -293,14 +293,14 @@ public partial class BarionPaymentManager
                 : "The order has already been paid.";
 
             transaction.Status = BarionTransactionStatus.Duplicate;
-            ApplyBarionSnapshot(transaction, data);
+            ApplyPaymentData(transaction, data);
             transaction.OrderId = order2.Id;
             transaction.Note = note;
-            await barionService.UpdateTransactionAsync(transaction);
+            await _barionTransactionService.UpdateTransactionAsync(transaction);
 
-            var refunded = settings.AutoRefundUnusedPayments && await TryRefundAsync(transaction, data, note);
+            var refunded = settings.AutoRefundUnusedPayments && await RefundSandboxPaymentAsync(transaction, data, note);
 
-            await SaveOrderNoteAsync(order2, $"Barion duplicate payment {FormatTransaction(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {Describe(data)}. {(refunded ? "The payment was refunded." : "The payment was not refunded.")}", true, false);
+            await SaveOrderNoteAsync(order2, $"Barion duplicate payment {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {DescribeStatus(data)}. {(refunded ? "The payment was refunded." : "The payment was not refunded.")}", true, false);
 
             return orderAlreadyPaid | paidByOther
                 ? BarionConfirmResult.Paid(order2)
@@ -312,20 +312,20 @@ public partial class BarionPaymentManager
             var changed = transaction.Status != BarionTransactionStatus.Pending;
 
             transaction.Status = BarionTransactionStatus.Pending;
-            ApplyBarionSnapshot(transaction, data);
+            ApplyPaymentData(transaction, data);
             transaction.OrderId = order2.Id;
-            await barionService.UpdateTransactionAsync(transaction);
+            await _barionTransactionService.UpdateTransactionAsync(transaction);
 
             try
             {
-                await UpdateOrderPaymentInfoAsync(order2, transaction, data, false);
+                await ApplyTransactionResultAsync(order2, transaction, data, false);
 
                 if (changed)
-                    await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: the payment is waiting for confirmation. {FormatDetails(transaction)}", false, false);
+                    await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: the payment is waiting for confirmation. {FormatDetails(transaction)}", false, false);
             }
             catch (Exception ex)
             {
-                await logger.ErrorAsync($"Barion pending payment {FormatTransaction(transaction)}, order #{order2.Id}: {ex.Message}", ex);
+                await _logger.ErrorAsync($"Barion pending payment {GetPaymentReference(transaction)}, order #{order2.Id}: {ex.Message}", ex);
             }
 
             return BarionConfirmResult.Pending(order2);
@@ -336,42 +336,42 @@ public partial class BarionPaymentManager
             var changed = transaction.Status != BarionTransactionStatus.Authorized;
 
             transaction.Status = BarionTransactionStatus.Authorized;
-            ApplyBarionSnapshot(transaction, data);
+            ApplyPaymentData(transaction, data);
             transaction.OrderId = order2.Id;
-            await barionService.UpdateTransactionAsync(transaction);
+            await _barionTransactionService.UpdateTransactionAsync(transaction);
 
             try
             {
-                await UpdateOrderPaymentInfoAsync(order2, transaction, data, false);
+                await ApplyTransactionResultAsync(order2, transaction, data, false);
 
                 if (changed)
                 {
-                    await HandlePaymentAcceptedAsync(order2, transaction, data, source);
-                    await SaveFundingTextAsync(data.FundingText, order2);
+                    await SaveOrderNoteAsync(order2, transaction, data, source);
+                    await MarkOrderMethodAsync(data.FundingText, order2);
                 }
             }
             catch (Exception ex)
             {
-                await logger.ErrorAsync($"Barion payment update failed {FormatTransaction(transaction)}, authorized order #{order2.Id}: {ex.Message}", ex);
+                await _logger.ErrorAsync($"Barion payment update failed {GetPaymentReference(transaction)}, authorized order #{order2.Id}: {ex.Message}", ex);
             }
 
-            order2 = await orderService.GetOrderByIdAsync(order2.Id);
+            order2 = await _orderService.GetOrderByIdAsync(order2.Id);
 
-            var orderTotal = await OrderPayableAmountAsync(order2, transaction);
+            var orderTotal = await GetOrderTotalInTransactionCurrencyAsync(order2, transaction);
             var amountMatches = Math.Abs(orderTotal - transaction.Amount) <= tolerance;
 
             if (changed || amountMatches && order2.PaymentStatus == PaymentStatus.Pending)
             {
                 if (amountMatches)
                 {
-                    if (orderProcessingService.CanMarkOrderAsAuthorized(order2))
-                        await orderProcessingService.MarkAsAuthorizedAsync(order2);
+                    if (_orderProcessingService.CanMarkOrderAsAuthorized(order2))
+                        await _orderProcessingService.MarkAsAuthorizedAsync(order2);
 
                     var holdUntil = transaction.HoldUntilUtc.HasValue
                         ? $" (held until {transaction.HoldUntilUtc.Value:yyyy-MM-dd HH:mm} UTC)"
                         : "";
 
-                    await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: {data.PaymentStatus}, {data.FundingText ?? data.FundingSource ?? "n/a"}{holdUntil}. {FormatDetails(transaction)}", false, false);
+                    await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: {data.PaymentStatus}, {data.FundingText ?? data.FundingSource ?? "n/a"}{holdUntil}. {FormatDetails(transaction)}", false, false);
                 }
                 else
                 {
@@ -379,7 +379,7 @@ public partial class BarionPaymentManager
                         ? " The cart may have changed during the payment."
                         : "";
 
-                    await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: authorized {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(orderTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as authorized.", true, false);
+                    await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: authorized {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(orderTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as authorized.", true, false);
                 }
             }
 
@@ -389,43 +389,43 @@ public partial class BarionPaymentManager
         var wasAuthorized = transaction.Status == BarionTransactionStatus.Authorized;
 
         transaction.Status = BarionTransactionStatus.Paid;
-        ApplyBarionSnapshot(transaction, data);
+        ApplyPaymentData(transaction, data);
         transaction.PaidOnUtc = DateTime.UtcNow;
         transaction.OrderId = order2.Id;
         transaction.Note = null;
-        await barionService.UpdateTransactionAsync(transaction);
+        await _barionTransactionService.UpdateTransactionAsync(transaction);
 
         try
         {
-            await UpdateOrderPaymentInfoAsync(order2, transaction, data, true);
+            await ApplyTransactionResultAsync(order2, transaction, data, true);
 
             if (wasAuthorized)
             {
-                await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: the authorized payment was captured: {(data.Total.HasValue ? BarionMoney.Format(data.Total.Value, data.Currency) : BarionMoney.Format(transaction.Amount, transaction.CurrencyCode))}.", false, false);
+                await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: the authorized payment was captured: {(data.Total.HasValue ? BarionMoney.Format(data.Total.Value, data.Currency) : BarionMoney.Format(transaction.Amount, transaction.CurrencyCode))}.", false, false);
             }
             else
             {
-                await HandlePaymentAcceptedAsync(order2, transaction, data, source);
-                await SaveFundingTextAsync(data.FundingText, order2);
+                await SaveOrderNoteAsync(order2, transaction, data, source);
+                await MarkOrderMethodAsync(data.FundingText, order2);
             }
         }
         catch (Exception ex)
         {
-            await logger.ErrorAsync($"Barion payment update failed {FormatTransaction(transaction)}, paid order #{order2.Id}: {ex.Message}", ex);
+            await _logger.ErrorAsync($"Barion payment update failed {GetPaymentReference(transaction)}, paid order #{order2.Id}: {ex.Message}", ex);
         }
 
-        order2 = await orderService.GetOrderByIdAsync(order2.Id);
+        order2 = await _orderService.GetOrderByIdAsync(order2.Id);
 
-        var paidTotal = await OrderPayableAmountAsync(order2, transaction);
+        var paidTotal = await GetOrderTotalInTransactionCurrencyAsync(order2, transaction);
         var difference = Math.Abs(paidTotal - transaction.Amount);
 
         if (difference <= tolerance)
         {
             if (difference > decimal.Zero)
-                await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, order total {BarionMoney.Format(paidTotal, transaction.CurrencyCode)} (rounding difference).", false, false);
+                await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, order total {BarionMoney.Format(paidTotal, transaction.CurrencyCode)} (rounding difference).", false, false);
 
-            if (orderProcessingService.CanMarkOrderAsPaid(order2))
-                await orderProcessingService.MarkOrderAsPaidAsync(order2);
+            if (_orderProcessingService.CanMarkOrderAsPaid(order2))
+                await _orderProcessingService.MarkOrderAsPaidAsync(order2);
         }
         else
         {
@@ -433,14 +433,14 @@ public partial class BarionPaymentManager
                 ? " The cart may have changed during the payment."
                 : "";
 
-            await SaveOrderNoteAsync(order2, $"Barion {FormatTransaction(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(paidTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as paid.", true, false);
+            await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(paidTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as paid.", true, false);
         }
 
-        if (diagnosticsEnabled)
+        if (_showDebugInfo)
         {
-            var reloadedOrder = await orderService.GetOrderByIdAsync(order2.Id);
+            var reloadedOrder = await _orderService.GetOrderByIdAsync(order2.Id);
 
-            await LogNoteAsync(string.Format("[Diag] paid stamp={0} order={1} orderTotal={2} amount={3} paymentStatus={4}",
+            await LogMessageAsync(string.Format("[Diag] paid stamp={0} order={1} orderTotal={2} amount={3} paymentStatus={4}",
                 transaction.Stamp, order2.Id, paidTotal, transaction.Amount, reloadedOrder?.PaymentStatus));
         }
 

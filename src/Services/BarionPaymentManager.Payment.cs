@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                     barionTransaction.Note="Bar"+"io refund compl"+"eted: "+GetRefundReference(refund)+".";
                     await this._barionTransactionService.UpdateTransactionAsync(barionTransaction);
                 }
-                await this.WriteLogAsync("Ref"+"und"+" "+GetRefundReference(refund)+" c"+"ompleted ("+par+") - p"+"aymentId="+refund.PaymentId+".");
+                await this.LogMessageAsync("Ref"+"und"+" "+GetRefundReference(refund)+" c"+"ompleted ("+par+") - p"+"aymentId="+refund.PaymentId+".");
                 if (null!=order)
                 {
                     await this.SaveOrderNoteAsync(order, "Refund"+" "+GetRefundReference(refund)+" c"+"ompleted ("+par+") - p"+"aymentId="+refund.PaymentId+".");
@@ -55,10 +55,10 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
             if (refund.Automatic)
             {
                 if (!bl3)
-                    await this.ProcessAutomaticRefundAsync(refund, transaction, order, true);
+                    await this.ApplyRefundStatusAsync(refund, transaction, order, true);
             }
             else if (!refund.Booked && refund.OrderId > 0)
-                await this.BookRefundAsync(refund);
+                await this.FinalizeRefundAsync(refund);
             else if (null != order)
                 await this.SaveOrderNoteAsync(order,"Refund"+" "+GetRefundReference(refund)+" recei"+"ved ("+MelveVo.Plugin.Payments.BarionPayment.Helpers.BarionMoney.Format(refund.Amount,refund.CurrencyCode)+") but the or"+"der can not be complet"+"ed.");
         }

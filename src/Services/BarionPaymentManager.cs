@@ -38,46 +38,6 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services;
 /// </summary>
 public partial class BarionPaymentManager : IBarionPaymentManager
 {
-    #region Fields
-
-    private readonly IBarionApiClient _barionApiClient;
-    private readonly IBarionTransactionService _transactionService;
-    private readonly IAddressService _addressService;
-    private readonly ICountryService _countryService;
-    private readonly IStateProvinceService _stateProvinceService;
-    private readonly ICustomerService _customerService;
-    private readonly IGenericAttributeService _genericAttributeService;
-    private readonly IProductService _productService;
-    private readonly IOrderService _orderService;
-    private readonly ICurrencyService _currencyService;
-    private readonly IShoppingCartService _shoppingCartService;
-    private readonly IOrderTotalCalculationService _orderTotalCalculationService;
-    private readonly IOrderProcessingService _orderProcessingService;
-    private readonly IPriceCalculationService _priceCalculationService;
-    private readonly IPriceFormatter _priceFormatter;
-    private readonly ITaxService _taxService;
-    private readonly IGiftCardService _giftCardService;
-    private readonly IRewardPointService _rewardPointService;
-    private readonly IPaymentService _paymentService;
-    private readonly ISettingService _settingService;
-    private readonly ILocalizationService _localizationService;
-    private readonly ILanguageService _languageService;
-    private readonly IStoreService _storeService;
-    private readonly ILocker _locker;
-    private readonly IHttpContextAccessor _httpContextAccessor;
-    private readonly IWorkContext _workContext;
-    private readonly IStoreContext _storeContext;
-    private readonly IWebHelper _webHelper;
-    private readonly ILogger _logger;
-    private readonly CurrencySettings _currencySettings;
-    private readonly OrderSettings _orderSettings;
-    private readonly ShippingSettings _shippingSettings;
-    private readonly ShoppingCartSettings _shoppingCartSettings;
-    private readonly bool _debugLogging;
-    private readonly ZENDATRALogger _ZENDATRALogger;
-
-    #endregion
-
     #region Methods
 
     /// <summary>
@@ -89,12 +49,12 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     {
         using var handle = await BarionOrderLock.LockAsync(order.OrderGuid, BarionDefaults.OrderLockWaitMs);
 
-        var transaction = await _transactionService.GetTransactionAsync(order.Id, order.StoreId);
+        var transaction = (await _barionTransactionService.GetTransactionsByOrderIdAsync(order.Id)).FirstOrDefault();
         if (transaction != null && !string.IsNullOrWhiteSpace(transaction.PaymentId))
         {
-            var transactionId = string.IsNullOrWhiteSpace(transaction.ShopTransactionId)
+            var transactionId = string.IsNullOrWhiteSpace(transaction.TransactionId)
                 ? transaction.TransactionId
-                : transaction.ShopTransactionId;
+                : transaction.TransactionId;
 
             return (transaction, transaction.PaymentId, transactionId);
         }
@@ -114,7 +74,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         if (order != null && !_orderProcessingService.CanMarkOrderAsPaid(order))
             return;
 
-        await SaveTransactionStateAsync(transaction, data);
+        await HandlePaymentFinishedAsync(transaction, data);
     }
 
     /// <summary>
@@ -135,7 +95,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 
         try
         {
-            var (transaction, paymentId, initialTransactionId) = await GetOrCreateTransactionAsync(order);
+            var (transaction, paymentId, initialTransactionId) = await ResolveCompletionContextAsync(order);
             var transactionId = initialTransactionId;
             if (string.IsNullOrWhiteSpace(paymentId))
             {
@@ -143,7 +103,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 return result;
             }
 
-            var credentials = transaction != null ? GetCredentials(settings, transaction) : GetCredentials(settings);
+            var credentials = transaction != null ? GetBarionCredentials(settings, transaction) : GetCredentials(settings);
             using var orderLock = await BarionOrderLock.LockAsync(order.OrderGuid, BarionDefaults.OrderLockWaitMs);
             if (!orderLock.Entered)
             {
@@ -151,7 +111,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 return result;
             }
 
-            var current = await FetchValidatedStateAsync(credentials, transaction, paymentId, transactionId);
+            var current = await GetPaymentDataAsync(credentials, paymentId, transaction, transactionId);
             if (current == null)
             {
                 result.AddError($"Barion GetPaymentState failed for PaymentId {paymentId}.");
@@ -168,7 +128,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 
             if (!current.IsAuthorized)
             {
-                result.AddError($"Barion payment state {FormatStatus(current)} is not supported for capture.");
+                result.AddError($"Barion payment state {DescribeStatus(current)} is not supported for capture.");
                 return result;
             }
 
@@ -180,7 +140,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             }
 
             var currencyCode = transaction?.CurrencyCode ?? current.ShopCurrency ?? current.Currency;
-            var amount = transaction?.Amount ?? current.ShopTotal ?? (await GetOrderAmountAsync(order, settings)).amount;
+            var amount = transaction?.Amount ?? current.ShopTotal ?? (await GetOrderAmountAsync(order, settings)).Amount;
 
             var request = new BarionFinishRequest
             {
@@ -207,10 +167,10 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             }
 
             var captured = current;
-            var done = BarionStatus.Is(answer.Status, BarionStatus.PaymentStatus.Succeeded);
+            var done = BarionStatus.Is(answer.Status, BarionStatus.Succeeded);
             try
             {
-                var stateAfter = await FetchValidatedStateAsync(credentials, transaction, paymentId, transactionId);
+                var stateAfter = await GetPaymentDataAsync(credentials, paymentId, transaction, transactionId);
                 if (stateAfter != null)
                 {
                     captured = stateAfter;
@@ -219,7 +179,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             }
             catch (BarionException exc)
             {
-                await LogAsync($"Post-capture GetPaymentState failed for order #{order.Id}: {exc.Message}");
+                await LogMessageAsync($"Post-capture GetPaymentState failed for order #{order.Id}: {exc.Message}");
             }
 
             if (!done)
@@ -232,21 +192,21 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             ApplyPaymentAttributes(captured, result, transaction);
             await SaveOrderNoteAsync(order, BarionDefaults.Noting.OrderPaid(paymentId, amount, currencyCode) + $" ({(delayed ? "captured" : "reservation finished")})", false, false);
 
-            if (_debugLogging)
-                await LogAsync(BarionDefaults.Noting.CaptureDebug(order.Id, paymentId, delayed, answer.Status, captured.PaymentStatus));
+            if (_showDebugInfo)
+                await LogMessageAsync(BarionDefaults.Noting.CaptureDebug(order.Id, paymentId, delayed, answer.Status, captured.PaymentStatus));
 
             return result;
         }
         catch (BarionException exc)
         {
-            if (_debugLogging)
-                await LogAsync($"Barion error for order #{order.Id}: status={exc.Status}, code={exc.ErrorCode}, message={exc.Message}");
+            if (_showDebugInfo)
+                await LogMessageAsync($"Barion error for order #{order.Id}: status={exc.Status}, code={exc.ErrorCode}, message={exc.Message}");
             result.AddError(BarionDefaults.Messages.ApiCallFailed + exc.Message);
         }
         catch (Exception exc)
         {
-            if (_debugLogging)
-                await LogAsync($"Barion error for order #{order.Id}: {exc.Message}");
+            if (_showDebugInfo)
+                await LogMessageAsync($"Barion error for order #{order.Id}: {exc.Message}");
             result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
         }
 

@@ -18,6 +18,9 @@ public static partial class BarionStatus
     public const string TxAuthorized = "Authorized";
     public const string TxPrepared = "Prepared";
     public const string TxStarted = "Started";
+    public const string Refund = "Refund";
+    public const string FullRefund = "FullRefund";
+    public const string PartialRefund = "PartialRefund";
 
     public static readonly string[] RefundTypes =
     {

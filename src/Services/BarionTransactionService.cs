@@ -155,7 +155,7 @@ public class BarionTransactionService : IBarionTransactionService
         if (customerId <= 0 || string.IsNullOrWhiteSpace(fingerprint))
             return null;
 
-        const int mode = (int)BarionPaymentMode.AfterPayment;
+        const int mode = (int)CreateOrderMode.AfterPayment;
         const int created = (int)BarionTransactionStatus.Created;
         const int failed = (int)BarionTransactionStatus.Failed;
 

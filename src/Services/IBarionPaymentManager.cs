@@ -49,10 +49,10 @@ public interface IBarionPaymentManager
     Task<BarionTransaction> CreatePaymentForCartAsync(BarionCartQuote quote, IList<ShoppingCartItem> cart, Nop.Core.Domain.Customers.Customer customer, Store store, string returnUrl);
 
     /// <summary>
-    /// Created in the returned pair tells callers whether the transaction was newly made by this
-    /// call.
+    /// ReusedExisting in the returned pair tells callers whether an already paid transaction was
+    /// reused instead of starting a new payment.
     /// </summary>
-    Task<(BarionTransaction Transaction, bool Created)> CreatePaymentForOrderAsync(Order order, Nop.Core.Domain.Customers.Customer customer, string returnUrl);
+    Task<(BarionTransaction Transaction, bool ReusedExisting)> CreatePaymentForOrderAsync(Order order, Nop.Core.Domain.Customers.Customer customer, string returnUrl);
 
     Task<BarionConfirmResult> ProcessPaymentResultAsync(BarionTransaction transaction, BarionPaymentData data, string source, bool quick = false);
 

@@ -1,0 +1,51 @@
+using MelveVo.Plugin.Payments.BarionPayment;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
+using Nop.Data;
+using Nop.Data.Migrations;
+using Nop.Web.Framework.Infrastructure.Extensions;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BarionPayment.Tests;
+
+/// <summary>
+/// The host library's services and the plug-in on a fresh SQLite database, without a web host.
+/// </summary>
+public sealed class TestServices : IDisposable
+{
+    private readonly string _file = Path.Combine(Path.GetTempPath(), $"barion-test-{Guid.NewGuid():N}.db");
+
+    public TestServices()
+    {
+        DataSettingsManager.ConnectionString = $"Data Source={_file};Pooling=False";
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection().Build();
+        Provider = new ServiceCollection().AddNopStandIn(configuration, typeof(BarionPaymentProcessor).Assembly).BuildServiceProvider();
+        EngineContext.Initialize(Provider);
+        DataSettingsManager.CreateDatabase();
+        Provider.GetRequiredService<IMigrationManager>().ApplyUpMigrations(typeof(BarionPaymentProcessor).Assembly);
+    }
+
+    public ServiceProvider Provider { get; }
+
+    public List<string> Query(string sql)
+    {
+        using var connection = new SqliteConnection(DataSettingsManager.ConnectionString);
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        using var reader = command.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read())
+            rows.Add(reader.GetString(0));
+        return rows;
+    }
+
+    public void Dispose()
+    {
+        Provider.Dispose();
+        File.Delete(_file);
+    }
+}
