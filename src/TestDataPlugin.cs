@@ -19,21 +19,24 @@ public class TestDataPlugin
     private readonly IStoreContext _storeContext;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly IConfiguration _configuration;
-    private readonly BarionPaymentSettings _settings;
     private readonly List<string> _errors = new();
     private string _debug = "";
     private DateTime? _trialEnd;
     private bool? _accepted;
 
     public TestDataPlugin(ISettingService settingService, IStoreContext storeContext, IHttpClientFactory httpClientFactory,
-        IConfiguration configuration, BarionPaymentSettings settings)
+        IConfiguration configuration)
     {
         _settingService = settingService;
         _storeContext = storeContext;
         _httpClientFactory = httpClientFactory;
         _configuration = configuration;
-        _settings = settings;
     }
+
+    /// <summary>
+    /// The serial number as stored now (it may have been saved during this request).
+    /// </summary>
+    private async Task<string> GetSerialNumberAsync() => (await _settingService.LoadSettingAsync<BarionPaymentSettings>()).SerialNumber;
 
     private async Task<DateTime> GetTrialEndAsync()
     {
@@ -58,7 +61,7 @@ public class TestDataPlugin
         {
             var client = _httpClientFactory.CreateClient(NopHttpDefaults.DefaultHttpClient);
             using var response = await client.PostAsJsonAsync(url.TrimEnd('/') + "/" + action,
-                new { serialNumber = _settings.SerialNumber, storeUrl = await GetStoreUrlAsync(), systemName = PluginLog.SystemName });
+                new { serialNumber = await GetSerialNumberAsync(), storeUrl = await GetStoreUrlAsync(), systemName = PluginLog.SystemName });
             var body = await response.Content.ReadAsStringAsync();
             _debug = $"Licence server {action}: HTTP {(int)response.StatusCode} {body}";
             var answer = string.IsNullOrWhiteSpace(body) ? null : Newtonsoft.Json.Linq.JObject.Parse(body);
@@ -78,7 +81,7 @@ public class TestDataPlugin
 
     public async Task<LicenseStatus> GetLicenseStatusAsync()
     {
-        if (!string.IsNullOrWhiteSpace(_settings.SerialNumber))
+        if (!string.IsNullOrWhiteSpace(await GetSerialNumberAsync()))
             _accepted ??= await AskServerAsync("check");
         if (_accepted == true)
             return LicenseStatus.Registered;
@@ -109,7 +112,7 @@ public class TestDataPlugin
     public async Task RefreshRegisterAsync()
     {
         _accepted = null;
-        if (!string.IsNullOrWhiteSpace(_settings.SerialNumber))
+        if (!string.IsNullOrWhiteSpace(await GetSerialNumberAsync()))
             _accepted = await AskServerAsync("check");
     }
 

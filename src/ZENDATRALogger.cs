@@ -24,6 +24,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment
                     var fi = new FileInfo(ResolveLogFilePath());
                     if (fi.Exists && fi.Length > _fileMaxSizeBytes)
                         fi.Delete();
+                    fi.Directory?.Create();
                     using var fs = new FileStream(fi.FullName, FileMode.Append, FileAccess.Write, FileShare.Read);
                     using var sw = new StreamWriter(fs);
                     await sw.WriteLineAsync(message);

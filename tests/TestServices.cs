@@ -14,6 +14,29 @@ namespace BarionPayment.Tests;
 /// <summary>
 /// The host library's services and the plug-in on a fresh SQLite database, without a web host.
 /// </summary>
+/// <summary>
+/// Reads the first column of a query's rows from the current database.
+/// </summary>
+public sealed class SqliteQuery : IDisposable
+{
+    private readonly SqliteConnection _connection = new(DataSettingsManager.ConnectionString);
+
+    public List<string> Rows(string sql)
+    {
+        if (_connection.State != System.Data.ConnectionState.Open)
+            _connection.Open();
+        using var command = _connection.CreateCommand();
+        command.CommandText = sql;
+        using var reader = command.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read())
+            rows.Add(reader.GetValue(0)?.ToString());
+        return rows;
+    }
+
+    public void Dispose() => _connection.Dispose();
+}
+
 public sealed class TestServices : IDisposable
 {
     private readonly string _file = Path.Combine(Path.GetTempPath(), $"barion-test-{Guid.NewGuid():N}.db");
@@ -32,15 +55,8 @@ public sealed class TestServices : IDisposable
 
     public List<string> Query(string sql)
     {
-        using var connection = new SqliteConnection(DataSettingsManager.ConnectionString);
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        using var reader = command.ExecuteReader();
-        var rows = new List<string>();
-        while (reader.Read())
-            rows.Add(reader.GetString(0));
-        return rows;
+        using var database = new SqliteQuery();
+        return database.Rows(sql);
     }
 
     public void Dispose()
