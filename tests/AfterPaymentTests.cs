@@ -49,13 +49,18 @@ public class AfterPaymentTests
         await shopper.PostAsync("/Plugins/MelveVoBarionPayment/StartPayment", ("termsAccepted", "false"));
         Assert.Contains("\"error\":\"Please give a billing address.\"", shopper.Body);
 
+        await shopper.AddToCartAsync(Shop.Mug);
         await shopper.PostAsync("/checkout", ("billingAddressId", "1"), ("paymentMethod", "MelveVo.Barion"));
+        await shopper.GetAsync("/checkout");
+        Assert.Contains("The order total must be more than zero.", shopper.Body);
+
+        await shopper.PostAsync("/checkout", ("billingAddressId", "1"), ("shippingOption", "Courier"), ("paymentMethod", "MelveVo.Barion"));
         await shopper.GetAsync("/checkout");
         Assert.Contains("id=\"barion-start\"", shopper.Body);
         var gateway = await StartPaymentAsync(shopper);
         Assert.StartsWith($"{host.BarionUrl}/Pay?Id=", gateway);
         await shopper.GetAsync(gateway);
-        Assert.Equal("1500 HUF", shopper.Text("total"));
+        Assert.Equal("4500 HUF", shopper.Text("total"));
     }
 
     [Fact]

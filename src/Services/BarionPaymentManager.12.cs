@@ -62,7 +62,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 if (remote is not null && string.IsNullOrWhiteSpace(locked.RefundTransactionId))
                     locked.RefundTransactionId = remote.TransactionId;
 
-                if (remote is not null && BarionStatus.Is(remote.Status, "Reserved"))
+                if (remote is not null && BarionStatus.Is(remote.Status, BarionStatus.Succeeded))
                 {
                     await CompleteRefundAsync(locked, "Barion refund reconciliation: the RefundPayment response was lost, but Barion already resolved the refund.");
                     continue;

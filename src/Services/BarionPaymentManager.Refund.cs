@@ -51,7 +51,7 @@ public partial class BarionPaymentManager
         var left = transaction.Amount - refunds.Sum(r => r.Amount);
         var rate = await GetCustomerCurrencyRateAsync(order, currencyCode, transaction.Mode == CreateOrderMode.AfterPayment, transaction.CurrencyRate);
         var amount = refundPaymentRequest.IsPartialRefund ? BarionMoney.Round(amountPrimary * rate, currencyCode) : left;
-        if (amount <= 0 || amount - left > BarionMoney.Tolerance(currencyCode))
+        if (amount <= 0 || amount > left)
         {
             result.AddError($"The refund of {BarionMoney.Format(amount, currencyCode)} is more than what is left of the payment ({BarionMoney.Format(left, currencyCode)}).");
             return result;

@@ -86,7 +86,7 @@ public class AdminController(HostHelper host, PluginRegistry registry, IPluginSe
             "Capture" when authorized && method.SupportCapture => await method.CaptureAsync(new CapturePaymentRequest { Order = order }),
             "Void" when authorized && method.SupportVoid => await method.VoidAsync(new VoidPaymentRequest { Order = order }),
             "Refund" when refundable && method.SupportRefund => await method.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = amount }),
-            "PartialRefund" when refundable && method.SupportPartiallyRefund && amount > 0 && amount <= order.OrderTotal - order.RefundedAmount =>
+            "PartialRefund" when refundable && method.SupportPartiallyRefund && amount > 0 =>
                 await method.RefundAsync(new RefundPaymentRequest { Order = order, AmountToRefund = amount, IsPartialRefund = true }),
             _ => null
         };
