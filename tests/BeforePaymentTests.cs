@@ -115,6 +115,8 @@ public class BeforePaymentTests
 
         await shopper.PostAsync($"{host.BarionUrl}/Pay/Pay", ("Id", paymentId));
         var other = await host.AdminAsync();
+        await other.GetAsync($"/Plugins/MelveVoBarionPayment/RedirectHandler?orderId={transaction.OrderId}");
+        Assert.StartsWith(host.Url + "/?ReturnUrl=", other.Location);
         await other.GetAsync(returnUrl);
         Assert.Equal(200, (int)other.Response.StatusCode);
         Assert.Contains($"Order {transaction.OrderId} has been paid.", other.Body);

@@ -49,6 +49,8 @@ public static class HostApp
 
         builder.Services.AddNopStandIn(config, PluginAssembly);
         builder.Services.AddControllersWithViews().AddApplicationPart(PluginAssembly);
+        // a challenge (someone else's order) sends the visitor to the home page, where one signs in
+        builder.Services.AddAuthentication("Host").AddCookie("Host", options => options.LoginPath = "/");
         builder.Services.AddScoped<BarionPaymentProcessor>();
         builder.Services.AddScoped<HostHelper>();
         if (config.GetValue<bool>("Host:StartStandIns"))
