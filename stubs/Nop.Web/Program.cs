@@ -96,24 +96,24 @@ public static class HostApp
             return entity;
         }
 
-        var huf = await Add(new Currency { Name = "Hungarian forint", CurrencyCode = "HUF", Rate = 1m, DisplayLocale = "hu-HU", DisplayOrder = 1 });
-        await Add(new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 0.0025m, DisplayLocale = "de-DE", DisplayOrder = 2 });
-        var en = await Add(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", DisplayOrder = 1 });
-        await Add(new Language { Name = "Magyar", LanguageCulture = "hu-HU", UniqueSeoCode = "hu", DisplayOrder = 2 });
-        await Add(new Store { Name = "Demo store", Url = storeUrl, DefaultLanguageId = en.Id, PrimaryStoreCurrencyId = huf.Id });
-        var hungary = await Add(new Country { Name = "Hungary", TwoLetterIsoCode = "HU" });
-        var budapest = await Add(new StateProvince { CountryId = hungary.Id, Name = "Budapest", Abbreviation = "BU" });
+        var huf = await Add(new Currency { CurrencyCode = "HUF", Rate = 1m, DisplayLocale = "hu-HU", DisplayOrder = 1 });
+        await Add(new Currency { CurrencyCode = "EUR", Rate = 0.0025m, DisplayLocale = "de-DE", DisplayOrder = 2 });
+        await Add(new Language { Name = "English", LanguageCulture = "en-US", DisplayOrder = 1 });
+        await Add(new Language { Name = "Magyar", LanguageCulture = "hu-HU", DisplayOrder = 2 });
+        await Add(new Store { Name = "Demo store", Url = storeUrl, PrimaryStoreCurrencyId = huf.Id });
+        var hungary = await Add(new Country { TwoLetterIsoCode = "HU" });
+        var budapest = await Add(new StateProvince { Abbreviation = "BU" });
         Address Address(string street, string zip) => new()
         {
             FirstName = "Anna", LastName = "Kovács", Email = ShopperEmail, CountryId = hungary.Id, StateProvinceId = budapest.Id,
-            City = "Budapest", Address1 = street, ZipPostalCode = zip, PhoneNumber = "+36 1 234 5678", CreatedOnUtc = DateTime.UtcNow
+            City = "Budapest", Address1 = street, ZipPostalCode = zip, PhoneNumber = "+36 1 234 5678"
         };
         var billing = await Add(Address("Fő utca 1.", "1011"));
         var shipping = await Add(Address("Váci út 2.", "1132"));
-        await Add(new Customer { CustomerGuid = Guid.NewGuid(), Email = AdminEmail, IsAdmin = true, CreatedOnUtc = DateTime.UtcNow });
+        await Add(new Customer { CustomerGuid = Guid.NewGuid(), Email = AdminEmail, IsAdmin = true });
         await Add(new Customer
         {
-            CustomerGuid = Guid.NewGuid(), Email = ShopperEmail, BillingAddressId = billing.Id, ShippingAddressId = shipping.Id, CreatedOnUtc = DateTime.UtcNow
+            CustomerGuid = Guid.NewGuid(), Email = ShopperEmail, BillingAddressId = billing.Id, ShippingAddressId = shipping.Id
         });
         await Add(new Product { Name = "E-book", Price = 1500m, IsShipEnabled = false });
         await Add(new Product { Name = "Coffee mug", Price = 2500m });

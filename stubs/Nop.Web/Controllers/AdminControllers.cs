@@ -111,7 +111,6 @@ public class AdminController(HostHelper host, PluginRegistry registry, IPluginSe
                     order.PaymentStatus = capture.NewPaymentStatus == default ? PaymentStatus.Paid : capture.NewPaymentStatus;
                     order.CaptureTransactionId = capture.CaptureTransactionId;
                     order.CaptureTransactionResult = capture.CaptureTransactionResult;
-                    order.PaidDateUtc = DateTime.UtcNow;
                     if (order.PaymentStatus == PaymentStatus.Paid && order.OrderStatus == OrderStatus.Pending)
                         order.OrderStatus = OrderStatus.Processing;
                     note = "Order has been captured";

@@ -95,14 +95,13 @@ public class ShoppingCartController(HostHelper host, IStoreContext storeContext,
         if (line != null)
         {
             line.Quantity += quantity;
-            line.UpdatedOnUtc = DateTime.UtcNow;
             await items.UpdateAsync(line);
         }
         else
             await items.InsertAsync(new ShoppingCartItem
             {
                 StoreId = store.Id, CustomerId = customer.Id, ProductId = productId, ShoppingCartType = ShoppingCartType.ShoppingCart,
-                Quantity = quantity, CreatedOnUtc = DateTime.UtcNow, UpdatedOnUtc = DateTime.UtcNow
+                Quantity = quantity
             });
         return RedirectToRoute("ShoppingCart");
     }

@@ -52,7 +52,7 @@ namespace Nop.Core
                 _customer = await customerRepository.Table.FirstOrDefaultAsync(c => c.SystemName == BackgroundTaskSystemName);
                 if (_customer == null)
                 {
-                    _customer = new Customer { CustomerGuid = Guid.NewGuid(), SystemName = BackgroundTaskSystemName, CreatedOnUtc = DateTime.UtcNow };
+                    _customer = new Customer { CustomerGuid = Guid.NewGuid(), SystemName = BackgroundTaskSystemName };
                     await customerRepository.InsertAsync(_customer);
                 }
                 return _customer;
@@ -62,7 +62,7 @@ namespace Nop.Core
                 _customer = await customerRepository.Table.FirstOrDefaultAsync(c => c.CustomerGuid == guid && !c.Deleted && c.Active);
             if (_customer == null)
             {
-                _customer = new Customer { CustomerGuid = Guid.NewGuid(), CreatedOnUtc = DateTime.UtcNow };
+                _customer = new Customer { CustomerGuid = Guid.NewGuid() };
                 await customerRepository.InsertAsync(_customer);
                 if (!httpContext.Response.HasStarted)
                     SignIn(httpContext, _customer);

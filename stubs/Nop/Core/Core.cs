@@ -15,9 +15,7 @@ namespace Nop.Core
 
     public class NopException : Exception
     {
-        public NopException() { }
         public NopException(string message) : base(message) { }
-        public NopException(string message, Exception inner) : base(message, inner) { }
     }
 
     public static partial class CommonHelper
@@ -53,13 +51,6 @@ namespace Nop.Core.Http.Extensions
         {
             await session.LoadAsync();
             session.SetString(key, JsonConvert.SerializeObject(value));
-        }
-
-        public static async Task<T> GetAsync<T>(this ISession session, string key)
-        {
-            await session.LoadAsync();
-            var value = session.GetString(key);
-            return value == null ? default : JsonConvert.DeserializeObject<T>(value);
         }
 
         public static async Task RemoveAsync(this ISession session, string key)

@@ -16,7 +16,6 @@ namespace Nop.Core.Domain.Common
         public string Address2 { get; set; }
         public string ZipPostalCode { get; set; }
         public string PhoneNumber { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 
     public class GenericAttribute : BaseEntity
@@ -26,7 +25,6 @@ namespace Nop.Core.Domain.Common
         public string Key { get; set; }
         public string Value { get; set; }
         public int StoreId { get; set; }
-        public DateTime? CreatedOrUpdatedDateUTC { get; set; }
     }
 
     public class CommonSettings : ISettings
@@ -51,7 +49,6 @@ namespace Nop.Core.Domain.Customers
         public int? ShippingAddressId { get; set; }
         public bool Active { get; set; } = true;
         public bool Deleted { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 
     public static class NopCustomerDefaults
@@ -95,7 +92,6 @@ namespace Nop.Core.Domain.Directory
 {
     public class Currency : BaseEntity
     {
-        public string Name { get; set; }
         public string CurrencyCode { get; set; }
         /// <summary>Rate against the primary currency (primary: 1).</summary>
         public decimal Rate { get; set; } = 1m;
@@ -106,15 +102,11 @@ namespace Nop.Core.Domain.Directory
 
     public class Country : BaseEntity
     {
-        public string Name { get; set; }
         public string TwoLetterIsoCode { get; set; }
-        public bool Published { get; set; } = true;
     }
 
     public class StateProvince : BaseEntity
     {
-        public int CountryId { get; set; }
-        public string Name { get; set; }
         public string Abbreviation { get; set; }
     }
 
@@ -130,7 +122,6 @@ namespace Nop.Core.Domain.Localization
     {
         public string Name { get; set; }
         public string LanguageCulture { get; set; }
-        public string UniqueSeoCode { get; set; }
         public bool Published { get; set; } = true;
         public int DisplayOrder { get; set; }
     }
@@ -159,7 +150,6 @@ namespace Nop.Core.Domain.Stores
         public string Name { get; set; }
         /// <summary>Base URL, e.g. http://127.0.0.1:5000/</summary>
         public string Url { get; set; }
-        public int DefaultLanguageId { get; set; }
         public int PrimaryStoreCurrencyId { get; set; }
         public int DisplayOrder { get; set; }
     }
@@ -177,17 +167,14 @@ namespace Nop.Core.Domain.Configuration
 
 namespace Nop.Core.Domain.Logging
 {
-    public enum LogLevel { Debug = 1, Information, Warning, Error }
+    public enum LogLevel { Information = 2, Warning, Error }
 
     public class Log : BaseEntity
     {
         public int LogLevelId { get; set; }
         public string ShortMessage { get; set; }
         public string FullMessage { get; set; }
-        public string IpAddress { get; set; }
         public int? CustomerId { get; set; }
-        public string PageUrl { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
         public LogLevel LogLevel { get => (LogLevel)LogLevelId; set => LogLevelId = (int)value; }
     }
 }
@@ -201,7 +188,6 @@ namespace Nop.Core.Domain.ScheduleTasks
         /// <summary>Type name of the IScheduleTask (assembly-qualified or full name).</summary>
         public string Type { get; set; }
         public bool Enabled { get; set; }
-        public bool StopOnError { get; set; }
         public DateTime? LastStartUtc { get; set; }
         public DateTime? LastEndUtc { get; set; }
         public DateTime? LastSuccessUtc { get; set; }
@@ -210,7 +196,7 @@ namespace Nop.Core.Domain.ScheduleTasks
 
 namespace Nop.Core.Domain.Tax
 {
-    public enum TaxDisplayType { IncludingTax = 1, ExcludingTax }
+    public enum TaxDisplayType { IncludingTax = 1 }
 }
 
 namespace Nop.Core.Domain.Payments
@@ -226,8 +212,6 @@ namespace Nop.Core.Domain.Payments
 
 namespace Nop.Core.Domain.Shipping
 {
-    public enum ShippingStatus { ShippingNotRequired = 1, NotYetShipped, Shipped, Delivered }
-
     /// <summary>The customer's chosen shipping option (kept as JSON in a generic attribute).</summary>
     public class ShippingOption
     {
@@ -255,11 +239,10 @@ namespace Nop.Core.Domain.Shipping
 namespace Nop.Core.Domain.Orders
 {
     using Nop.Core.Domain.Payments;
-    using Nop.Core.Domain.Shipping;
 
-    public enum OrderStatus { Pending = 1, Processing, Complete, Cancelled }
+    public enum OrderStatus { Pending = 1, Processing, Cancelled = 4 }
 
-    public enum ShoppingCartType { ShoppingCart = 1, Wishlist = 2 }
+    public enum ShoppingCartType { ShoppingCart = 1 }
 
     public class Order : BaseEntity
     {
@@ -272,13 +255,11 @@ namespace Nop.Core.Domain.Orders
         public bool PickupInStore { get; set; }
         public string ShippingMethod { get; set; }
         public int OrderStatusId { get; set; }
-        public int ShippingStatusId { get; set; }
         public int PaymentStatusId { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public string CustomerCurrencyCode { get; set; }
         public decimal CurrencyRate { get; set; }
         public int CustomerLanguageId { get; set; }
-        public string CustomerIp { get; set; }
         public decimal OrderSubtotalInclTax { get; set; }
         public decimal OrderSubtotalExclTax { get; set; }
         public decimal OrderSubTotalDiscountInclTax { get; set; }
@@ -287,7 +268,6 @@ namespace Nop.Core.Domain.Orders
         public decimal OrderShippingExclTax { get; set; }
         public decimal PaymentMethodAdditionalFeeInclTax { get; set; }
         public decimal PaymentMethodAdditionalFeeExclTax { get; set; }
-        public decimal OrderTax { get; set; }
         public decimal OrderDiscount { get; set; }
         public decimal OrderTotal { get; set; }
         public decimal RefundedAmount { get; set; }
@@ -297,27 +277,22 @@ namespace Nop.Core.Domain.Orders
         public string AuthorizationTransactionResult { get; set; }
         public string CaptureTransactionId { get; set; }
         public string CaptureTransactionResult { get; set; }
-        public DateTime? PaidDateUtc { get; set; }
         public string CustomValuesXml { get; set; }
         public bool Deleted { get; set; }
         public DateTime CreatedOnUtc { get; set; }
 
         public OrderStatus OrderStatus { get => (OrderStatus)OrderStatusId; set => OrderStatusId = (int)value; }
         public PaymentStatus PaymentStatus { get => (PaymentStatus)PaymentStatusId; set => PaymentStatusId = (int)value; }
-        public ShippingStatus ShippingStatus { get => (ShippingStatus)ShippingStatusId; set => ShippingStatusId = (int)value; }
     }
 
     public class OrderItem : BaseEntity
     {
-        public Guid OrderItemGuid { get; set; }
         public int OrderId { get; set; }
         public int ProductId { get; set; }
         public int Quantity { get; set; }
         public decimal UnitPriceInclTax { get; set; }
-        public decimal UnitPriceExclTax { get; set; }
         public decimal PriceInclTax { get; set; }
         public decimal PriceExclTax { get; set; }
-        public string AttributesXml { get; set; }
     }
 
     public class OrderNote : BaseEntity
@@ -339,28 +314,19 @@ namespace Nop.Core.Domain.Orders
         public int Quantity { get; set; }
         public DateTime? RentalStartDateUtc { get; set; }
         public DateTime? RentalEndDateUtc { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
-        public DateTime UpdatedOnUtc { get; set; }
 
         public ShoppingCartType ShoppingCartType { get => (ShoppingCartType)ShoppingCartTypeId; set => ShoppingCartTypeId = (int)value; }
     }
 
     public class GiftCardUsageHistory : BaseEntity
     {
-        public int GiftCardId { get; set; }
         public int UsedWithOrderId { get; set; }
         public decimal UsedValue { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 
     public class RewardPointsHistory : BaseEntity
     {
-        public int CustomerId { get; set; }
-        public int StoreId { get; set; }
-        public int Points { get; set; }
         public decimal UsedAmount { get; set; }
-        public string Message { get; set; }
-        public DateTime CreatedOnUtc { get; set; }
     }
 
     /// <summary>Name/value pairs kept on an order as XML.</summary>
@@ -372,11 +338,7 @@ namespace Nop.Core.Domain.Orders
             if (string.IsNullOrWhiteSpace(customValuesXml))
                 return;
             foreach (var item in XDocument.Parse(customValuesXml).Root?.Elements("item") ?? Enumerable.Empty<XElement>())
-            {
-                if (displayToCustomerOnly && (string)item.Attribute("displayToCustomer") == "false")
-                    continue;
                 this[(string)item.Element("key")] = (string)item.Element("value");
-            }
         }
 
         public string SerializeToXml()

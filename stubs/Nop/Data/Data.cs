@@ -148,7 +148,6 @@ namespace Nop.Data
         IQueryable<TEntity> Table { get; }
         Task<TEntity> GetByIdAsync(int? id);
         Task InsertAsync(TEntity entity, bool publishEvent = true);
-        Task InsertAsync(IList<TEntity> entities, bool publishEvent = true);
         Task UpdateAsync(TEntity entity, bool publishEvent = true);
         Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true);
         Task DeleteAsync(TEntity entity, bool publishEvent = true);
@@ -170,12 +169,6 @@ namespace Nop.Data
         {
             ArgumentNullException.ThrowIfNull(entity);
             entity.Id = await Context.InsertWithInt32IdentityAsync(entity);
-        }
-
-        public async Task InsertAsync(IList<TEntity> entities, bool publishEvent = true)
-        {
-            foreach (var entity in entities)
-                await InsertAsync(entity, publishEvent);
         }
 
         public async Task UpdateAsync(TEntity entity, bool publishEvent = true)

@@ -9,7 +9,7 @@ using Nop.Core;
 
 namespace Nop.Data.Migrations
 {
-    public enum MigrationProcessType { NoMatter, Installation, Update }
+    public enum MigrationProcessType { NoMatter, Installation }
 
     /// <summary>A FluentMigrator migration whose version is its date ("yyyy/MM/dd HH:mm:ss:fffffff" as ticks).</summary>
     public class NopMigrationAttribute : MigrationAttribute
@@ -17,10 +17,7 @@ namespace Nop.Data.Migrations
         public NopMigrationAttribute(string dateTime, string description, MigrationProcessType processType = MigrationProcessType.NoMatter)
             : base(DateTime.ParseExact(dateTime, "yyyy/MM/dd HH:mm:ss:fffffff", CultureInfo.InvariantCulture).Ticks, description)
         {
-            ProcessType = processType;
         }
-
-        public MigrationProcessType ProcessType { get; }
     }
 
     public interface IMigrationManager

@@ -26,20 +26,16 @@ namespace Nop.Services.Logging
     }
 
     /// <summary>Writes the Log table.</summary>
-    public class DefaultLogger(IRepository<Log> logRepository, IHttpContextAccessor httpContextAccessor) : ILogger
+    public class DefaultLogger(IRepository<Log> logRepository) : ILogger
     {
         private async Task InsertAsync(LogLevel level, string message, Exception exception, Customer customer)
         {
-            var request = httpContextAccessor.HttpContext?.Request;
             await logRepository.InsertAsync(new Log
             {
                 LogLevel = level,
                 ShortMessage = message ?? "",
                 FullMessage = exception?.ToString() ?? "",
-                CustomerId = customer?.Id,
-                IpAddress = httpContextAccessor.HttpContext?.Connection.RemoteIpAddress?.ToString() ?? "",
-                PageUrl = request == null ? "" : $"{request.Scheme}://{request.Host}{request.Path}{request.QueryString}",
-                CreatedOnUtc = DateTime.UtcNow
+                CustomerId = customer?.Id
             });
         }
 
@@ -88,12 +84,11 @@ namespace Nop.Services.Common
             else if (attribute == null)
                 await repository.InsertAsync(new GenericAttribute
                 {
-                    EntityId = entity.Id, KeyGroup = entity.GetType().Name, Key = key, Value = text, StoreId = storeId, CreatedOrUpdatedDateUTC = DateTime.UtcNow
+                    EntityId = entity.Id, KeyGroup = entity.GetType().Name, Key = key, Value = text, StoreId = storeId
                 });
             else
             {
                 attribute.Value = text;
-                attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
                 await repository.UpdateAsync(attribute);
             }
         }

@@ -24,7 +24,6 @@ namespace Nop.Services.Orders
 {
     public class AppliedGiftCard
     {
-        public int GiftCardId { get; set; }
         public decimal AmountCanBeUsed { get; set; }
     }
 
@@ -374,13 +373,11 @@ namespace Nop.Services.Orders
                     PickupInStore = pickupPoint != null,
                     ShippingMethod = pickupPoint?.Name ?? shippingOption?.Name,
                     OrderStatus = OrderStatus.Pending,
-                    ShippingStatus = requiresShipping ? ShippingStatus.NotYetShipped : ShippingStatus.ShippingNotRequired,
                     PaymentStatus = payment.NewPaymentStatus == 0 ? PaymentStatus.Pending : payment.NewPaymentStatus,
                     PaymentMethodSystemName = request.PaymentMethodSystemName,
                     CustomerCurrencyCode = currency?.CurrencyCode,
                     CurrencyRate = currency == null ? 1m : await currencyService.ConvertFromPrimaryStoreCurrencyAsync(1m, currency),
                     CustomerLanguageId = language?.Id ?? 0,
-                    CustomerIp = webHelper.GetCurrentIpAddress(),
                     OrderSubtotalInclTax = subTotals.subTotalWithoutDiscountInclTax,
                     OrderSubtotalExclTax = subTotals.subTotalWithoutDiscountExclTax,
                     OrderShippingInclTax = shipping,
@@ -395,8 +392,6 @@ namespace Nop.Services.Orders
                     CaptureTransactionResult = payment.CaptureTransactionResult,
                     CreatedOnUtc = DateTime.UtcNow
                 };
-                if (order.PaymentStatus == PaymentStatus.Paid)
-                    order.PaidDateUtc = DateTime.UtcNow;
                 await orderRepository.InsertAsync(order);
                 order.CustomOrderNumber = order.Id.ToString();
                 await orderRepository.UpdateAsync(order);
@@ -407,8 +402,8 @@ namespace Nop.Services.Orders
                     var (subTotal, _, _, _) = await shoppingCartService.GetSubTotalAsync(item, true);
                     await orderItemRepository.InsertAsync(new OrderItem
                     {
-                        OrderItemGuid = Guid.NewGuid(), OrderId = order.Id, ProductId = item.ProductId, Quantity = item.Quantity,
-                        UnitPriceInclTax = unitPrice, UnitPriceExclTax = unitPrice, PriceInclTax = subTotal, PriceExclTax = subTotal, AttributesXml = item.AttributesXml
+                        OrderId = order.Id, ProductId = item.ProductId, Quantity = item.Quantity,
+                        UnitPriceInclTax = unitPrice, PriceInclTax = subTotal, PriceExclTax = subTotal
                     });
                 }
                 await AddNoteAsync(order, "Order placed");
@@ -459,7 +454,6 @@ namespace Nop.Services.Orders
             if (!CanMarkOrderAsPaid(order))
                 throw new NopException("You can't mark this order as paid");
             order.PaymentStatus = PaymentStatus.Paid;
-            order.PaidDateUtc = DateTime.UtcNow;
             if (order.OrderStatus == OrderStatus.Pending)
                 order.OrderStatus = OrderStatus.Processing;
             await orderService.UpdateOrderAsync(order);

@@ -37,9 +37,7 @@ namespace Nop.Services.Plugins
     {
         public string SystemName { get; set; }
         public string FriendlyName { get; set; }
-        public string Group { get; set; }
         public string Version { get; set; }
-        public string FileName { get; set; }
         public bool Installed { get; set; }
         public Type PluginType { get; set; }
 
@@ -69,7 +67,7 @@ namespace Nop.Services.Plugins
             }
         }
 
-        /// <summary>Reads plugin.json (SystemName, FriendlyName, Group, Version, FileName); the type is the assembly's IPlugin class.</summary>
+        /// <summary>Reads plugin.json (SystemName, FriendlyName, Version); the type is the assembly's IPlugin class.</summary>
         public PluginDescriptor AddFromFile(string pluginJsonPath, Assembly assembly)
         {
             var json = JObject.Parse(File.ReadAllText(pluginJsonPath));
@@ -77,9 +75,7 @@ namespace Nop.Services.Plugins
             {
                 SystemName = (string)json["SystemName"],
                 FriendlyName = (string)json["FriendlyName"],
-                Group = (string)json["Group"],
                 Version = (string)json["Version"],
-                FileName = (string)json["FileName"],
                 PluginType = EntityMapping.LoadableTypes(assembly).First(t => typeof(IPlugin).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract)
             };
             Add(descriptor);
@@ -152,7 +148,7 @@ namespace Nop.Services.Plugins
 
 namespace Nop.Services.Payments
 {
-    public enum PaymentMethodType { Unknown, Standard, Redirection, Button }
+    public enum PaymentMethodType { Redirection = 2 }
 
     public interface IPaymentMethod : IPlugin
     {
@@ -169,8 +165,6 @@ namespace Nop.Services.Payments
         bool SupportPartiallyRefund { get; }
         bool SupportRefund { get; }
         bool SupportVoid { get; }
-        bool SkipPaymentInfo { get; }
-        PaymentMethodType PaymentMethodType { get; }
     }
 
     public class ProcessPaymentRequest
@@ -275,7 +269,6 @@ namespace Nop.Services.Cms
     {
         Task<IList<string>> GetWidgetZonesAsync();
         Type GetWidgetViewComponent(string widgetZone);
-        bool HideInWidgetList { get; }
     }
 }
 

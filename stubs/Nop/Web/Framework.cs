@@ -114,7 +114,7 @@ namespace Nop.Web.Areas.Admin.Controllers
 
 namespace Nop.Web.Areas.Admin.Models.Common
 {
-    public enum SystemWarningLevel { Pass, Recommendation, CopyrightRemovalKey, Warning, Fail }
+    public enum SystemWarningLevel { CopyrightRemovalKey = 2 }
 
     public class SystemWarningModel
     {
