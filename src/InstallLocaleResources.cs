@@ -31,7 +31,7 @@ public static class InstallLocaleResources
         [BarionDefaults.ResourceKey.ErrorPixelIdBadFormat] = "The Barion Pixel ID is malformed (BP-XXXXXXXXXX-XX).",
         [BarionDefaults.ResourceKey.ErrorPosKeyBadFormat] = "The POS key is malformed: it is a GUID.",
         [BarionDefaults.ResourceKey.ErrorPayeeBadFormat] = "The payee is the e-mail address of the Barion wallet.",
-        [BarionDefaults.ResourceKey.ErrorRedirectionMustSkipPaymentInfo] = "The store skips the payment info step of redirection payment methods: set 'Skip payment info' too.",
+        [BarionDefaults.ResourceKey.ErrorRedirectionMustSkipPaymentInfo] = "Neither the store nor the plug-in skips the payment info step of this redirection payment method: set 'Skip payment info'.",
         [BarionDefaults.ResourceKey.ErrorCurrencyIsNotSupported] = "Barion doesn't support the currency {0}.",
         [BarionDefaults.ResourceKey.ErrorReservationPeriodTooLong] = "The reservation period is longer than the reconciliation window.",
         [BarionDefaults.ResourceKey.ErrorTestCredentialsEmpty] = "The POS key and the payee are required.",

@@ -62,16 +62,19 @@ public class BeforePaymentTests
     }
 
     [Fact]
-    public async Task A_reservation_returns_to_an_authorized_order()
+    public async Task A_reservation_or_a_delayed_capture_returns_to_an_authorized_order()
     {
         await using var host = await TestHost.StartAsync();
-        await host.ConfigureAsync(s => s.PaymentType = BarionPaymentType.Reservation);
-        var shopper = await host.ShopperAsync();
+        foreach (var type in new[] { BarionPaymentType.Reservation, BarionPaymentType.DelayedCapture })
+        {
+            await host.ConfigureAsync(s => s.PaymentType = type);
+            var shopper = await host.ShopperAsync();
 
-        await shopper.PlaceOrderAsync(Shop.EBook);
-        await shopper.AtGatewayAsync(host, await shopper.GoToGatewayAsync());
+            await shopper.PlaceOrderAsync(Shop.EBook);
+            await shopper.AtGatewayAsync(host, await shopper.GoToGatewayAsync());
 
-        Assert.Equal(PaymentStatus.Authorized, (await OrderAsync(host, shopper.OrderId())).PaymentStatus);
+            Assert.Equal(PaymentStatus.Authorized, (await OrderAsync(host, shopper.OrderId())).PaymentStatus);
+        }
     }
 
     [Fact]

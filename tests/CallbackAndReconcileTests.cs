@@ -132,19 +132,22 @@ public class CallbackAndReconcileTests
         var (shopper, paymentId, orderId) = await PaidAtGatewayAsync(host);
         await new Browser(host.Url).PostAsync(Callback, ("paymentId", paymentId));
         await shopper.PostAsync($"{host.BarionUrl}/Pay/Refund", ("Id", paymentId), ("Amount", "500"));
+        await shopper.PostAsync($"{host.BarionUrl}/Pay/Refund", ("Id", paymentId), ("Amount", "200"));
         var transaction = await BeforePaymentTests.TransactionAsync(host, paymentId);
-        async Task<BarionRefund> UnknownAsync(decimal amount, TimeSpan age) => await host.WithAsync(async services =>
+        async Task<BarionRefund> UnknownAsync(decimal amount, TimeSpan age, bool automatic = false) => await host.WithAsync(async services =>
         {
             var refund = new BarionRefund
             {
                 TransactionId = transaction.Id, OrderId = orderId, StoreId = 1, PaymentId = paymentId, ShopTransactionId = transaction.TransactionId,
-                Amount = amount, AmountPrimary = amount, CurrencyCode = "HUF", Status = BarionRefundStatus.Unknown, CreatedOnUtc = DateTime.UtcNow - age
+                Amount = amount, AmountPrimary = amount, CurrencyCode = "HUF",
+                Status = automatic ? BarionRefundStatus.Requested : BarionRefundStatus.Unknown, Automatic = automatic, CreatedOnUtc = DateTime.UtcNow - age
             };
             await services.GetRequiredService<IBarionTransactionService>().InsertRefundAsync(refund);
             return refund;
         });
         var made = await UnknownAsync(500, TimeSpan.FromMinutes(10));
         var lost = await UnknownAsync(300, TimeSpan.FromHours(BarionDefaults.UnknownRefundMaxAgeHours + 1));
+        var automatic = await UnknownAsync(200, TimeSpan.FromMinutes(10), automatic: true);
 
         await RunTaskAsync(host);
 
@@ -154,6 +157,7 @@ public class CallbackAndReconcileTests
         var (order, notes) = await OrderAsync(host, orderId);
         Assert.Equal((PaymentStatus.PartiallyRefunded, 500m), (order.PaymentStatus, order.RefundedAmount));
         Assert.Contains(notes, n => n.Note.Contains("timed out"));
+        Assert.Contains(notes, n => n.Note.StartsWith($"Refund #{automatic.Id} ") && n.Note.Contains("completed (200 HUF)"));
     }
 
     [Fact]

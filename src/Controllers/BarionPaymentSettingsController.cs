@@ -200,7 +200,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             else if (!BarionTextHelper.IsPixelId(settings.PixelId))
                 Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorPixelIdBadFormat));
             //DeliveryInfo should be skipped for Redirection
-            if (!settings.SkipPaymentInfo && paymentSettings.SkipPaymentInfoStepForRedirectionPaymentMethods)
+            if (settings.CreateOrderMode != CreateOrderMode.AfterPayment && !settings.SkipPaymentInfo && !paymentSettings.SkipPaymentInfoStepForRedirectionPaymentMethods)
                 Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorRedirectionMustSkipPaymentInfo));
 
             //Currency

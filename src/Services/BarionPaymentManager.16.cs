@@ -67,7 +67,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                     await _barionTransactionService.UpdateTransactionAsync(transaction);
                     if (order != null)
                     {
-                        await SaveOrderNoteAsync(order, $"Visszat\u00e9r\u00edt\u00e9s: {BarionMoney.Format(missing, transaction.CurrencyCode)} €. Barion időpont: {FormatBarionTime(transaction)}", false, false);
+                        await SaveOrderNoteAsync(order, $"Visszat\u00e9r\u00edt\u00e9s: {BarionMoney.Format(missing, transaction.CurrencyCode)}. Barion időpont: {FormatBarionTime(transaction)}", false, false);
                     }
                 }
             }

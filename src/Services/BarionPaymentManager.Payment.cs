@@ -46,7 +46,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
         }
         public virtual async Task CompleteRefundAsync(MelveVo.Plugin.Payments.BarionPayment.Domain.BarionRefund refund,string how)
         {
-            bool bl3 = refund.Status == BarionRefundStatus.Requested;
+            bool bl3 = refund.Status == BarionRefundStatus.Completed;
             refund.Status = BarionRefundStatus.Completed;
             refund.Message = "Refund recei"+"ved "+"via"+" "+how+".";
             await this._barionTransactionService.UpdateRefundAsync(refund);
