@@ -92,6 +92,7 @@ public static class InstallLocaleResources
         ["Barion.Warning.CartTotalUnavailable"] = "The cart total can't be calculated.",
         ["Barion.Warning.OrderSessionUnavailable"] = "The order could not be placed.",
         ["Barion.Warning.PlaceOrderFailed"] = "The order could not be placed: {0}",
+        ["Barion.Warning.CustomerNotFound"] = "Customer {0} was not found.",
     };
 
     public static async Task UpdateAsync()

@@ -84,7 +84,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         var customer = await _customerService.GetCustomerByIdAsync(transaction.CustomerId);
         if (customer == null || customer.Deleted)
         {
-            warnings.Add(string.Format(await GetResourceAsync(""), transaction.CustomerId));
+            warnings.Add(string.Format(await GetResourceAsync("Barion.Warning.CustomerNotFound"), transaction.CustomerId));
             return (null, warnings, false);
         }
 
