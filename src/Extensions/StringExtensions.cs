@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Html;
 
-namespace MelveVo.Plugin.Payments.BarionPayment.Extentions
+namespace MelveVo.Plugin.Payments.BarionPayment.Extensions
 {
     public static class StringExtensions
     {
