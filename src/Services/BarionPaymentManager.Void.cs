@@ -91,59 +91,59 @@ public partial class BarionPaymentManager : IBarionPaymentManager
 
 	public virtual async Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest)
 	{
-		VoidPaymentResult voidPaymentResult = new VoidPaymentResult();
+		VoidPaymentResult result = new VoidPaymentResult();
 		Order order = voidPaymentRequest.Order;
 		BarionPaymentSettings settings = await LoadSettingsAsync(order.StoreId);
 		if (!HasCredentials(settings))
 		{
-			voidPaymentResult.AddError(global::_003Ca_003Ebro._0024412(85705));
-			return voidPaymentResult;
+			result.AddError(global::_003Ca_003Ebro._0024412(85705));
+			return result;
 		}
 		try
 		{
-			var (barionTransaction, paymentId, transactionId) = await ResolveCompletionContextAsync(order);
+			var (transaction, paymentId, transactionId) = await ResolveCompletionContextAsync(order);
 			if (string.IsNullOrWhiteSpace(paymentId))
 			{
-				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024413(16987));
-				return voidPaymentResult;
+				result.AddError(global::_003Ca_003Ebro._0024413(16987));
+				return result;
 			}
-			BarionCredentials barionCredentials = ((barionTransaction != null) ? GetBarionCredentials(settings, barionTransaction) : GetCredentials(settings));
+			BarionCredentials credentials = transaction != null ? GetBarionCredentials(settings, transaction) : GetCredentials(settings);
 
-			using Helpers.BarionOrderLock.Handle orderLock = await Helpers.BarionOrderLock.LockAsync(order.OrderGuid, BarionDefaults.OrderLockWaitMs);
+			using BarionOrderLock.Handle orderLock = await BarionOrderLock.LockAsync(order.OrderGuid, BarionDefaults.OrderLockWaitMs);
 
 			if (!orderLock.Entered)
 			{
-				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024411(87657));
-				return voidPaymentResult;
+				result.AddError(global::_003Ca_003Ebro._0024411(87657));
+				return result;
 			}
-			BarionPaymentData current = await GetPaymentDataAsync(barionCredentials, paymentId, barionTransaction, transactionId);
+			BarionPaymentData current = await GetPaymentDataAsync(credentials, paymentId, transaction, transactionId);
 			if (current == null)
 			{
-				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024414(84709) + paymentId + global::_003Ca_003Ebro._0024412(87198));
-				return voidPaymentResult;
+				result.AddError(global::_003Ca_003Ebro._0024414(84709) + paymentId + global::_003Ca_003Ebro._0024412(87198));
+				return result;
 			}
 			if (current.IsCancelled)
 			{
-				await HandlePaymentCanceledAsync(barionTransaction, current);
-				voidPaymentResult.NewPaymentStatus = PaymentStatus.Voided;
+				await HandlePaymentCanceledAsync(transaction, current);
+				result.NewPaymentStatus = PaymentStatus.Voided;
 				await SaveOrderNoteAsync(order, global::_003Ca_003Ebro._0024415(16973) + paymentId + global::_003Ca_003Ebro._0024412(87251) + current.PaymentStatus + global::_003Ca_003Ebro._0024413(16991), false, false);
-				return voidPaymentResult;
+				return result;
 			}
 			if (!current.IsAuthorized)
 			{
-				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024414(84747) + DescribeStatus(current) + global::_003Ca_003Ebro._0024414(84749));
-				return voidPaymentResult;
+				result.AddError(global::_003Ca_003Ebro._0024414(84747) + DescribeStatus(current) + global::_003Ca_003Ebro._0024414(84749));
+				return result;
 			}
-			string text = global::_003Ca_003Ebro._0024414(84735) + ((barionTransaction?.Id.ToString()) ?? (global::_003Ca_003Ebro._0024415(16955) + order.Id));
-			bool flag = IsDelayedCapture(barionTransaction, current);
-			BarionFinishResponse barionFinishResponse;
-			if (flag)
+			string requestId = global::_003Ca_003Ebro._0024414(84735) + (transaction?.Id.ToString() ?? global::_003Ca_003Ebro._0024415(16955) + order.Id);
+			bool delayed = IsDelayedCapture(transaction, current);
+			BarionFinishResponse response;
+			if (delayed)
 			{
-				barionFinishResponse = await _barionApiClient.CancelAuthorizationAsync(barionCredentials, new BarionCancelAuthorizationRequest
+				response = await _barionApiClient.CancelAuthorizationAsync(credentials, new BarionCancelAuthorizationRequest
 				{
-					POSKey = barionCredentials.PosKey,
+					POSKey = credentials.PosKey,
 					PaymentId = paymentId
-				}, text);
+				}, requestId);
 			}
 			else
 			{
@@ -153,77 +153,77 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 }
                 if (string.IsNullOrWhiteSpace(transactionId))
 				{
-					voidPaymentResult.AddError(global::_003Ca_003Ebro._0024414(84877) + paymentId + global::_003Ca_003Ebro._0024412(86376));
-					return voidPaymentResult;
+					result.AddError(global::_003Ca_003Ebro._0024414(84877) + paymentId + global::_003Ca_003Ebro._0024412(86376));
+					return result;
 				}
-				BarionFinishRequest barionFinishRequest = new BarionFinishRequest
+				BarionFinishRequest request = new BarionFinishRequest
 				{
-					POSKey = barionCredentials.PosKey,
+					POSKey = credentials.PosKey,
 					PaymentId = paymentId
 				};
-				barionFinishRequest.Transactions.Add(new BarionTransactionToFinish
+				request.Transactions.Add(new BarionTransactionToFinish
 				{
 					TransactionId = transactionId,
 					Total = decimal.Zero,
 					Comment = BarionTextHelper.Truncate(global::_003Ca_003Ebro._0024412(85531) + order.CustomOrderNumber + global::_003Ca_003Ebro._0024411(87198), BarionDefaults.CommentMaxLength)
 				});
-				barionFinishResponse = await _barionApiClient.FinishReservationAsync(barionCredentials, barionFinishRequest, text);
+				response = await _barionApiClient.FinishReservationAsync(credentials, request, requestId);
 			}
-			if (barionFinishResponse.IsSuccessful == false)
+			if (response.IsSuccessful == false)
 			{
-				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024411(87354) + barionFinishResponse.Status + global::_003Ca_003Ebro._0024412(88075));
-				return voidPaymentResult;
+				result.AddError(global::_003Ca_003Ebro._0024411(87354) + response.Status + global::_003Ca_003Ebro._0024412(88075));
+				return result;
 			}
 			BarionPaymentData voided = current;
 			bool done = false;
 			try
 			{
-				BarionPaymentData barionPaymentData = await GetPaymentDataAsync(barionCredentials, paymentId, barionTransaction, transactionId);
-				if (barionPaymentData != null)
+				BarionPaymentData stateAfter = await GetPaymentDataAsync(credentials, paymentId, transaction, transactionId);
+				if (stateAfter != null)
 				{
-					voided = barionPaymentData;
-					done = (barionPaymentData.IsCancelled || (BarionStatus.Is(barionPaymentData.PaymentStatus, global::_003Ca_003Ebro._0024411(87536)) && barionPaymentData.Total.GetValueOrDefault() == decimal.Zero));
+					voided = stateAfter;
+					done = stateAfter.IsCancelled || (BarionStatus.Is(stateAfter.PaymentStatus, global::_003Ca_003Ebro._0024411(87536)) && stateAfter.Total.GetValueOrDefault() == decimal.Zero);
 				}
 				else
 				{
-					done = IsFinishAccepted(barionFinishResponse);
+					done = IsFinishAccepted(response);
 				}
 			}
 			catch (BarionException ex)
 			{
 				await LogMessageAsync(global::_003Ca_003Ebro._0024415(16901) + order.Id + global::_003Ca_003Ebro._0024415(16923) + ex.Message + global::_003Ca_003Ebro._0024411(87198));
-				done = IsFinishAccepted(barionFinishResponse);
+				done = IsFinishAccepted(response);
 			}
 			if (!done)
 			{
-				voidPaymentResult.AddError(global::_003Ca_003Ebro._0024412(85372) + (barionFinishResponse.Status ?? voided.PaymentStatus) + global::_003Ca_003Ebro._0024412(88075));
-				return voidPaymentResult;
+				result.AddError(global::_003Ca_003Ebro._0024412(85372) + (response.Status ?? voided.PaymentStatus) + global::_003Ca_003Ebro._0024412(88075));
+				return result;
 			}
-			await HandlePaymentCanceledAsync(barionTransaction, voided);
-			voidPaymentResult.NewPaymentStatus = PaymentStatus.Voided;
-			string text2 = ((barionTransaction == null) ? (current.ShopTotal.HasValue ? BarionMoney.Format(current.ShopTotal.Value, current.ShopCurrency) : string.Empty) : BarionMoney.Format(barionTransaction.Amount, barionTransaction.CurrencyCode));
-			await SaveOrderNoteAsync(order, global::_003Ca_003Ebro._0024415(16973) + paymentId + global::_003Ca_003Ebro._0024414(84754) + (flag ? global::_003Ca_003Ebro._0024413(17070) : global::_003Ca_003Ebro._0024415(16978)) + global::_003Ca_003Ebro._0024414(84879) + text2 + global::_003Ca_003Ebro._0024415(16999), false, false);
+			await HandlePaymentCanceledAsync(transaction, voided);
+			result.NewPaymentStatus = PaymentStatus.Voided;
+			string amount = transaction == null ? (current.ShopTotal.HasValue ? BarionMoney.Format(current.ShopTotal.Value, current.ShopCurrency) : string.Empty) : BarionMoney.Format(transaction.Amount, transaction.CurrencyCode);
+			await SaveOrderNoteAsync(order, global::_003Ca_003Ebro._0024415(16973) + paymentId + global::_003Ca_003Ebro._0024414(84754) + (delayed ? global::_003Ca_003Ebro._0024413(17070) : global::_003Ca_003Ebro._0024415(16978)) + global::_003Ca_003Ebro._0024414(84879) + amount + global::_003Ca_003Ebro._0024415(16999), false, false);
 			if (_showDebugInfo)
 			{
-				await LogMessageAsync(global::_003Ca_003Ebro._0024415(16901) + order.Id + global::_003Ca_003Ebro._0024414(84536) + paymentId + global::_003Ca_003Ebro._0024412(85084) + flag + global::_003Ca_003Ebro._0024411(86935) + barionFinishResponse.Status + global::_003Ca_003Ebro._0024413(16938) + voided.PaymentStatus);
+				await LogMessageAsync(global::_003Ca_003Ebro._0024415(16901) + order.Id + global::_003Ca_003Ebro._0024414(84536) + paymentId + global::_003Ca_003Ebro._0024412(85084) + delayed + global::_003Ca_003Ebro._0024411(86935) + response.Status + global::_003Ca_003Ebro._0024413(16938) + voided.PaymentStatus);
 			}
 		}
-		catch (BarionException ex2)
+		catch (BarionException ex)
 		{
 			if (_showDebugInfo)
 			{
-				await LogMessageAsync(global::_003Ca_003Ebro._0024414(84537) + order.Id + global::_003Ca_003Ebro._0024414(84648) + ex2.Status + global::_003Ca_003Ebro._0024415(16916) + ex2.ErrorCode + global::_003Ca_003Ebro._0024415(16916) + ex2.Message);
+				await LogMessageAsync(global::_003Ca_003Ebro._0024414(84537) + order.Id + global::_003Ca_003Ebro._0024414(84648) + ex.Status + global::_003Ca_003Ebro._0024415(16916) + ex.ErrorCode + global::_003Ca_003Ebro._0024415(16916) + ex.Message);
 			}
-			voidPaymentResult.AddError(global::_003Ca_003Ebro._0024414(84621) + ex2.Message);
+			result.AddError(global::_003Ca_003Ebro._0024414(84621) + ex.Message);
 		}
-		catch (Exception ex3)
+		catch (Exception ex)
 		{
 			if (_showDebugInfo)
 			{
-				await LogMessageAsync(global::_003Ca_003Ebro._0024414(84537) + order.Id + global::_003Ca_003Ebro._0024413(16579) + ex3.Message);
+				await LogMessageAsync(global::_003Ca_003Ebro._0024414(84537) + order.Id + global::_003Ca_003Ebro._0024413(16579) + ex.Message);
 			}
-			voidPaymentResult.AddError((ex3.InnerException != null) ? ex3.InnerException.Message : ex3.Message);
+			result.AddError((ex.InnerException != null) ? ex.InnerException.Message : ex.Message);
 		}
-		return voidPaymentResult;
+		return result;
 	}
 }
