@@ -96,11 +96,11 @@ public class BarionPaymentData
     public static DateTime? ParseDate(string value)
     {
         return string.IsNullOrWhiteSpace(value)
-            ? (DateTime?)null
+            ? null
             : (DateTimeOffset.TryParse(value.Trim(), System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset dat)
-                ? dat.UtcDateTime
-                : (DateTime?)null);
+                System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset date)
+                ? date.UtcDateTime
+                : null);
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ public class BarionPaymentData
                 parts.Add("****" + last);
             }
         }
-        return (!parts.Any()) ? null : BarionTextHelper.Truncate(string.Join(" ", parts), 100);
+        return !parts.Any() ? null : BarionTextHelper.Truncate(string.Join(" ", parts), 100);
     }
 
     /// <summary>
@@ -144,35 +144,34 @@ public class BarionPaymentData
         {
             return null;
         }
-        List<BarionTransactionDetail> list = (state.Transactions ?? new List<BarionTransactionDetail>())
+        List<BarionTransactionDetail> transactions = (state.Transactions ?? new List<BarionTransactionDetail>())
             .Where(delegate (BarionTransactionDetail t) { return t != null; })
             .ToList();
-        List<BarionTransactionDetail> list2 = list.Where(
+        List<BarionTransactionDetail> paymentTransactions = transactions.Where(
             delegate (BarionTransactionDetail t) { return !BarionStatus.IsRefundType(t.TransactionType); })
             .ToList();
-        BarionTransactionDetail barionTransactionDetail = ((stamp != null && stamp.Trim().Length > 0)
-            ? list2.FirstOrDefault(delegate (BarionTransactionDetail t)
+        BarionTransactionDetail shopTransaction = stamp != null && stamp.Trim().Length > 0
+            ? paymentTransactions.FirstOrDefault(delegate (BarionTransactionDetail t)
             {
                 return string.Equals(t.POSTransactionId?.Trim(), stamp.Trim(), StringComparison.Ordinal);
             })
-            : null);
-        if (barionTransactionDetail == null)
+            : null;
+        if (shopTransaction == null)
         {
-            barionTransactionDetail = ((transactionId != null && transactionId.Trim().Length > 0)
-                ? list2.FirstOrDefault(delegate (BarionTransactionDetail t)
+            shopTransaction = transactionId != null && transactionId.Trim().Length > 0
+                ? paymentTransactions.FirstOrDefault(delegate (BarionTransactionDetail t)
                 {
                     return BarionTextHelper.SameGuid(t.TransactionId, transactionId);
                 })
-                : null);
-            if (barionTransactionDetail == null)
+                : null;
+            if (shopTransaction == null)
             {
-                barionTransactionDetail = list2.FirstOrDefault();
+                shopTransaction = paymentTransactions.FirstOrDefault();
             }
         }
-        BarionTransactionDetail barionTransactionDetail2 = barionTransactionDetail;
-        BarionPaymentData barionPaymentData = new BarionPaymentData
+        BarionPaymentData data = new BarionPaymentData
         {
-            PaymentId = (BarionTextHelper.NormalizeGuid(state.PaymentId) ?? state.PaymentId?.Trim()),
+            PaymentId = BarionTextHelper.NormalizeGuid(state.PaymentId) ?? state.PaymentId?.Trim(),
             PaymentRequestId = state.PaymentRequestId?.Trim(),
             PaymentStatus = state.Status?.Trim(),
             PaymentType = state.PaymentType?.Trim(),
@@ -186,31 +185,28 @@ public class BarionPaymentData
             FundingText = DescribeFunding(state.FundingSource, state.FundingInformation),
             Origin = origin,
             ShopOrderNumber = state.OrderNumber?.Trim(),
-            ShopTransactionId = BarionTextHelper.NormalizeGuid(barionTransactionDetail2?.TransactionId),
-            ShopTransactionStatus = barionTransactionDetail2?.Status?.Trim(),
-            ShopTotal = barionTransactionDetail2?.Total,
-            ShopCurrency = (barionTransactionDetail2?.Currency ?? state.Currency)?.Trim().ToUpperInvariant()
+            ShopTransactionId = BarionTextHelper.NormalizeGuid(shopTransaction?.TransactionId),
+            ShopTransactionStatus = shopTransaction?.Status?.Trim(),
+            ShopTotal = shopTransaction?.Total,
+            ShopCurrency = (shopTransaction?.Currency ?? state.Currency)?.Trim().ToUpperInvariant()
         };
-        BarionPaymentData barionPaymentData2 = barionPaymentData;
-        if (barionPaymentData2.ShopTransactionId != null)
+        if (data.ShopTransactionId != null)
         {
-            foreach (BarionTransactionDetail item in from t in list
-                                                     where BarionStatus.IsRefundType(t.TransactionType) && BarionTextHelper.SameGuid(t.RelatedId, barionPaymentData2.ShopTransactionId)
+            foreach (BarionTransactionDetail item in from t in transactions
+                                                     where BarionStatus.IsRefundType(t.TransactionType) && BarionTextHelper.SameGuid(t.RelatedId, data.ShopTransactionId)
                                                      select t)
             {
-                IList<BarionRefundData> refunds = barionPaymentData2.Refunds;
-                decimal? total = item.Total;
-                refunds.Add(new BarionRefundData
+                data.Refunds.Add(new BarionRefundData
                 {
                     TransactionId = BarionTextHelper.NormalizeGuid(item.TransactionId),
-                    Total = Math.Abs(total ?? 0m),
+                    Total = Math.Abs(item.Total ?? 0m),
                     Status = item.Status?.Trim(),
                     TransactionType = item.TransactionType?.Trim(),
                     TransactionTimeUtc = ParseDate(item.TransactionTime)
                 });
             }
         }
-        return barionPaymentData2;
+        return data;
     }
 
     /// <summary>
@@ -240,8 +236,8 @@ public class BarionPaymentData
         {
             return false;
         }
-        string text = ((!string.IsNullOrWhiteSpace(ShopCurrency)) ? ShopCurrency : Currency);
-        if (!(string.IsNullOrWhiteSpace(text) || string.Equals(text.Trim(), (currencyCode ?? "").Trim(), StringComparison.OrdinalIgnoreCase)))
+        string currency = !string.IsNullOrWhiteSpace(ShopCurrency) ? ShopCurrency : Currency;
+        if (!(string.IsNullOrWhiteSpace(currency) || string.Equals(currency.Trim(), (currencyCode ?? "").Trim(), StringComparison.OrdinalIgnoreCase)))
         {
             return false;
         }
