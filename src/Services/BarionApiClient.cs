@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services;
 /// </summary>
 public class BarionApiClient : IBarionApiClient
 {
-    static long _v2DisabledUntilUtcTicks;
+    static long _statePathSkippedUntilUtcTicks;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly bool _showDebugInfo;
     private static readonly JsonSerializerSettings _jsonSettings = new()
@@ -261,10 +261,10 @@ public class BarionApiClient : IBarionApiClient
 
     private async Task<BarionPaymentState> GetPaymentStateByUrlAsync(BarionCredentials credentials, string url, bool quick)
     {
-        var noMoreRetry = !quick;
+        var retry = !quick;
 
         var result = await SendAsync(HttpMethod.Get, url, null, credentials,
-            retryIdempotent: noMoreRetry, timeoutSeconds: BarionDefaults.StateTimeoutSeconds, allowRateLimitWait: noMoreRetry, null);
+            retryIdempotent: retry, timeoutSeconds: BarionDefaults.StateTimeoutSeconds, allowRateLimitWait: retry, null);
         return DeserializeBody<BarionPaymentState>(result)
             ?? throw new BarionException(result.Status, "Barion API PaymentState válasz nem deszerializálható.",
                 null, null, null, null, result.Body, false, null);
@@ -395,7 +395,7 @@ public class BarionApiClient : IBarionApiClient
         try
         {
             var currentUtc = DateTime.UtcNow;
-            if (currentUtc.Ticks >= Interlocked.Read(ref _v2DisabledUntilUtcTicks))
+            if (currentUtc.Ticks >= Interlocked.Read(ref _statePathSkippedUntilUtcTicks))
             {
                 try
                 {
@@ -403,7 +403,7 @@ public class BarionApiClient : IBarionApiClient
                 }
                 catch (BarionException ex) when (ex.IsRouteNotFound)
                 {
-                    Interlocked.Exchange(ref _v2DisabledUntilUtcTicks, DateTime.UtcNow.AddMinutes(BarionDefaults.V2FallbackMinutes).Ticks);
+                    Interlocked.Exchange(ref _statePathSkippedUntilUtcTicks, DateTime.UtcNow.AddMinutes(BarionDefaults.V2FallbackMinutes).Ticks);
                     await LogMessageAsync(
                         $"Barion API v3/payment/GetPaymentState ({credentials.ApiBaseUrl}) - útvonal nem létezik ({ex.Message}); v2/payment állapotúra válok {BarionDefaults.V2FallbackMinutes} percre.");
                 }

@@ -24,7 +24,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     /// <param name="data">Stored payment data of the transaction.</param>
     /// <param name="reason">Reason that will be passed to Barion.</param>
     /// <returns><c>true</c> when the refund succeeded; otherwise, <c>false</c>.</returns>
-    public virtual async Task<bool> RefundSandboxPaymentAsync(BarionTransaction transaction, BarionPaymentData data, string reason)
+    public virtual async Task<bool> RefundUnusedPaymentAsync(BarionTransaction transaction, BarionPaymentData data, string reason)
     {
         if (string.IsNullOrWhiteSpace(transaction.PaymentId))
             return false;

@@ -45,18 +45,14 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     /// </summary>
     /// <param name="order">nopCommerce order.</param>
     /// <returns>Loaded transaction, Barion PaymentId and shop TransactionId.</returns>
-    private async Task<(BarionTransaction transaction, string paymentId, string transactionId)> GetOrCreateTransactionAsync(Order order)
+    private async Task<(BarionTransaction transaction, string paymentId, string transactionId)> GetOrderTransactionAsync(Order order)
     {
         using var handle = await BarionOrderLock.LockAsync(order.OrderGuid, BarionDefaults.OrderLockWaitMs);
 
         var transaction = (await _barionTransactionService.GetTransactionsByOrderIdAsync(order.Id)).FirstOrDefault();
         if (transaction != null && !string.IsNullOrWhiteSpace(transaction.PaymentId))
         {
-            var transactionId = string.IsNullOrWhiteSpace(transaction.TransactionId)
-                ? transaction.TransactionId
-                : transaction.TransactionId;
-
-            return (transaction, transaction.PaymentId, transactionId);
+            return (transaction, transaction.PaymentId, transaction.TransactionId);
         }
 
         throw new InvalidOperationException("Barion transaction not found on the order (Payment/Start was not called yet).");

@@ -169,7 +169,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             Currency = currency,
             CurrencyCode = currencyCode,
             Rate = rate,
-            Fingerprint = await CartFingerprintOf(customer, store.Id, cart, orderTotal.Value, currencyCode),
+            Fingerprint = await ComputeCartFingerprintAsync(customer, store.Id, cart, orderTotal.Value, currencyCode),
             LanguageId = language?.Id ?? 0,
             CurrencyId = workingCurrency?.Id ?? 0,
             Locale = BarionLocaleHelper.ToLocale(language?.LanguageCulture)

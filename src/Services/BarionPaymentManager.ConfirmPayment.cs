@@ -226,7 +226,7 @@ public partial class BarionPaymentManager
                 var refunded = false;
 
                 if (settings.AutoRefundUnusedPayments)
-                    refunded = await RefundSandboxPaymentAsync(transaction, data, "Order could not be created.");
+                    refunded = await RefundUnusedPaymentAsync(transaction, data, "Order could not be created.");
 
                 report.AppendLine(refunded ? "The payment was refunded." : "The payment was not refunded.");
 
@@ -298,7 +298,7 @@ public partial class BarionPaymentManager
             transaction.Note = note;
             await _barionTransactionService.UpdateTransactionAsync(transaction);
 
-            var refunded = settings.AutoRefundUnusedPayments && await RefundSandboxPaymentAsync(transaction, data, note);
+            var refunded = settings.AutoRefundUnusedPayments && await RefundUnusedPaymentAsync(transaction, data, note);
 
             await SaveOrderNoteAsync(order2, $"Barion duplicate payment {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {DescribeStatus(data)}. {(refunded ? "The payment was refunded." : "The payment was not refunded.")}", true, false);
 

@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services;
 
 public partial class BarionPaymentManager : IBarionPaymentManager
 {
-    private async Task<string> CartFingerprintOf(
+    private async Task<string> ComputeCartFingerprintAsync(
         Nop.Core.Domain.Customers.Customer customer,
         int storeId,
         IList<ShoppingCartItem> cart,

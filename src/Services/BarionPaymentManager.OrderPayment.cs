@@ -72,7 +72,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
                 OrderGuid = order.OrderGuid,
                 OrderId = order.Id,
                 Mode = CreateOrderMode.BeforePayment,
-                Stamp = NewGuidTransactionId(order.OrderGuid),
+                Stamp = NewStamp(order.OrderGuid),
                 OrderNumber = BarionTextHelper.Truncate(order.CustomOrderNumber, BarionDefaults.OrderNumberMaxLength) ?? order.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Amount = amount,
                 CurrencyCode = currencyCode,
@@ -143,8 +143,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Services
 
             var response = await SendStartRequestAsync(settings, transaction, request);
 
-            var ord = await _orderService.GetOrderByIdAsync(order.Id);
-            order = ord;
+            order = await _orderService.GetOrderByIdAsync(order.Id);
 
             // Save the most important identifiers on the order (useful after refresh/restart)
             order.AuthorizationTransactionId = transaction.PaymentId;

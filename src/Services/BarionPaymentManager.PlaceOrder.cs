@@ -33,7 +33,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             return null;
         }
 
-        var currentFingerprint = await CartFingerprintOf(customer, store.Id, cart, cartTotal.Value, transaction.CurrencyCode);
+        var currentFingerprint = await ComputeCartFingerprintAsync(customer, store.Id, cart, cartTotal.Value, transaction.CurrencyCode);
         var cartChanged = !string.Equals(currentFingerprint, transaction.CartFingerprint, StringComparison.Ordinal);
 
         var request = new ProcessPaymentRequest

@@ -142,7 +142,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         return (amount, currencyCode, rate);
     }
 
-    private static string NewGuidTransactionId(Guid orderGuid)
+    private static string NewStamp(Guid orderGuid)
     {
         return (orderGuid.ToString("D") + "-" + Guid.NewGuid().ToString("D")).Substring(0, 41);
     }
@@ -152,7 +152,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         return orderGuid.ToString("N")[..8].ToUpperInvariant();
     }
 
-    private static string MapFundingSource(BarionPaymentType paymentType) => paymentType switch
+    private static string MapPaymentType(BarionPaymentType paymentType) => paymentType switch
     {
         BarionPaymentType.Reservation => "Reservation",
         BarionPaymentType.DelayedCapture => "DelayedCapture",

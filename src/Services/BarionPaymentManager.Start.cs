@@ -69,7 +69,7 @@ public partial class BarionPaymentManager
             CustomerId = customer.Id,
             OrderGuid = quote.OrderGuid,
             Mode = CreateOrderMode.AfterPayment,
-            Stamp = NewGuidTransactionId(quote.OrderGuid),
+            Stamp = NewStamp(quote.OrderGuid),
             OrderNumber = ReferenceId(quote.OrderGuid),
             Amount = quote.Amount,
             CurrencyCode = quote.CurrencyCode,

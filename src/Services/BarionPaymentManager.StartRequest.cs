@@ -51,7 +51,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
         var request = new BarionStartRequest
         {
             POSKey = credentials.PosKey,
-            PaymentType = MapFundingSource(paymentType),
+            PaymentType = MapPaymentType(paymentType),
             PaymentWindow = BarionTimeSpanHelper.FromMinutes(BarionTimeSpanHelper.Clamp(settings.PaymentWindowMinutes, 1, BarionDefaults.PaymentWindowMaxMinutes)),
             DelayedCapturePeriod = paymentType == BarionPaymentType.DelayedCapture ? BarionTimeSpanHelper.FromDays(BarionTimeSpanHelper.Clamp(settings.DelayedCapturePeriodDays, 1, BarionDefaults.DelayedCaptureMaxDays)) : null,
             ReservationPeriod = paymentType == BarionPaymentType.Reservation ? BarionTimeSpanHelper.FromDays(BarionTimeSpanHelper.Clamp(settings.ReservationPeriodDays, 1, BarionDefaults.ReservationMaxDays)) : null,
