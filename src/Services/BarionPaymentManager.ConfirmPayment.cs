@@ -136,7 +136,7 @@ public partial class BarionPaymentManager
 
             await _barionTransactionService.UpdateTransactionAsync(transaction);
 
-            if (order is not null & changed)
+            if (order is not null && changed)
             {
                 if (status == BarionTransactionStatus.Authorized)
                 {
@@ -184,17 +184,17 @@ public partial class BarionPaymentManager
             return BarionConfirmResult.Final(transaction.Note, existingOrder);
         }
 
-        var order2 = await ResolveOrderAsync(transaction);
+        var transactionOrder = await ResolveOrderAsync(transaction);
 
-        if (order2 is null && transaction.Mode == CreateOrderMode.BeforePayment)
+        if (transactionOrder is null && transaction.Mode == CreateOrderMode.BeforePayment)
         {
-            order2 = await GetNopCommerceOrderAsync(transaction.OrderGuid);
+            transactionOrder = await GetNopCommerceOrderAsync(transaction.OrderGuid);
 
-            if (order2 is null)
+            if (transactionOrder is null)
                 throw new NoFoundOrderException($"Barion {GetPaymentReference(transaction)}: no order found with order guid {transaction.OrderGuid}.");
         }
 
-        if (order2 is null)
+        if (transactionOrder is null)
         {
             // A payment that already has a refund must not get a new order.
             var refunds = await _barionTransactionService.GetRefundsByTransactionIdAsync(transaction.Id);
@@ -230,8 +230,8 @@ public partial class BarionPaymentManager
 
                 report.AppendLine(refunded ? "The payment was refunded." : "The payment was not refunded.");
 
-                if (transaction.OrderAttempts <= 1 | refunded)
-                    await _logger.ErrorAsync(string.Concat("Barion order creation failed. ", report?.ToString()));
+                if (transaction.OrderAttempts <= 1 || refunded)
+                    await _logger.ErrorAsync(string.Concat("Barion order creation failed. ", report.ToString()));
                 else
                     await _logger.WarningAsync(report.ToString());
 
@@ -240,53 +240,53 @@ public partial class BarionPaymentManager
                 return BarionConfirmResult.Failed(warnings, refunded);
             }
 
-            order2 = createdOrder;
+            transactionOrder = createdOrder;
 
-            transaction.OrderId = order2.Id;
+            transaction.OrderId = transactionOrder.Id;
             await _barionTransactionService.UpdateTransactionAsync(transaction);
         }
 
-        order2 = await _orderService.GetOrderByIdAsync(order2.Id);
+        transactionOrder = await _orderService.GetOrderByIdAsync(transactionOrder.Id);
 
-        if (!string.Equals(order2.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(transactionOrder.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase))
         {
-            var note = $"Barion {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)} was paid, but order #{order2.Id} uses the payment method {order2.PaymentMethodSystemName}.";
+            var note = $"Barion {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)} was paid, but order #{transactionOrder.Id} uses the payment method {transactionOrder.PaymentMethodSystemName}.";
 
             await _logger.WarningAsync(string.Concat("Barion.ConfirmPayment: ", note));
 
             transaction.Status = BarionTransactionStatus.Duplicate;
             ApplyPaymentData(transaction, data);
             transaction.Note = note;
-            transaction.OrderId = order2.Id;
+            transaction.OrderId = transactionOrder.Id;
             await _barionTransactionService.UpdateTransactionAsync(transaction);
-            await SaveOrderNoteAsync(order2, note, false, false);
+            await SaveOrderNoteAsync(transactionOrder, note, false, false);
 
-            return BarionConfirmResult.Final(note, order2);
+            return BarionConfirmResult.Final(note, transactionOrder);
         }
 
         var transactionsByGuid = await _barionTransactionService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid);
-        var transactionsByOrder = await _barionTransactionService.GetTransactionsByOrderIdAsync(order2.Id);
+        var transactionsByOrder = await _barionTransactionService.GetTransactionsByOrderIdAsync(transactionOrder.Id);
 
         var paidByOther = transactionsByGuid.Concat(transactionsByOrder)
             .Any(other => other.Id != transaction.Id
                 && (other.Status == BarionTransactionStatus.Paid || other.Status == BarionTransactionStatus.Authorized));
 
-        var orderAlreadyPaid = order2.PaymentStatus == PaymentStatus.Paid
-            || order2.PaymentStatus == PaymentStatus.PartiallyRefunded
-            || order2.PaymentStatus == PaymentStatus.Refunded;
+        var orderAlreadyPaid = transactionOrder.PaymentStatus == PaymentStatus.Paid
+            || transactionOrder.PaymentStatus == PaymentStatus.PartiallyRefunded
+            || transactionOrder.PaymentStatus == PaymentStatus.Refunded;
 
-        var orderClosed = order2.Deleted || order2.OrderStatus == OrderStatus.Cancelled;
+        var orderClosed = transactionOrder.Deleted || transactionOrder.OrderStatus == OrderStatus.Cancelled;
 
         var ownPayment = transaction.Status == BarionTransactionStatus.Pending
             || transaction.Status == BarionTransactionStatus.Authorized
-            || BarionTextHelper.SameGuid(transaction.PaymentId, order2.AuthorizationTransactionId)
-            || BarionTextHelper.SameGuid(transaction.PaymentId, order2.CaptureTransactionId);
+            || BarionTextHelper.SameGuid(transaction.PaymentId, transactionOrder.AuthorizationTransactionId)
+            || BarionTextHelper.SameGuid(transaction.PaymentId, transactionOrder.CaptureTransactionId);
 
-        if (orderAlreadyPaid && !ownPayment && !paidByOther && !orderClosed && order2.PaymentStatus == PaymentStatus.Paid)
+        if (orderAlreadyPaid && !ownPayment && !paidByOther && !orderClosed && transactionOrder.PaymentStatus == PaymentStatus.Paid)
         {
-            await SaveOrderNoteAsync(order2, $"Barion payment received for an order already marked as paid {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {DescribeStatus(data)}. Please check the payment.", true, false);
+            await SaveOrderNoteAsync(transactionOrder, $"Barion payment received for an order already marked as paid {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {DescribeStatus(data)}. Please check the payment.", true, false);
         }
-        else if (orderClosed | paidByOther || orderAlreadyPaid && !ownPayment)
+        else if (orderClosed || paidByOther || orderAlreadyPaid && !ownPayment)
         {
             var note = orderClosed
                 ? "The order was cancelled or deleted before the payment was confirmed."
@@ -294,17 +294,17 @@ public partial class BarionPaymentManager
 
             transaction.Status = BarionTransactionStatus.Duplicate;
             ApplyPaymentData(transaction, data);
-            transaction.OrderId = order2.Id;
+            transaction.OrderId = transactionOrder.Id;
             transaction.Note = note;
             await _barionTransactionService.UpdateTransactionAsync(transaction);
 
             var refunded = settings.AutoRefundUnusedPayments && await RefundUnusedPaymentAsync(transaction, data, note);
 
-            await SaveOrderNoteAsync(order2, $"Barion duplicate payment {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {DescribeStatus(data)}. {(refunded ? "The payment was refunded." : "The payment was not refunded.")}", true, false);
+            await SaveOrderNoteAsync(transactionOrder, $"Barion duplicate payment {GetPaymentReference(transaction)}: {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {DescribeStatus(data)}. {(refunded ? "The payment was refunded." : "The payment was not refunded.")}", true, false);
 
-            return orderAlreadyPaid | paidByOther
-                ? BarionConfirmResult.Paid(order2)
-                : BarionConfirmResult.Final(note, order2);
+            return orderAlreadyPaid || paidByOther
+                ? BarionConfirmResult.Paid(transactionOrder)
+                : BarionConfirmResult.Final(note, transactionOrder);
         }
 
         if (data.IsWaiting)
@@ -313,22 +313,22 @@ public partial class BarionPaymentManager
 
             transaction.Status = BarionTransactionStatus.Pending;
             ApplyPaymentData(transaction, data);
-            transaction.OrderId = order2.Id;
+            transaction.OrderId = transactionOrder.Id;
             await _barionTransactionService.UpdateTransactionAsync(transaction);
 
             try
             {
-                await ApplyTransactionResultAsync(order2, transaction, data, false);
+                await ApplyTransactionResultAsync(transactionOrder, transaction, data, false);
 
                 if (changed)
-                    await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: the payment is waiting for confirmation. {FormatDetails(transaction)}", false, false);
+                    await SaveOrderNoteAsync(transactionOrder, $"Barion {GetPaymentReference(transaction)}: the payment is waiting for confirmation. {FormatDetails(transaction)}", false, false);
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"Barion pending payment {GetPaymentReference(transaction)}, order #{order2.Id}: {ex.Message}", ex);
+                await _logger.ErrorAsync($"Barion pending payment {GetPaymentReference(transaction)}, order #{transactionOrder.Id}: {ex.Message}", ex);
             }
 
-            return BarionConfirmResult.Pending(order2);
+            return BarionConfirmResult.Pending(transactionOrder);
         }
 
         if (data.IsAuthorized)
@@ -337,41 +337,41 @@ public partial class BarionPaymentManager
 
             transaction.Status = BarionTransactionStatus.Authorized;
             ApplyPaymentData(transaction, data);
-            transaction.OrderId = order2.Id;
+            transaction.OrderId = transactionOrder.Id;
             await _barionTransactionService.UpdateTransactionAsync(transaction);
 
             try
             {
-                await ApplyTransactionResultAsync(order2, transaction, data, false);
+                await ApplyTransactionResultAsync(transactionOrder, transaction, data, false);
 
                 if (changed)
                 {
-                    await SaveOrderNoteAsync(order2, transaction, data, source);
-                    await MarkOrderMethodAsync(data.FundingText, order2);
+                    await SaveOrderNoteAsync(transactionOrder, transaction, data, source);
+                    await MarkOrderMethodAsync(data.FundingText, transactionOrder);
                 }
             }
             catch (Exception ex)
             {
-                await _logger.ErrorAsync($"Barion payment update failed {GetPaymentReference(transaction)}, authorized order #{order2.Id}: {ex.Message}", ex);
+                await _logger.ErrorAsync($"Barion payment update failed {GetPaymentReference(transaction)}, authorized order #{transactionOrder.Id}: {ex.Message}", ex);
             }
 
-            order2 = await _orderService.GetOrderByIdAsync(order2.Id);
+            transactionOrder = await _orderService.GetOrderByIdAsync(transactionOrder.Id);
 
-            var orderTotal = await GetOrderTotalInTransactionCurrencyAsync(order2, transaction);
+            var orderTotal = await GetOrderTotalInTransactionCurrencyAsync(transactionOrder, transaction);
             var amountMatches = Math.Abs(orderTotal - transaction.Amount) <= tolerance;
 
-            if (changed || amountMatches && order2.PaymentStatus == PaymentStatus.Pending)
+            if (changed || amountMatches && transactionOrder.PaymentStatus == PaymentStatus.Pending)
             {
                 if (amountMatches)
                 {
-                    if (_orderProcessingService.CanMarkOrderAsAuthorized(order2))
-                        await _orderProcessingService.MarkAsAuthorizedAsync(order2);
+                    if (_orderProcessingService.CanMarkOrderAsAuthorized(transactionOrder))
+                        await _orderProcessingService.MarkAsAuthorizedAsync(transactionOrder);
 
                     var holdUntil = transaction.HoldUntilUtc.HasValue
                         ? $" (held until {transaction.HoldUntilUtc.Value:yyyy-MM-dd HH:mm} UTC)"
                         : "";
 
-                    await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: {data.PaymentStatus}, {data.FundingText ?? data.FundingSource ?? "n/a"}{holdUntil}. {FormatDetails(transaction)}", false, false);
+                    await SaveOrderNoteAsync(transactionOrder, $"Barion {GetPaymentReference(transaction)}: {data.PaymentStatus}, {data.FundingText ?? data.FundingSource ?? "n/a"}{holdUntil}. {FormatDetails(transaction)}", false, false);
                 }
                 else
                 {
@@ -379,11 +379,11 @@ public partial class BarionPaymentManager
                         ? " The cart may have changed during the payment."
                         : "";
 
-                    await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: authorized {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(orderTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as authorized.", true, false);
+                    await SaveOrderNoteAsync(transactionOrder, $"Barion {GetPaymentReference(transaction)}: authorized {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(orderTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as authorized.", true, false);
                 }
             }
 
-            return BarionConfirmResult.Authorized(order2);
+            return BarionConfirmResult.Authorized(transactionOrder);
         }
 
         var wasAuthorized = transaction.Status == BarionTransactionStatus.Authorized;
@@ -391,41 +391,41 @@ public partial class BarionPaymentManager
         transaction.Status = BarionTransactionStatus.Paid;
         ApplyPaymentData(transaction, data);
         transaction.PaidOnUtc = DateTime.UtcNow;
-        transaction.OrderId = order2.Id;
+        transaction.OrderId = transactionOrder.Id;
         transaction.Note = null;
         await _barionTransactionService.UpdateTransactionAsync(transaction);
 
         try
         {
-            await ApplyTransactionResultAsync(order2, transaction, data, true);
+            await ApplyTransactionResultAsync(transactionOrder, transaction, data, true);
 
             if (wasAuthorized)
             {
-                await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: the authorized payment was captured: {(data.Total.HasValue ? BarionMoney.Format(data.Total.Value, data.Currency) : BarionMoney.Format(transaction.Amount, transaction.CurrencyCode))}.", false, false);
+                await SaveOrderNoteAsync(transactionOrder, $"Barion {GetPaymentReference(transaction)}: the authorized payment was captured: {(data.Total.HasValue ? BarionMoney.Format(data.Total.Value, data.Currency) : BarionMoney.Format(transaction.Amount, transaction.CurrencyCode))}.", false, false);
             }
             else
             {
-                await SaveOrderNoteAsync(order2, transaction, data, source);
-                await MarkOrderMethodAsync(data.FundingText, order2);
+                await SaveOrderNoteAsync(transactionOrder, transaction, data, source);
+                await MarkOrderMethodAsync(data.FundingText, transactionOrder);
             }
         }
         catch (Exception ex)
         {
-            await _logger.ErrorAsync($"Barion payment update failed {GetPaymentReference(transaction)}, paid order #{order2.Id}: {ex.Message}", ex);
+            await _logger.ErrorAsync($"Barion payment update failed {GetPaymentReference(transaction)}, paid order #{transactionOrder.Id}: {ex.Message}", ex);
         }
 
-        order2 = await _orderService.GetOrderByIdAsync(order2.Id);
+        transactionOrder = await _orderService.GetOrderByIdAsync(transactionOrder.Id);
 
-        var paidTotal = await GetOrderTotalInTransactionCurrencyAsync(order2, transaction);
+        var paidTotal = await GetOrderTotalInTransactionCurrencyAsync(transactionOrder, transaction);
         var difference = Math.Abs(paidTotal - transaction.Amount);
 
         if (difference <= tolerance)
         {
             if (difference > decimal.Zero)
-                await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, order total {BarionMoney.Format(paidTotal, transaction.CurrencyCode)} (rounding difference).", false, false);
+                await SaveOrderNoteAsync(transactionOrder, $"Barion {GetPaymentReference(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, order total {BarionMoney.Format(paidTotal, transaction.CurrencyCode)} (rounding difference).", false, false);
 
-            if (_orderProcessingService.CanMarkOrderAsPaid(order2))
-                await _orderProcessingService.MarkOrderAsPaidAsync(order2);
+            if (_orderProcessingService.CanMarkOrderAsPaid(transactionOrder))
+                await _orderProcessingService.MarkOrderAsPaidAsync(transactionOrder);
         }
         else
         {
@@ -433,17 +433,17 @@ public partial class BarionPaymentManager
                 ? " The cart may have changed during the payment."
                 : "";
 
-            await SaveOrderNoteAsync(order2, $"Barion {GetPaymentReference(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(paidTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as paid.", true, false);
+            await SaveOrderNoteAsync(transactionOrder, $"Barion {GetPaymentReference(transaction)}: paid {BarionMoney.Format(transaction.Amount, transaction.CurrencyCode)}, but the order total is {BarionMoney.Format(paidTotal, transaction.CurrencyCode)}.{modeHint} The order was not marked as paid.", true, false);
         }
 
         if (_showDebugInfo)
         {
-            var reloadedOrder = await _orderService.GetOrderByIdAsync(order2.Id);
+            var reloadedOrder = await _orderService.GetOrderByIdAsync(transactionOrder.Id);
 
             await LogMessageAsync(string.Format("[Diag] paid stamp={0} order={1} orderTotal={2} amount={3} paymentStatus={4}",
-                transaction.Stamp, order2.Id, paidTotal, transaction.Amount, reloadedOrder?.PaymentStatus));
+                transaction.Stamp, transactionOrder.Id, paidTotal, transaction.Amount, reloadedOrder?.PaymentStatus));
         }
 
-        return BarionConfirmResult.Paid(order2);
+        return BarionConfirmResult.Paid(transactionOrder);
     }
 }
