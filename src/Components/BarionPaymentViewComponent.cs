@@ -59,7 +59,7 @@ public class BarionPaymentViewComponent : NopViewComponent
         CommonSettings commonSettings,
         OrderSettings orderSettings,
         BarionPaymentSettings barionPaymentSettings,
-        TestDataPlugin vsn,
+        TestDataPlugin testDataPlugin,
         ZENDATRALogger zendatraLogger)
     {
         _barionPaymentManager = barionPaymentManager;
@@ -72,7 +72,7 @@ public class BarionPaymentViewComponent : NopViewComponent
         _logger = logger;
         _commonSettings = commonSettings;
         _orderSettings = orderSettings;
-        _testDataPlugin = vsn;
+        _testDataPlugin = testDataPlugin;
         _showDebugInfo = barionPaymentSettings.showDebugInfo;
         _zendatraLogger = zendatraLogger;
     }
@@ -124,7 +124,7 @@ public class BarionPaymentViewComponent : NopViewComponent
             RedirectionTip = await GetRedirectionTipAsync(settings, store.Id)
         };
 
-        var viewPath = await ResolveViewPathHelper.GetViewPathAsync($"Pay");
+        var viewPath = await ResolveViewPathHelper.GetViewPathAsync("Pay");
         
         LicenseStatus licenseStatus;
         try

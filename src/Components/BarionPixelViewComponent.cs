@@ -72,7 +72,7 @@ public class BarionPixelViewComponent : NopViewComponent
             }
 
             var model = new PixelModel { PixelId = pixelId };
-            return await ViewAsync($"/Plugins/MelveVo.Barion/Views/Pixel.cshtml", model);
+            return await ViewAsync("/Plugins/MelveVo.Barion/Views/Pixel.cshtml", model);
         }
         catch (Exception e)
         {

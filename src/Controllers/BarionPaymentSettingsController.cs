@@ -38,7 +38,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
         private readonly TestDataPlugin testDataPlugin;
         private readonly ZENDATRALogger zendatraLogger;
         public BarionPaymentSettingsController(IBarionPaymentManager barionPaymentManager,ISettingService settingService, IStaticCacheManager staticCacheManager, ILanguageService languageService, ILocalizationService localizationService, 
-                INotificationService notificationService, IStoreContext storeContext, ILogger logger, PaymentSettings paymentSettings, BarionPaymentSettings barionPaymentSettings, TestDataPlugin vsn, ZENDATRALogger zendatraLogger)
+                INotificationService notificationService, IStoreContext storeContext, ILogger logger, PaymentSettings paymentSettings, BarionPaymentSettings barionPaymentSettings, TestDataPlugin testDataPlugin, ZENDATRALogger zendatraLogger)
         {
             this.barionPaymentManager = barionPaymentManager;
             this.settingService = settingService;
@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             this.storeContext = storeContext;
             this._logger = logger;
             this.paymentSettings = paymentSettings;
-            this.testDataPlugin = vsn;
+            this.testDataPlugin = testDataPlugin;
             this._showDebugInfo = barionPaymentSettings.showDebugInfo;
             this.zendatraLogger = zendatraLogger;
         }
@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             if (_showDebugInfo)
                 await zendatraLogger.LogMessageAsync(message);
         }
-        private string BuildLogFilePath(string file)
+        private string BuildViewPath(string file)
         {
             return PluginLog.Folder + "/" + file + ".cshtml";
         }
@@ -93,8 +93,8 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
 
             //============================================================
 
-            var languageId = await storeContext.GetActiveStoreScopeConfigurationAsync();
-            var settings = await settingService.LoadSettingAsync<BarionPaymentSettings>(languageId);
+            var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
+            var settings = await settingService.LoadSettingAsync<BarionPaymentSettings>(storeScope);
 
             var fundingSourceList = BarionPaymentManager.ParseFundingSources(settings.FundingSources);
 
@@ -125,16 +125,15 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             };
             model.CreateOrderModeValues = await settings.CreateOrderMode.ToSelectListAsync();
             model.PaymentTypeValues = await settings.PaymentType.ToSelectListAsync();
-            model.ActiveStoreScopeConfiguration = languageId;
+            model.ActiveStoreScopeConfiguration = storeScope;
 
-            foreach (string fskey in BarionDefaults.FundingSourceValues)
+            foreach (string fundingSource in BarionDefaults.FundingSourceValues)
             {
-                var fsm = model.AvailableFundingSources;
-                fsm.Add(new ConfigurationModel.FundingSourceModel
+                model.AvailableFundingSources.Add(new ConfigurationModel.FundingSourceModel
                 {
-                    Value = fskey,
-                    Name = await GetLocalizedMsg(BarionDefaults.ResourceKey.FundingSourcePrefix + fskey),
-                    Selected = fundingSourceList.Contains(fskey)
+                    Value = fundingSource,
+                    Name = await GetLocalizedMsg(BarionDefaults.ResourceKey.FundingSourcePrefix + fundingSource),
+                    Selected = fundingSourceList.Contains(fundingSource)
                 });
             }
 
@@ -157,27 +156,27 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             model.StoreUrl = await this.testDataPlugin.GetStoreUrlAsync();
             model.TrialPeriodEnd = this.testDataPlugin.GetTrialPeriodEnd();
 //============================================================
-            if (languageId > 0)
+            if (storeScope > 0)
             {
-                model.TestMode_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.TestMode, languageId);
-                model.PosKey_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.PosKey, languageId);
-                model.Payee_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.Payee, languageId);
-                model.PixelId_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.PixelId, languageId);
-                model.CreateOrderModeId_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, CreateOrderMode>(settings, settings => settings.CreateOrderMode, languageId);
-                model.SkipPaymentInfo_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.SkipPaymentInfo, languageId);
-                model.RedirectionTip_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.RedirectionTip, languageId);
-                model.PaymentTypeId_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, BarionPaymentType>(settings, settings => settings.PaymentType, languageId);
-                model.DelayedCapturePeriodDays_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, int>(settings, settings => settings.DelayedCapturePeriodDays, languageId);
-                model.ReservationPeriodDays_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, int>(settings, settings => settings.ReservationPeriodDays, languageId);
-                model.PaymentWindowMinutes_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, int>(settings, settings => settings.PaymentWindowMinutes, languageId);
-                model.FundingSources_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.FundingSources, languageId);
-                model.GuestCheckOut_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.GuestCheckOut, languageId);
-                model.Description_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.Description, languageId);
-                model.SendOrderLines_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.SendOrderLines, languageId);
-                model.SupportMultiCurrency_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.SupportMultiCurrency, languageId);
-                model.AutoRefundUnusedPayments_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.AutoRefundUnusedPayments, languageId);
-                model.AdditionalFee_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, decimal>(settings, settings => settings.AdditionalFee, languageId);
-                model.AdditionalFeePercentage_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.AdditionalFeePercentage, languageId);
+                model.TestMode_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.TestMode, storeScope);
+                model.PosKey_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.PosKey, storeScope);
+                model.Payee_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.Payee, storeScope);
+                model.PixelId_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.PixelId, storeScope);
+                model.CreateOrderModeId_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, CreateOrderMode>(settings, settings => settings.CreateOrderMode, storeScope);
+                model.SkipPaymentInfo_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.SkipPaymentInfo, storeScope);
+                model.RedirectionTip_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.RedirectionTip, storeScope);
+                model.PaymentTypeId_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, BarionPaymentType>(settings, settings => settings.PaymentType, storeScope);
+                model.DelayedCapturePeriodDays_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, int>(settings, settings => settings.DelayedCapturePeriodDays, storeScope);
+                model.ReservationPeriodDays_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, int>(settings, settings => settings.ReservationPeriodDays, storeScope);
+                model.PaymentWindowMinutes_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, int>(settings, settings => settings.PaymentWindowMinutes, storeScope);
+                model.FundingSources_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.FundingSources, storeScope);
+                model.GuestCheckOut_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.GuestCheckOut, storeScope);
+                model.Description_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, string>(settings, settings => settings.Description, storeScope);
+                model.SendOrderLines_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.SendOrderLines, storeScope);
+                model.SupportMultiCurrency_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.SupportMultiCurrency, storeScope);
+                model.AutoRefundUnusedPayments_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.AutoRefundUnusedPayments, storeScope);
+                model.AdditionalFee_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, decimal>(settings, settings => settings.AdditionalFee, storeScope);
+                model.AdditionalFeePercentage_OverrideForStore = await settingService.SettingExistsAsync<BarionPaymentSettings, bool>(settings, settings => settings.AdditionalFeePercentage, storeScope);
             }
             if (testDataPlugin.HasErrors())
                     foreach (var message in testDataPlugin.GetErrors()) 
@@ -190,10 +189,10 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             if (settings.TestMode) Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.WarningTestMode));
             //CallbackUrl must be valid URL, not localhost, and point to nop
 
-            var cbu = model.CallbackUrl ?? "";
-            if (!barionPaymentManager.IsPublicUrl(cbu))
+            var callbackUrl = model.CallbackUrl ?? "";
+            if (!barionPaymentManager.IsPublicUrl(callbackUrl))
                 Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorCallbackUrlMustBePublic));
-            else if (!cbu.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            else if (!callbackUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorCallbackUrlBadFormat));
             //Check pixel id
             if (string.IsNullOrWhiteSpace(settings.PixelId)) Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorPixelIdEmpty));
@@ -213,7 +212,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             if (settings.PaymentType == BarionPaymentType.Reservation && settings.ReservationPeriodDays > BarionDefaults.ReconcileLongMaxAgeDays)
                 Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorReservationPeriodTooLong));
 
-            return View(BuildLogFilePath("_Configuration"),model);
+            return View(BuildViewPath("_Configuration"),model);
         }
         [HttpPost, ActionName("Configure"), FormValueRequired("save"), CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
         public async Task<IActionResult> Configure(ConfigurationModel model)
@@ -224,8 +223,8 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             if (!ModelState.IsValid)
                 return await Configure();
 
-            var languageId = await storeContext.GetActiveStoreScopeConfigurationAsync();
-            var settings = await settingService.LoadSettingAsync<BarionPaymentSettings>(languageId);
+            var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
+            var settings = await settingService.LoadSettingAsync<BarionPaymentSettings>(storeScope);
 
             /* Save settings */
 
@@ -266,25 +265,25 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
             
             await settingService.SaveSettingAsync(settings, s => s.showDebugInfo,0,false);
             await settingService.SaveSettingAsync(settings, s => s.SerialNumber,0,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.TestMode, model.TestMode_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.PosKey, model.PosKey_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.Payee, model.Payee_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.PixelId, model.PixelId_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.CreateOrderMode, model.CreateOrderModeId_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.SkipPaymentInfo, model.SkipPaymentInfo_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.RedirectionTip, model.RedirectionTip_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.PaymentType, model.PaymentTypeId_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.DelayedCapturePeriodDays, model.DelayedCapturePeriodDays_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.ReservationPeriodDays, model.ReservationPeriodDays_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.PaymentWindowMinutes, model.PaymentWindowMinutes_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.FundingSources, model.FundingSources_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.GuestCheckOut, model.GuestCheckOut_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.Description, model.Description_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.SendOrderLines, model.SendOrderLines_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.SupportMultiCurrency, model.SupportMultiCurrency_OverrideForStore, languageId, false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.AutoRefundUnusedPayments, model.AutoRefundUnusedPayments_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.AdditionalFee, model.AdditionalFee_OverrideForStore, languageId,false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, languageId,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.TestMode, model.TestMode_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.PosKey, model.PosKey_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.Payee, model.Payee_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.PixelId, model.PixelId_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.CreateOrderMode, model.CreateOrderModeId_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.SkipPaymentInfo, model.SkipPaymentInfo_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.RedirectionTip, model.RedirectionTip_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.PaymentType, model.PaymentTypeId_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.DelayedCapturePeriodDays, model.DelayedCapturePeriodDays_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.ReservationPeriodDays, model.ReservationPeriodDays_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.PaymentWindowMinutes, model.PaymentWindowMinutes_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.FundingSources, model.FundingSources_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.GuestCheckOut, model.GuestCheckOut_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.Description, model.Description_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.SendOrderLines, model.SendOrderLines_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.SupportMultiCurrency, model.SupportMultiCurrency_OverrideForStore, storeScope, false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.AutoRefundUnusedPayments, model.AutoRefundUnusedPayments_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.AdditionalFee, model.AdditionalFee_OverrideForStore, storeScope,false);
+            await settingService.SaveSettingOverridablePerStoreAsync(settings, s => s.AdditionalFeePercentage, model.AdditionalFeePercentage_OverrideForStore, storeScope,false);
 
             await settingService.ClearCacheAsync();
             //Localization fallback to 0
@@ -309,7 +308,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
                 Warning(await GetLocalizedMsg(BarionDefaults.ResourceKey.ErrorTestCredentialsEmpty));
 
             if (_showDebugInfo || model.showDebugInfo) {
-                await zendatraLogger.LogMessageAsync($"ConfigureAsync(model) | storeScope:{languageId} " +
+                await zendatraLogger.LogMessageAsync($"ConfigureAsync(model) | storeScope:{storeScope} " +
                     $"TestMode:{settings.TestMode} PosKey:'{BarionTextHelper.Mask(settings.PosKey)}' Payee:'{settings.Payee}' PixelId:'{settings.PixelId}' " +
                     $"CreateOrderMode:{settings.CreateOrderMode} PaymentType:{settings.PaymentType} DelayedCapturePeriodDays:{settings.DelayedCapturePeriodDays} " +
                     $"ReservationPeriodDays:{settings.ReservationPeriodDays} PaymentWindowMinutes:{settings.PaymentWindowMinutes} FundingSources:'{settings.FundingSources}' " +
