@@ -527,7 +527,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Controllers
                 await _logger.ErrorAsync($"Callback failed | error={exc.Message}", exc, null);
                 await LogDebugAsync($"Callback failed | error={exc.Message}");
 
-                return StatusCode(503, "Order not available");
+                return StatusCode(BarionDefaults.CallbackRetryStatusCode, "Order not available");
             }
         }
 

@@ -44,7 +44,7 @@ namespace MelveVo.Plugin.Payments.BarionPayment.Helpers
                     if (!fileProvider.FileExists(fileProvider.MapPath(themePath)))
                     {
 
-                        themePath = $"{PluginLog.Folder}/{"Themes"}/{currentThemeName}/{file}";
+                        themePath = $"{PluginLog.Folder}/Themes/{currentThemeName}/{file}";
 
                         if (!fileProvider.FileExists(fileProvider.MapPath(themePath)))
                         {

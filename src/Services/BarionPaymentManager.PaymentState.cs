@@ -48,15 +48,15 @@ public partial class BarionPaymentManager : IBarionPaymentManager
     public async Task ReconcileRefundNoteAsync(BarionTransaction transaction, BarionPaymentData data, Order order)
     {
         decimal total = (from r in data.Refunds
-                         where BarionStatus.Is(r.Status, "succeeded")
-                         select r).Sum((BarionRefundData r) => r.Total);
-        if (total <= 0m && data.Total.HasValue && transaction.Amount - data.Total!.Value > 0m)
+                         where BarionStatus.Is(r.Status, BarionStatus.Succeeded)
+                         select r).Sum(r => r.Total);
+        if (total <= 0m && data.Total.HasValue && transaction.Amount - data.Total.Value > 0m)
         {
-            total = transaction.Amount - data.Total!.Value;
+            total = transaction.Amount - data.Total.Value;
         }
         if (!(total <= 0m))
         {
-            decimal recorded = (await _barionTransactionService.GetRefundsByPaymentIdAsync(transaction.PaymentId)).Where((MelveVo.Plugin.Payments.BarionPayment.Domain.BarionRefund r) => r.Status != BarionRefundStatus.Rejected).Sum((MelveVo.Plugin.Payments.BarionPayment.Domain.BarionRefund r) => r.Amount);
+            decimal recorded = (await _barionTransactionService.GetRefundsByPaymentIdAsync(transaction.PaymentId)).Where(r => r.Status != BarionRefundStatus.Rejected).Sum(r => r.Amount);
             decimal missing = total - recorded;
             if (!(missing < BarionMoney.Tolerance(transaction.CurrencyCode)))
             {

@@ -68,7 +68,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                     continue;
                 }
 
-                if (remote is not null && (BarionStatus.IsCancelled(remote.Status) || BarionStatus.Is(remote.Status, "Canceled")))
+                if (remote is not null && (BarionStatus.IsCancelled(remote.Status) || BarionStatus.Is(remote.Status, BarionStatus.Canceled)))
                 {
                     var booked = locked.Booked;
                     locked.Status = BarionRefundStatus.Rejected;

@@ -39,7 +39,7 @@ public class BarionTransactionService : IBarionTransactionService
     private static void NormalizeTransaction(BarionTransaction transaction)
     {
         transaction.Note = Trunc(transaction.Note, 1000);
-        transaction.OrderNumber = Trunc(transaction.OrderNumber, 100);
+        transaction.OrderNumber = Trunc(transaction.OrderNumber, BarionDefaults.OrderNumberMaxLength);
         transaction.PaymentId = Trunc(transaction.PaymentId, 64);
         transaction.TransactionId = Trunc(transaction.TransactionId, 64);
         transaction.GatewayUrl = Trunc(transaction.GatewayUrl, 1000);
@@ -211,7 +211,7 @@ public class BarionTransactionService : IBarionTransactionService
                         transaction.OrderAttempts < maxAttempts)))
             .OrderBy(transaction => transaction.UpdatedOnUtc)
             .ThenBy(transaction => transaction.Id)
-            .Take(maxCount > 0 ? maxCount : 50)
+            .Take(maxCount > 0 ? maxCount : BarionDefaults.ReconcileBatchSize)
             .ToListAsync();
     }
 
@@ -230,7 +230,7 @@ public class BarionTransactionService : IBarionTransactionService
                 transaction.CreatedOnUtc < createdBeforeUtc)
             .OrderBy(transaction => transaction.CreatedOnUtc)
             .ThenBy(transaction => transaction.Id)
-            .Take(maxCount > 0 ? maxCount : 50)
+            .Take(maxCount > 0 ? maxCount : BarionDefaults.ReconcileBatchSize)
             .ToListAsync();
     }
 
@@ -351,7 +351,7 @@ public class BarionTransactionService : IBarionTransactionService
                 refund.CreatedOnUtc <= toUtc)
             .OrderBy(refund => refund.CreatedOnUtc)
             .ThenBy(refund => refund.Id)
-            .Take(maxCount > 0 ? maxCount : 50)
+            .Take(maxCount > 0 ? maxCount : BarionDefaults.ReconcileBatchSize)
             .ToListAsync();
     }
 }
