@@ -48,7 +48,7 @@ public class BarionConfirmResult
     {
         return new BarionConfirmResult
         {
-            State = ((order == null) ? BarionConfirmState.Final : BarionConfirmState.InProgress),
+            State = order == null ? BarionConfirmState.Final : BarionConfirmState.InProgress,
             Order = order,
             IsBusy = true
         };
@@ -68,22 +68,22 @@ public class BarionConfirmResult
         return new BarionConfirmResult
         {
             State = BarionConfirmState.Failed,
-            Warnings = (warnings ?? new List<string>()),
+            Warnings = warnings ?? new List<string>(),
             Refunded = refunded
         };
     }
 
     public static BarionConfirmResult Final(string message, Order order = null)
     {
-        BarionConfirmResult barionConfirmResult = new BarionConfirmResult
+        BarionConfirmResult result = new BarionConfirmResult
         {
             State = BarionConfirmState.Final,
             Order = order
         };
         if (!string.IsNullOrWhiteSpace(message))
         {
-            barionConfirmResult.Warnings.Add(message);
+            result.Warnings.Add(message);
         }
-        return barionConfirmResult;
+        return result;
     }
 }

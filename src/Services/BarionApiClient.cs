@@ -113,12 +113,12 @@ public class BarionApiClient : IBarionApiClient
         EnsurePosKey(credentials);
 
         var json = body != null ? JsonConvert.SerializeObject(body, _jsonSettings) : "";
-        var ik = BarionTextHelper.IdempotencyKey(idempotencyKey);
+        var idempotencyHeader = BarionTextHelper.IdempotencyKey(idempotencyKey);
 
         if (_showDebugInfo)
         {
             await LogMessageAsync(RedactKey(
-                $"Barion API {method} {RedactUrl(absoluteUrl)}{(ik != null ? $" [IK: {ik}, {idempotencyKey.Trim()}]" : "")}{(json.Length > 0 ? Environment.NewLine + RedactBody(json) : "")}",
+                $"Barion API {method} {RedactUrl(absoluteUrl)}{(idempotencyHeader != null ? $" [IK: {idempotencyHeader}, {idempotencyKey.Trim()}]" : "")}{(json.Length > 0 ? Environment.NewLine + RedactBody(json) : "")}",
                 credentials.PosKey));
         }
 
@@ -133,9 +133,9 @@ public class BarionApiClient : IBarionApiClient
             request.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             request.Headers.TryAddWithoutValidation("User-Agent", BarionDefaults.UserAgent);
             request.Headers.TryAddWithoutValidation("x-pos-key", credentials.PosKey.Trim());
-            if (ik != null)
+            if (idempotencyHeader != null)
             {
-                request.Headers.TryAddWithoutValidation("Idempotency-Key", ik);
+                request.Headers.TryAddWithoutValidation("Idempotency-Key", idempotencyHeader);
             }
 
             if (body != null)

@@ -63,10 +63,10 @@ public partial class BarionPaymentManager : IBarionPaymentManager
             {
                 result = await _orderProcessingService.PlaceOrderAsync(request);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
                 var format = await GetResourceAsync("Barion.Warning.PlaceOrderFailed");
-                warnings.Add(string.Format(format, ex2.InnerException != null ? ex2.InnerException.Message : ex2.Message));
+                warnings.Add(string.Format(format, ex.InnerException != null ? ex.InnerException.Message : ex.Message));
                 return null;
             }
         }

@@ -36,20 +36,20 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 var transaction = row.TransactionId > 0 ? await _barionTransactionService.GetTransactionByIdAsync(row.TransactionId) : null;
                 var orderByTransaction = row.OrderId > 0 ? await _orderService.GetOrderByIdAsync(row.OrderId) : null;
 
-                using var orderAudit = await BarionOrderLock.LockAsync(orderByTransaction?.OrderGuid ?? transaction?.OrderGuid ?? Guid.Empty, BarionDefaults.OrderLockWaitMs);
-                if (!orderAudit.Entered)
+                using var orderLock = await BarionOrderLock.LockAsync(orderByTransaction?.OrderGuid ?? transaction?.OrderGuid ?? Guid.Empty, BarionDefaults.OrderLockWaitMs);
+                if (!orderLock.Entered)
                     continue;
 
                 var locked = await _barionTransactionService.GetRefundByIdAsync(row.Id);
                 if (locked is null || (locked.Status != BarionRefundStatus.Unknown && locked.Status != BarionRefundStatus.Requested))
                     continue;
 
-                BarionPaymentData paymentDataForMessage;
+                BarionPaymentData paymentData;
                 try
                 {
                     var credentials = transaction is not null ? GetBarionCredentials(settings, transaction) : GetCredentials(settings);
                     var state = await _barionApiClient.GetPaymentStateAsync(credentials, locked.PaymentId, false);
-                    paymentDataForMessage = BarionPaymentData.FromState(state, transaction?.Stamp, locked.ShopTransactionId, "OrderDetails");
+                    paymentData = BarionPaymentData.FromState(state, transaction?.Stamp, locked.ShopTransactionId, "OrderDetails");
                 }
                 catch (Exception ex)
                 {
@@ -58,7 +58,7 @@ public partial class BarionPaymentManager : IBarionPaymentManager
                 }
 
                 var rows = await _barionTransactionService.GetRefundsByPaymentIdAsync(locked.PaymentId);
-                var remote = FindRemoteRefund(paymentDataForMessage, locked, rows);
+                var remote = FindRemoteRefund(paymentData, locked, rows);
                 if (remote is not null && string.IsNullOrWhiteSpace(locked.RefundTransactionId))
                     locked.RefundTransactionId = remote.TransactionId;
 
